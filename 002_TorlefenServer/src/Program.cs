@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+
+namespace Torlefen.Server;
+
+/// <summary>
+/// Record equality compares the Points list by reference, not by its contents.
+/// </summary>
+sealed record AccountTrend(decimal Month, IReadOnlyList<decimal> Points);
+sealed record PanoramaNews(string When, string About, string Title, string Effect, bool Active);
+sealed record PanoramaLearning(int Signals, int Needed, int Precision, string Trained, string NextCheck);
+/// <summary>
+/// Worst is optional and stays null unless a caller passes it.
+/// </summary>
+sealed record PanoramaLimit(string Label, string Value, string Threshold, decimal Share, decimal? Worst = null);
+sealed record PanoramaStrategy(string Name, string Color, decimal Result, decimal Bar, string Stage, string Trades);
