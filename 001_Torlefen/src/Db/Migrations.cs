@@ -66,8 +66,8 @@ public static partial class Migrations
   /// <param name="upTo">The last version to apply; all of them when null.</param>
   public static async Task<Int32> MigrateAsync (
     Database db, IClock clock,
-    Func<CancellationToken, Task>? backupBeforeMigrating,
-    CancellationToken cancellationToken,
+    Func<CancellationToken, Task>? backupBeforeMigrating = null,
+    CancellationToken cancellationToken = default,
     Int32? upTo = null)
     {
     ArgumentNullException.ThrowIfNull(db);

@@ -181,7 +181,7 @@ public sealed class DiagnosticSampler
         ArgumentNullException.ThrowIfNull(db);
         try
         {
-            if (db.Engine == SqlEngine.Sqlite)
+            if (db.Engine == Torlefen.Platform.DbEngine.Sqlite)
             {
                 var path = db.SqlitePath;
                 // The -wal and -shm files count only when they exist. With no files at all, the

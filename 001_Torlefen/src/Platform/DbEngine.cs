@@ -8,4 +8,7 @@ public enum DbEngine
 
     /// <summary>A PostgreSQL the operator manages alongside the service.</summary>
     Postgres,
+
+    /// <summary>Older name of <see cref="Sqlite"/>.</summary>
+    SqliteEmbedded = Sqlite,
 }

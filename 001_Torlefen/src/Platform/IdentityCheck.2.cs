@@ -1,6 +1,6 @@
 namespace Torlefen.Platform;
 
-public sealed record IdentityCheck(IdentityVerdict Verdict, InstallationFile File, InstallationRow Row)
+public sealed record IdentityCheck(IdentityVerdict Verdict, InstallationFile File, InstallationRow? Row)
 {
     /// <summary>
     /// Only these three verdicts allow startup; any other verdict stops it.

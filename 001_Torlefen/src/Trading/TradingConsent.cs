@@ -24,8 +24,8 @@ public sealed class TradingConsent
     public string Source { get; }
 
     /// <summary>
-    /// The consent this start configuration implies: under <see cref="AppPlatform.Windows"/>
-    /// it is attributed to <c>TORLEFEN_ALLOW_LIVE</c>, anywhere else to
+    /// The consent this start configuration implies: under <see cref="PlatformKind.Docker"/>
+    /// it is attributed to <c>TORLEFEN_ALLOW_LIVE</c>, on the desktop to
     /// <c>allow_live</c> in the configuration.
     /// </summary>
     public static TradingConsent From(StartupConfig startup)
@@ -33,7 +33,7 @@ public sealed class TradingConsent
         ArgumentNullException.ThrowIfNull(startup);
         // AllowLive always comes from the startup config; only the source label depends on the
         // platform, and it exists so refusals can name it.
-        return new(startup.AllowLive, startup.Platform is AppPlatform.Windows ? "TORLEFEN_ALLOW_LIVE" : "allow_live in config.toml");
+        return new(startup.AllowLive, startup.Platform is PlatformKind.Docker ? "TORLEFEN_ALLOW_LIVE" : "allow_live in config.toml");
     }
 
     /// <summary>A run with no consent at all — the live environment is refused.</summary>
