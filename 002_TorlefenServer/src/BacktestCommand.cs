@@ -33,12 +33,13 @@ internal static class BacktestCommand
         // Everything after the protocol id is one list. It is validated as startup options and
         // also searched for --to, --out and --offline.
         var options = args[2..].ToList();
-        if (Support.StartupOptions.Parse(options) is { } problem)
+        if (ServerOptions.Problem(options) is { } problem)
         {
             await writer.WriteLineAsync($"Opzioni di avvio: {problem}").ConfigureAwait(false);
             return 2;
         }
-        var config = new StartupLoader(new StartupOptions(), environment).LoadReadOnly();
+        environment ??= ServerOptions.ProcessEnvironment();
+        var config = ServerOptions.Parse([.. options], environment).LoadConfig(environment);
         string? taken = Option(options, "--to");
         DateOnly lastDay;
         // Without --to, DateOnly.MaxValue is passed, so the run has no last day. ParseExact with

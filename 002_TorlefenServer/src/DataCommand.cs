@@ -27,7 +27,7 @@ internal static class DataCommand
         var (rest, options) = Split(args.Length > 1 ? args[2..] : []);
         // Startup options are validated before the kind, so a bad option is reported even when the
         // kind is unknown.
-        if (Support.StartupOptions.Parse(options) is { } problem)
+        if (ServerOptions.Problem(options) is { } problem)
         {
             await (output ?? Console.Out).WriteLineAsync($"Opzioni di avvio: {problem}").ConfigureAwait(false);
             return 2;
@@ -38,7 +38,8 @@ internal static class DataCommand
             await (output ?? Console.Out).WriteLineAsync(Usage).ConfigureAwait(false);
             return 2;
         }
-        var config = new StartupLoader(new StartupOptions(), environment).LoadReadOnly();
+        environment ??= ServerOptions.ProcessEnvironment();
+        var config = ServerOptions.Parse([.. options], environment).LoadConfig(environment);
         var clock = new SystemClock();
         if (kind == "report") return await ReportAsync(config, clock, rest, output ?? Console.Out).ConfigureAwait(false);
 

@@ -18,19 +18,20 @@ internal static class DatabaseCommand
         }
         // --json is looked for anywhere after the action.
         bool json = args.Skip(2).Contains("--json");
-        var config = new Torlefen.Platform.StartupConfig();
-        // Validate collects its problems in config.Problems. The check path needs only the
+        // The loader collects its problems in config.Problems. The check path needs only the
         // database key and never tests IsComplete, while size requires a complete configuration
         // below.
-        config.Validate(new StartupOptions(), new EnvironmentSource(environment), problems: config.Problems);
+        environment ??= ServerOptions.ProcessEnvironment();
+        var config = ServerOptions.Parse(args, environment).LoadConfig(environment);
         var clock = new SystemClock();
 
         if (db == "check")
         {
             // È per gli amministratori: qui ci vuole la chiave del database, altrimenti non si controlla nulla.
-            if (StartupLoader.MissingDbKey(config) is { } missing)
+            if (config.Db is null)
             {
-                await (output ?? Console.Out).WriteLineAsync(missing).ConfigureAwait(false);
+                await (output ?? Console.Out).WriteLineAsync(string.Join("\n", config.Problems.Select(p => $"{p.Setting}: {p.What} {p.Remedy}")
+                    .DefaultIfEmpty("La configurazione d'avvio non è completa: avvia prima il server una volta."))).ConfigureAwait(false);
                 return 1;
             }
             var checks = await new DatabaseReport(config.Db, clock).CheckAsync().ConfigureAwait(false);
@@ -45,13 +46,13 @@ internal static class DatabaseCommand
             await (output ?? Console.Out).WriteLineAsync("La configurazione d'avvio non è completa: avvia prima il server una volta.").ConfigureAwait(false);
             return 1;
         }
-        Database database = Database.Open(config.Db, admin: false);
+        Database database = Database.Open(config.Db, false);
         await using (database)
         {
-            // The migration keys of ArchiveIndex.Sql are passed to the size report.
-            var report = await new DatabaseReport(config.Db, clock).SizeAsync(database, [.. ArchiveIndex.Sql.Migrations.Keys]).ConfigureAwait(false);
+            // The names of the schema's tables are passed to the size report.
+            var report = await new DatabaseReport(config.Db, clock).SizeAsync(database, [.. Schema.Tables.Select(t => t.Name)]).ConfigureAwait(false);
             var w = output ?? Console.Out;
-            if (json) await w.WriteLineAsync(ServerJson.Serialize(report, ReportJson.Context.DbSizeReport)).ConfigureAwait(false);
+            if (json) await w.WriteLineAsync(Torlefen.Core.Json.Serialize(report, ReportJson.Context.DbSizeReport)).ConfigureAwait(false);
             else await w.WriteLineAsync(report.ToHuman()).ConfigureAwait(false);
         }
         return 0;

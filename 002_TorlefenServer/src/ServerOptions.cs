@@ -44,6 +44,27 @@ internal sealed record ServerOptions(PlatformKind Platform, string? DataDir, boo
         return new ServerOptions(platform.Value, dataDir, demo, [.. rest]);
     }
 
+    /// <summary>
+    /// What is wrong with the common options of a terminal command (<c>--platform docker|desktop</c>,
+    /// <c>--data-dir &lt;cartella&gt;</c>), or null; the commands check it before <see cref="Parse"/>.
+    /// </summary>
+    public static string? Problem(IReadOnlyList<string> args)
+    {
+        for (var i = 0; i < args.Count; i++)
+        {
+            if (args[i] == "--platform" && (i + 1 >= args.Count || args[i + 1].ToLowerInvariant() is not ("docker" or "desktop")))
+                return "--platform vuole docker oppure desktop.";
+            if (args[i] == "--data-dir" && (i + 1 >= args.Count || args[i + 1].StartsWith("--", StringComparison.Ordinal)))
+                return "--data-dir vuole il percorso di una cartella.";
+        }
+        return null;
+    }
+
+    /// <summary>The process's environment variables, for the commands run without a given environment.</summary>
+    public static IReadOnlyDictionary<string, string?> ProcessEnvironment() =>
+        Environment.GetEnvironmentVariables().Cast<System.Collections.DictionaryEntry>()
+            .ToDictionary(e => (string)e.Key, e => e.Value as string, StringComparer.Ordinal);
+
     public StartupConfig LoadConfig(IReadOnlyDictionary<string, string?> environment)
     {
         if (Platform == PlatformKind.Docker)

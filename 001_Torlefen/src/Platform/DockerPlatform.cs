@@ -28,7 +28,7 @@ public static class DockerPlatform
         "FINNHUB_API_KEY", "FRED_API_KEY",
     };
 
-    public static StartupConfig Load(IReadOnlyDictionary<string, string> env, string dataRoot = "/data")
+    public static StartupConfig Load(IReadOnlyDictionary<string, string?> env, string dataRoot = "/data")
     {
         ArgumentNullException.ThrowIfNull(env);
         var problems = new List<ConfigProblem>();
