@@ -13,9 +13,4 @@ public enum LoginResult
     WrongSecondFactor,
     Locked,
     NoUser,
-
-    // The same answers under the names the sign-in form uses.
-    Accepted = Ok,
-    FactorRequired = SecondFactorNeeded,
-    SecondFactorInvalid = WrongSecondFactor,
 }

@@ -41,7 +41,7 @@ public sealed class Backups(DataDirectory data, IClock clock)
         try
         {
             await Archive.ExportAsync(db, Path.Combine(temp, ArchiveFolder), clock, cancellationToken).ConfigureAwait(false);
-            if (db.Engine == DbEngine.SqliteEmbedded)
+            if (db.Engine == DbEngine.Sqlite)
                 await db.BackupSqliteFileAsync(Path.Combine(temp, SqliteCopy), cancellationToken).ConfigureAwait(false);
             Directory.Move(temp, folder);
         }

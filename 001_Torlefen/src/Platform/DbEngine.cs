@@ -8,7 +8,4 @@ public enum DbEngine
 
     /// <summary>A PostgreSQL the operator manages alongside the service.</summary>
     Postgres,
-
-    /// <summary>Older name of <see cref="Sqlite"/>.</summary>
-    SqliteEmbedded = Sqlite,
 }

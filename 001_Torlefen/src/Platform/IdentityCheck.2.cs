@@ -5,5 +5,5 @@ public sealed record IdentityCheck(IdentityVerdict Verdict, InstallationFile Fil
     /// <summary>
     /// Only these three verdicts allow startup; any other verdict stops it.
     /// </summary>
-    public bool CanStart => Verdict is IdentityVerdict.Verified or IdentityVerdict.Adopted or IdentityVerdict.Replaced;
+    public bool CanStart => Verdict is IdentityVerdict.Match or IdentityVerdict.Created or IdentityVerdict.FileRestored;
 }

@@ -20,15 +20,4 @@ public enum IdentityVerdict
 
     /// <summary>The database belonged to an earlier keyring generation.</summary>
     StaleDatabase,
-
-    // The same verdicts under the names the start-up checks and the identity choices use.
-    Verified = Match,
-    Adopted = Created,
-    Replaced = FileRestored,
-    MissingMetadata = EmptyDatabase,
-    FreshDatabase = EmptyDatabase,
-    Conflict = DifferentInstallation,
-    ForeignInstallation = DifferentInstallation,
-    OriginMismatch = StaleDatabase,
-    DatabaseTooNew = StaleDatabase,
 }

@@ -8,8 +8,4 @@ public enum PlatformKind
     /// </summary>
     Docker,
     Desktop,
-
-    /// <summary>Older names of the same two: a generic (container) host and the Windows desktop.</summary>
-    Generic = Docker,
-    Windows = Desktop,
 }
