@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Torlefen.Core;
 using Torlefen.Db;
+using Torlefen.Platform;
 using Torlefen.Supervision;
 
 namespace Torlefen.Diagnostics;
