@@ -224,7 +224,7 @@ public sealed class AlpacaClient : IMarketDataSource {
          string? message;
          // Every receive failure surfaces as MarketDataException with the original as cause.
          try { message = await socket.ReceiveAsync(cancellationToken).ConfigureAwait(false); }
-         catch (Exception exception) { throw new MarketDataException("Alpaca: il flusso dal vivo è caduto.", cause: exception); }
+         catch (Exception exception) { throw new MarketDataException("Alpaca: il flusso dal vivo è caduto.", inner: exception); }
          // A null message means the socket closed, and the stream ends normally.
          if (message is null) break;
          foreach (var evt in ParseStreamMessage(message)) yield return evt;
@@ -237,7 +237,7 @@ public sealed class AlpacaClient : IMarketDataSource {
       foreach (var item in doc.RootElement.EnumerateArray()) {
          switch (Text(item, "T")) {
             // Stream bars are always reported as closed.
-            case "b": events.Add(new BarEvent(Text(item, "S"), ReadBar(item), IsClosed: true)); break;
+            case "b": events.Add(new BarEvent(Text(item, "S"), ReadBar(item), Closed: true)); break;
             case "q": events.Add(new QuoteEvent(ReadQuote(Text(item, "S"), item))); break;
             case "t": events.Add(new TradeEvent(Text(item, "S"), Moment(Text(item, "t")),
                       Decimal(item, "p"), Decimal(item, "s"))); break;
@@ -247,8 +247,8 @@ public sealed class AlpacaClient : IMarketDataSource {
             case "error":
                var code = item.TryGetProperty("code", out var c) ? c.GetRawText() : "?";
                var text = $"Alpaca: errore del flusso {code}: {Text(item, "msg")}";
-               throw new MarketDataException(text, cause: null,
-                  transient: code is "406" or "407" or "500");
+               throw new MarketDataException(text, inner: null,
+                  retryable: code is "406" or "407" or "500");
          }
       }
       return events;

@@ -10,7 +10,7 @@ namespace Torlefen.Brokers;
 /// rate limit, retries on transient failure, and one consistent place that
 /// reports what went wrong.
 /// </summary>
-public sealed class ApiHttp
+public sealed class ApiHttp : IDisposable
 {
     /// <summary>How many times a call is tried before the error is given up on.</summary>
     public const int Attempts = 4;
@@ -23,6 +23,25 @@ public sealed class ApiHttp
         this.clock = clock;
         SourceName = sourceName;
         Client = http;
+    }
+
+    /// <summary>
+    /// Builds a client on its own connection, for the commands and the reference sources; a handler,
+    /// when given, carries the calls (and stays its owner's).
+    /// </summary>
+    public ApiHttp(HttpMessageHandler? handler = null)
+        : this(handler is null ? new HttpClient() : new HttpClient(handler, disposeHandler: false), new SystemClock(), "Rete")
+    {
+        owned = true;
+    }
+
+    private readonly bool owned;
+
+    /// <summary>Releases the connection this client opened itself; one it was given stays open.</summary>
+    public void Dispose()
+    {
+        if (owned)
+            Client.Dispose();
     }
 
     /// <summary>The exchange, named in every market-data error this raises.</summary>
@@ -42,9 +61,9 @@ public sealed class ApiHttp
     /// </exception>
     public async Task<string> GetStringAsync(
         Uri url,
-        RateLimiter? limiter,
-        IReadOnlyDictionary<string, string>? headers,
-        CancellationToken cancellationToken)
+        RateLimiter? limiter = null,
+        IReadOnlyDictionary<string, string>? headers = null,
+        CancellationToken cancellationToken = default)
     {
         var bytes = await GetBytesAsync(url, limiter, headers, cancellationToken)
             .ConfigureAwait(false);
@@ -57,9 +76,9 @@ public sealed class ApiHttp
     /// <summary>As <see cref="GetStringAsync"/> but as bytes — for the chart, which is not text.</summary>
     public async Task<byte[]?> GetBytesAsync(
         Uri url,
-        RateLimiter? limiter,
-        IReadOnlyDictionary<string, string>? headers,
-        CancellationToken cancellationToken)
+        RateLimiter? limiter = null,
+        IReadOnlyDictionary<string, string>? headers = null,
+        CancellationToken cancellationToken = default)
     {
         // Each attempt waits on the limiter again, so retries count against the same ceiling as
         // first calls.
@@ -136,7 +155,7 @@ public sealed class ApiHttp
     }
 
     /// <summary>Waits out one back-off, between the exchange's hint and our own doubling.</summary>
-    public Task BackOffAsync(int attempt, TimeSpan? requested, CancellationToken cancellationToken)
+    public Task BackOffAsync(int attempt, TimeSpan? requested = null, CancellationToken cancellationToken = default)
     {
         // Without a hint the waits are 2, 4 and 8 seconds after attempts 1, 2 and 3, so the
         // two-minute cap only bites on hints.

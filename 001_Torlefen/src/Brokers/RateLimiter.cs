@@ -21,16 +21,16 @@ public sealed class RateLimiter
     // Start times of the calls still inside the window, oldest at the front.
     private readonly Queue<DateTimeOffset> recent = new();
 
-    /// <summary>Builds a limiter allowing <paramref name="permits"/> per <paramref name="window"/>.</summary>
-    public RateLimiter(IClock clock, int permits, TimeSpan window)
+    /// <summary>Builds a limiter allowing <paramref name="maxPerWindow"/> per <paramref name="window"/>.</summary>
+    public RateLimiter(IClock clock, int maxPerWindow, TimeSpan window)
     {
         // Zero permits would leave every caller waiting forever, since no call could ever fit in
         // the window.
-        if (permits <= 0)
-            throw new ArgumentOutOfRangeException(nameof(permits));
+        if (maxPerWindow <= 0)
+            throw new ArgumentOutOfRangeException(nameof(maxPerWindow));
 
         this.clock = clock;
-        Permits = permits;
+        Permits = maxPerWindow;
         Window = window;
     }
 

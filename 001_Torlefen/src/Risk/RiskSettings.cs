@@ -72,7 +72,7 @@ public static class RiskSettings
 
     /// <summary>The pattern-day-trade guard (ADR 0006), off by default.</summary>
     public static readonly SettingDefinition PdtGuard = new(
-        "risk.pdt_guard", "Protezione day trade", "off", Choices: ["off", "on"]);
+        "risk.pdt_guard", "Protezione day trade", "off", Allowed: ["off", "on"]);
 
     /// <summary>Every setting that builds the <see cref="RiskLimits"/>.</summary>
     public static readonly IReadOnlyList<SettingDefinition> Limits =

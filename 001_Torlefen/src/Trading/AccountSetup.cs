@@ -30,7 +30,7 @@ public static class AccountSetup
     /// or fills to the account of its broker; all the accounts are given back.
     /// </summary>
     public static async Task<IReadOnlyList<AccountContext>> EnsureAsync(Database db, IClock clock,
-        bool alpacaDemo, bool okxDemo, CancellationToken cancellationToken)
+        bool alpacaDemo = false, bool okxDemo = false, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(db);
         ArgumentNullException.ThrowIfNull(clock);

@@ -176,7 +176,7 @@ public sealed class AlpacaTrading : IBrokerAccount
         return fills;
     }
 
-    public async Task<IReadOnlyList<Torlefen.Brokers.CashActivity>> GetCashActivitiesAsync(
+    public async Task<IReadOnlyList<CashActivity>> GetCashActivitiesAsync(
         DateTimeOffset since, CancellationToken cancellationToken)
     {
         var activities = await ActivitiesAsync("DIV,DIVNRA,FEE,CSD,CSW", since, cancellationToken)
@@ -227,8 +227,8 @@ public sealed class AlpacaTrading : IBrokerAccount
         {
             LimitPrice = Number(o, "limit_price"),
             StopPrice = Number(o, "stop_price"),
-            TimeInForce = Text(o, "time_in_force") == "gtc" ? TimeInForce.GoodTilCanceled
-                : Text(o, "time_in_force") == "ioc" ? TimeInForce.ImmediateOrCancel : TimeInForce.DayOrNone,
+            TimeInForce = Text(o, "time_in_force") == "gtc" ? TimeInForce.Gtc
+                : Text(o, "time_in_force") == "ioc" ? TimeInForce.Ioc : TimeInForce.Day,
             AverageFillPrice = Number(o, "filled_avg_price"),
             Reason = Text(o, "status") is "rejected" or "canceled" or "expired" ? Text(o, "status") : null,
         };
@@ -300,7 +300,7 @@ public sealed class AlpacaTrading : IBrokerAccount
         Number(a, "qty") ?? 0, Number(a, "price") ?? 0, 0, "USD",
         DateTimeOffset.Parse(Text(a, "transaction_time")!, CultureInfo.InvariantCulture).ToUniversalTime());
 
-    public static Torlefen.Brokers.CashActivity ReadCashActivity(JsonElement a)
+    public static CashActivity ReadCashActivity(JsonElement a)
     {
         var kind = Text(a, "activity_type") switch
         {
@@ -312,7 +312,7 @@ public sealed class AlpacaTrading : IBrokerAccount
         };
         // Activities that carry only a date are stamped at midnight UTC of that date.
         var stamped = Text(a, "transaction_time") ?? Text(a, "date") + "T00:00:00Z";
-        return new Torlefen.Brokers.CashActivity(Text(a, "id"), kind, Number(a, "net_amount") ?? 0,
+        return new CashActivity(Text(a, "id"), kind, Number(a, "net_amount") ?? 0,
             Text(a, "currency") ?? "USD",
             DateTimeOffset.Parse(stamped, CultureInfo.InvariantCulture).ToUniversalTime())
         { Symbol = Text(a, "symbol") };

@@ -3,12 +3,6 @@ namespace Torlefen.Trading;
 // What the operator asks for. Long-only, cash-account, spot (no options/futures/
 // margin): these are the only order kinds a real broker (Alpaca/IBKR/Kraken) exposes. Anything
 // that smuggles in derivative semantics is simply not representable here.
-public enum OrderSide { Buy, Sell }
-
-public enum OrderKind { Market, Limit, StopLoss, VirtualStop }
-
-public enum TimeInForce { GoodTilCanceled, Day, ImmediateOrCancel, FillOrKill }
-
 public sealed record OrderRequest(
     string ClientOrderId,            // idempotency key, ours, so retries never duplicate
     string Symbol,
@@ -21,8 +15,6 @@ public sealed record OrderRequest(
     public decimal? StopPrice { get; init; }
     public bool PostOnly { get; init; }          // maker-only: rejected rather than lifted by a real broker
 }
-
-public enum OrderStatus { Pending, Accepted, PartiallyFilled, Filled, Cancelled, Rejected }
 
 public sealed record BrokerOrder(
     string ClientOrderId,
@@ -47,10 +39,10 @@ public sealed record BrokerOrder(
     /// </summary>
     public decimal Remaining => Math.Max(0, Quantity - FilledQuantity);
     /// <summary>
-    /// Filled, Cancelled and Rejected count as closed, as does any status added later unless listed
-    /// here.
+    /// Filled, Canceled, Rejected and Expired count as closed, as does any status added later unless
+    /// listed here.
     /// </summary>
-    public bool IsOpen => Status is OrderStatus.Pending or OrderStatus.Accepted or OrderStatus.PartiallyFilled;
+    public bool IsOpen => Status is OrderStatus.Created or OrderStatus.Submitted or OrderStatus.PartiallyFilled;
 }
 
 /// <summary>

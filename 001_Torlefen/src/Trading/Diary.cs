@@ -29,14 +29,14 @@ public static class Diary
     // these with Format so the amounts match what the rest of the app shows.
     public static Task WriteAsync(
         DbSession s, IClock clock, string kind, string code, string message,
-        object? data = null, CancellationToken cancellationToken = default)
+        object? observations = null, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(s);
         ArgumentNullException.ThrowIfNull(clock);
         // Read once, so the same instant fills both occurred_at and created_at through the single
         // @at parameter.
         var now = clock.UtcNow;
-        // A null data writes SQL null; anything else is serialized as JSON by its runtime type.
+        // A null observations writes SQL null; anything else is serialized as JSON by its runtime type.
         return s.ExecuteAsync(
             """
             INSERT INTO journal (id, occurred_at, kind, code, message, data, created_at)
@@ -48,7 +48,7 @@ public static class Diary
             ("k", kind),
             ("c", code),
             ("m", message),
-            ("d", data is null ? null : new DbJson(JsonSerializer.Serialize(data))));
+            ("d", observations is null ? null : new DbJson(JsonSerializer.Serialize(observations))));
     }
 
     // The diary line plus a notification to the owner's configured devices. The

@@ -102,14 +102,48 @@ public static class PlannedStates
     public const string Superseded = "superseded";
 }
 
+/// <summary>
+/// How a release pass closes a planned order (the status), and why (the outcome). A status of
+/// Planned leaves the order pending for a later pass.
+/// </summary>
+public static class PlanStatus
+{
+    public const string Planned = PlannedStates.Pending;
+    public const string Submitted = PlannedStates.Submitted;
+    public const string Skipped = PlannedStates.Dropped;
+    public const string Expired = PlannedStates.Expired;
+
+    /// <summary>An order under the same reference was already sent.</summary>
+    public const string Unlinked = "unlinked";
+
+    public const string ValidityElapsed = LiveReasons.EntryExpired;
+    public const string Halted = "halted";
+
+    /// <summary>Carried to a later pass, waiting for the opening price.</summary>
+    public const string Carried = "carried";
+
+    public const string NoPrice = OrderReasons.NoPrice;
+    public const string SubmitFailed = "submit_failed";
+}
+
+/// <summary>Why a decision or a planned order went no further.</summary>
+public static class DecisionCodes
+{
+    public const string NoInstrument = "unknown_instrument";
+    public const string NoOrderAccount = "no_order_account";
+}
+
 /// <summary>The user's answers to a reconciliation conflict.</summary>
 public enum ReconcileChoice
 {
     /// <summary>Rewrite the local ledger to equal the external account.</summary>
-    Align,
+    AlignWithAccount,
 
     /// <summary>Leave the difference out.</summary>
-    Exclude,
+    ExcludeHoldings,
+
+    /// <summary>The same answer as <see cref="AlignWithAccount"/>, as the accounts page names it.</summary>
+    RealignTracking = AlignWithAccount,
 }
 
 /// <summary>The ways a check of bot orders can end.</summary>

@@ -517,7 +517,7 @@ public sealed class Ledger
     /// <summary>
     /// The open positions of an account, or of every account when <paramref name="accountId"/> is null.
     /// </summary>
-    public Task<IReadOnlyList<LedgerPosition>> PositionsAsync(Guid? accountId, CancellationToken cancellationToken)
+    public Task<IReadOnlyList<LedgerPosition>> PositionsAsync(Guid? accountId = null, CancellationToken cancellationToken = default)
     {
         return db.ReadAsync<IReadOnlyList<LedgerPosition>>(async s =>
         {

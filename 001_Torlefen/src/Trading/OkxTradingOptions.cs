@@ -12,10 +12,15 @@ public sealed record OkxTradingOptions
     public Uri RestUrl { get; init; } = new("https://eea.okx.com");
 
     /// <summary>Private streaming endpoint for the environment.</summary>
-    public Uri PrivateStreamUrl =>
-        Environment == "live"
+    public Uri PrivateStreamUrl
+    {
+        get => _privateStreamUrl ?? (Environment == "live"
             ? new Uri("wss://wseea.okx.com/ws/v5/private")
-            : new Uri("wss://wseeapap.okx.com/ws/v5/private");
+            : new Uri("wss://wseeapap.okx.com/ws/v5/private"));
+        init => _privateStreamUrl = value;
+    }
+
+    private readonly Uri? _privateStreamUrl;
 
     /// <summary>The currency prices are quoted in.</summary>
     public string QuoteCurrency { get; init; } = "EUR";

@@ -45,6 +45,9 @@ public sealed class OrderManager : IDisposable
     /// </summary>
     private readonly SendPacer _pacer;
 
+    /// <summary>Instruments whose last look found no price, by <see cref="HaltedAsync"/>.</summary>
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<Guid, bool> _unpriced = new();
+
     /// <summary>The SQL of an order.</summary>
     private const string OrderSelect = "SELECT id, execution_id, instrument_id, strategy, client_order_id, side, order_type, purpose, quantity, limit_price, stop_price, status, filled_quantity, average_fill_price, reference_price, step, time_in_force, post_only, created_at, reason FROM orders";
 
@@ -198,6 +201,55 @@ public sealed class OrderManager : IDisposable
         // picks it up.
         return (id, null);
     }
+
+    /// <summary>
+    /// Submits a planned order as it is released, sized on what is held now: an exit of everything sells the whole
+    /// position, any other sale no more than is held. A stop given as a distance is placed that far below the price now.
+    /// Returns the execution, or the reason no order was recorded.
+    /// </summary>
+    public async Task<(Guid? ExecutionId, string? Outcome)> SubmitResolvedAsync(OrderContract contract, LedgerPosition? position,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(contract);
+        var quantity = contract.Quantity;
+        if (contract.Side == OrderSide.Sell)
+        {
+            var held = position?.Quantity ?? 0m;
+            quantity = contract.ExitAll ? held : Math.Min(quantity, held);
+            if (quantity <= 0m)
+            {
+                return (null, LiveReasons.NothingHeld);
+            }
+        }
+
+        var stop = contract.StopLevel;
+        if (stop is null && contract.Side == OrderSide.Buy && contract.StopOffset is > 0m and var offset)
+        {
+            var quote = await _quotes(contract.Instrument.Symbol, cancellationToken).ConfigureAwait(false);
+            var level = (quote?.Mid ?? contract.Reference) - offset;
+            stop = level > 0m ? OrderRules.StopPrice(level, OrderRules.TickOf(contract.Instrument.Spec, level)) : null;
+        }
+
+        return await SubmitAsync(new TradeIntent(contract.Instrument.Id, contract.Strategy, contract.Side, quantity,
+            contract.Purpose, contract.DecisionId) { StopLevel = stop }, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>Whether trading in an instrument of this account can be suspended: shares can, crypto pairs are not.</summary>
+    public bool Haltable(Guid instrumentId) => _broker.Venue == "alpaca";
+
+    /// <summary>
+    /// Whether trading in the instrument is suspended now, as the venue reports it; also notes whether it has a
+    /// price yet, which <see cref="NeedsQuote"/> gives back.
+    /// </summary>
+    public async Task<bool> HaltedAsync(Guid instrumentId, CancellationToken cancellationToken)
+    {
+        var instrument = await _instruments(instrumentId, cancellationToken).ConfigureAwait(false);
+        _unpriced[instrumentId] = await _quotes(instrument.Symbol, cancellationToken).ConfigureAwait(false) is null;
+        return !instrument.IsLive;
+    }
+
+    /// <summary>True while the last look at a suspendable instrument found no price to buy at yet.</summary>
+    public bool NeedsQuote(Guid instrumentId) => _unpriced.TryGetValue(instrumentId, out var none) && none;
 
     /// <summary>
     /// One pass over this account: checks orders at the broker, pulls fills and sends the next step of each working

@@ -539,7 +539,7 @@ public sealed class PaperBroker : IBrokerAccount, IDisposable
     private void Publish(PaperOrder order, BrokerFill? fill)
         => _updates.Writer.TryWrite(new OrderUpdate(ToBroker(order), fill));
 
-    private static bool IsOpen(PaperOrder order) => order.Status is OrderStatus.Submitted or OrderStatus.Accepted or OrderStatus.PartiallyFilled;
+    private static bool IsOpen(PaperOrder order) => order.Status is OrderStatus.Submitted or OrderStatus.PartiallyFilled;
 
     private static BrokerOrder ToBroker(PaperOrder o) => new(o.Request.ClientOrderId, o.BrokerOrderId,
         o.Request.Symbol, o.Request.Side, o.Request.Kind, o.Request.Quantity, o.Status, o.Filled, o.UpdatedAt)

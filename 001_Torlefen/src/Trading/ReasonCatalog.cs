@@ -112,4 +112,10 @@ public static class ReasonCatalog
     /// the only way to tell whether a code has its own explanation.
     /// </summary>
     public static bool Has(string code) => Texts.ContainsKey(code);
+
+    /// <summary>
+    /// An error's message as it goes inside a sentence of the diary: a catalogued code becomes its
+    /// text, any other message stays as it is, without the full stop the sentence adds itself.
+    /// </summary>
+    public static string Humanize(string message) => Text(message).TrimEnd().TrimEnd('.');
 }

@@ -330,7 +330,7 @@ public sealed class Reconciler(Database db, IClock clock, Ledger ledger)
             r => (r.Id("instrument_id"), r.Text("strategy"), r.Money("quantity")), ("a", account.AccountId)), cancellationToken).ConfigureAwait(false);
         foreach (var (instrumentId, strategy, quantity) in rows)
         {
-            var fromLots = (await ledger.OpenLotsAsync(account.AccountId, instrumentId, strategy, cancellationToken).ConfigureAwait(false)).Sum(l => l.Quantity);
+            var fromLots = (await ledger.OpenLotsAsync(account.AccountId, instrumentId, strategy, cancellationToken).ConfigureAwait(false)).Sum(l => l.remaining);
             // Flags a position below zero by more than 1e-12, or position and open lots that
             // differ by more than 1e-9.
             if (quantity < -0.000000000001m || Math.Abs(fromLots - quantity) > 0.000000001m)
@@ -372,7 +372,7 @@ public sealed class Reconciler(Database db, IClock clock, Ledger ledger)
             // Without a MarketOpen delegate the market counts as open. When it is closed, day
             // stops are not required, so wanted covers only longer-lived stops.
             var holding = manager.MarketOpen is null || await manager.MarketOpen(instrument, cancellationToken).ConfigureAwait(false);
-            var wanted = group.Sum(p => manager.DesiredStops(instrument, p.Quantity).Where(d => holding || d.Tif != TimeInForce.Day).Sum(d => d.Quantity));
+            var wanted = group.Sum(p => manager.DesiredStops(instrument, p.Quantity).Where(d => holding || d.TimeInForce != TimeInForce.Day).Sum(d => d.Quantity));
             // Cover counts only our sell stops on the same symbol, by remaining quantity.
             var covered = ours.Where(o => o.Symbol == instrument.Symbol && o.Kind == OrderKind.Stop && o.Side == OrderSide.Sell).Sum(o => o.Remaining);
             if (covered < wanted - 0.000000000001m)

@@ -96,7 +96,7 @@ public sealed class RiskEngine
         // Protective orders skip every check, including the stop state and the STOP file.
         // Close-all relies on this: its sells are submitted as Protective so they still go out
         // while the bot is stopped.
-        if (intent.Purpose is OrderPurpose.Protective or OrderPurpose.Protected)
+        if (intent.Purpose is OrderPurpose.Protective)
         {
             return GateResult.Pass(intent.Quantity);
         }
@@ -175,7 +175,7 @@ public sealed class RiskEngine
         }
 
         // Any buy that is not a strategy entry is refused here.
-        if (intent.Purpose != OrderPurpose.Strategy)
+        if (intent.Purpose != OrderPurpose.Entry)
         {
             return (GateResult.Refuse("no_short_selling"), data);
         }

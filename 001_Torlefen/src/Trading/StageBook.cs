@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.Json;
-using Torlefen.Broker;
 using Torlefen.Core;
 using Torlefen.Db;
 
@@ -14,9 +13,6 @@ namespace Torlefen.Trading;
 /// </summary>
 public sealed class StageBook
 {
-    public sealed record Requirement(string Key, string Label, string Actual,
-        string Required, bool Met);
-
     public const int ObservationDays = 90;
     public const int SimulationDays = 60;
     public const int ReducedDays = 30;
@@ -29,8 +25,6 @@ public sealed class StageBook
 
     /// <summary>La frase per alzare un limite quando ci sono soldi veri in gioco.</summary>
     public const string RaisePhrase = "confermo più rischio con soldi veri";
-
-    public sealed record DemotionCondition(string Key, string Message);
 
     private const string Select =
         "SELECT strategy, account_id, live_account_id, stage, exit_only, live_confirmed_at, stage_since, " +
@@ -96,7 +90,7 @@ public sealed class StageBook
         // Stop orders pass before the exit-only and confirmation checks. Protective stops
         // therefore still reach the broker for a strategy that has been demoted or is not
         // confirmed. Moving this line lower would block them.
-        if (intent.Purpose is OrderPurpose.BrokerStop or OrderPurpose.Stop) return null;
+        if (intent.Purpose is OrderPurpose.Stop) return null;
         // In exit-only, only exit sells pass. A strategy already back in simulation can still
         // close its real positions this way.
         if (stage.ExitOnly)
@@ -357,7 +351,7 @@ public sealed class StageBook
     /// protegge viene chiesta solo allora: chi non ha niente di vero non sente
     /// mai nominare la spesa.
     /// </summary>
-    public async Task<bool> AnyLiveAsync(string? broker, CancellationToken cancellationToken)
+    public async Task<bool> AnyLiveAsync(string? broker = null, CancellationToken cancellationToken = default)
         => (await AllAsync(cancellationToken).ConfigureAwait(false)).Any(s =>
             StrategyStages.IsLive(s.Stage) && (broker is null || StrategyNames.BrokerOf(s.Strategy) == broker));
 

@@ -41,3 +41,23 @@ public sealed record AccountContext(
     string Broker,
     string Environment,
     string Currency);
+
+/// <summary>
+/// A planned order as it is released: what the strategy decided, to be sized on what is held
+/// when it goes out.
+/// </summary>
+public sealed record OrderContract(
+    Guid Id,
+    string Strategy,
+    Guid AccountId,
+    Torlefen.Data.Instrument Instrument,
+    OrderSide Side,
+    OrderPurpose Purpose,
+    decimal TargetWeight,
+    decimal Reference,
+    decimal? StopLevel,
+    decimal? StopOffset,
+    string Reason,
+    Guid DecisionId,
+    decimal Quantity,
+    bool ExitAll);

@@ -30,7 +30,7 @@ public sealed class TradingHttp(HttpClient http, IClock clock, string sourceName
     /// </summary>
     public async Task<HttpAnswer> SendAsync(HttpMethod method, Uri url, string? body,
         Func<string, IReadOnlyDictionary<string, string>> headers,
-        RateLimiter? limiter, bool retry, CancellationToken cancellationToken)
+        RateLimiter? limiter, bool idempotent, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(method);
         ArgumentNullException.ThrowIfNull(url);
@@ -70,9 +70,9 @@ public sealed class TradingHttp(HttpClient http, IClock clock, string sourceName
             catch (Exception exception) when (exception is HttpRequestException
                 || (exception is TaskCanceledException && !cancellationToken.IsCancellationRequested))
             {
-                // Without retry the first failure throws at once, so the request is sent exactly
+                // Unless idempotent, the first failure throws at once, so the request is sent exactly
                 // once.
-                if (retry && attempt < Attempts)
+                if (idempotent && attempt < Attempts)
                 {
                     await WaitAsync(attempt, cancellationToken).ConfigureAwait(false);
                     continue;
@@ -89,7 +89,7 @@ public sealed class TradingHttp(HttpClient http, IClock clock, string sourceName
                 if (response.StatusCode == System.Net.HttpStatusCode.TooManyRequests
                     || (int)response.StatusCode >= 500)
                 {
-                    if (retry && attempt < Attempts)
+                    if (idempotent && attempt < Attempts)
                     {
                         await WaitAsync(attempt, cancellationToken).ConfigureAwait(false);
                         continue;

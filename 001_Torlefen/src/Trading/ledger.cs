@@ -67,7 +67,29 @@ public sealed record LedgerPosition(
 
     /// Unrealized profit at the last observation.
     public Decimal Unrealized => Quantity * ((LastPrice ?? AveragePrice) - AveragePrice);
+
+    /// The book is long-only: every position held is a long one.
+    public PositionSide Side => PositionSide.Long;
 }
+
+/// Which way a position is held.
+public enum PositionSide { Long }
+
+/// One strategy book of one account: its cash in the account's base currency,
+/// the value of what it holds, and the part of the cash that came from outside.
+public sealed record LedgerEquity(
+    Guid AccountId,
+    String Strategy,
+    String Currency,
+    Decimal Cash,
+    Decimal Invested,
+    Decimal Flows)
+{
+    public Decimal Equity => Cash + Invested;
+}
+
+/// A fill or a movement the ledger cannot record as asked.
+public sealed class LedgerException(String message) : Exception(message);
 
 /// The kinds of movement in a currency balance.
 public static class LedgerKinds
