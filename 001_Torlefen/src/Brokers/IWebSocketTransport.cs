@@ -8,7 +8,7 @@ namespace Torlefen.Brokers;
 public interface IWebSocketTransport : System.IAsyncDisposable
 {
     /// <summary>Opens the connection with the given handshake headers.</summary>
-    Task ConnectAsync(System.Uri url, IReadOnlyDictionary<string, string> headers, CancellationToken cancellationToken);
+    Task ConnectAsync(System.Uri url, IReadOnlyDictionary<string, string>? headers, CancellationToken cancellationToken);
 
     /// <summary>Sends one text frame.</summary>
     Task SendAsync(string text, CancellationToken cancellationToken);
