@@ -25,10 +25,11 @@ public sealed class Ledger
     private readonly Database db;
     private readonly IClock clock;
 
-    public Ledger(Database db, IClock clock)
+    /// <summary>Without a clock, the ledger stamps its rows with real time.</summary>
+    public Ledger(Database db, IClock? clock = null)
     {
         this.db = db;
-        this.clock = clock;
+        this.clock = clock ?? SystemClock.Instance;
     }
 
     /// <summary>
