@@ -70,7 +70,7 @@ public static class BacktestEngine
     private static void CheckSchedule(IStrategy strategy)
     {
         // Decisions are only taken at the Close event, so any other anchor would never fire.
-        if (strategy.Schedule().Any(t => t.Anchor != DecisionAnchor.SessionClose))
+        if (strategy.Schedule().Any(t => t.Anchor != DecisionAnchor.Close))
             throw new NotSupportedException(
                 $"{strategy.Id}: the daily backtest decides only on the close of a session");
     }

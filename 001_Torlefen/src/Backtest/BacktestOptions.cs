@@ -14,7 +14,7 @@ public sealed record BacktestOptions
     public DateOnly? To { get; init; }
 
     /// Optional corrective stages interposed between policy and execution.
-    public IReadOnlyList<IIntentStage> Correctives { get; init; } = PassThroughStage.Correctives;
+    public IReadOnlyList<IIntentStage> Correctives { get; init; } = [PassThroughStage.Correctives];
     /// <summary>
     /// Unlike Correctives, risk is a single stage; it defaults to a pass-through.
     /// </summary>

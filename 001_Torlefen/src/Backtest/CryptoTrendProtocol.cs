@@ -17,6 +17,9 @@ public static class CryptoTrendProtocol
     /// <summary>La strategia del protocollo.</summary>
     public const string Strategy = "crypto_trend";
 
+    /// <summary>Il nome del protocollo sulla riga di comando: <c>torlefen backtest base</c>.</summary>
+    public const string ProtocolId = "base";
+
     /// <summary>Il rapporto dove va a stare la tabella degli universi.</summary>
     public const string ReportPath = "docs/backtests/crypto_trend.md";
 

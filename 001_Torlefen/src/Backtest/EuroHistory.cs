@@ -81,7 +81,7 @@ public static class EuroHistory
         ArgumentNullException.ThrowIfNull(store);
         var written = new List<string>();
         foreach (var series in store.Series().Where(s =>
-            s.Venue == "binance" && s.Interval == "1d" && s.Symbol.EndsWith("USDT", StringComparison.Ordinal)))
+            s.Venue == "binance" && s.Timeframe == "1d" && s.Symbol.EndsWith("USDT", StringComparison.Ordinal)))
         {
             var bars = new List<ResearchBar>();
             await foreach (var bar in store.ReadAsync("binance", series.Symbol, "1d",

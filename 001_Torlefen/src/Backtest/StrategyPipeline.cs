@@ -16,6 +16,9 @@ public static partial class StrategyPipeline
         _ => null,
     };
 
+    /// <summary>Whether the strategy is one of the base strategies, those with a default share.</summary>
+    public static bool IsBase(string strategy) => DefaultShare(strategy) is not null;
+
     /// <summary>
     /// The options with the live pipeline wired in: the engine's corrective stages and the
     /// live risk gate. A dataset-derived stage that can't be built (no BTC series) is

@@ -79,7 +79,7 @@ public static partial class NasdaqTraded
             rows.Add(new ListedSecurity(
                 Symbol: fields[symbol], Name: fields[security],
                 Exchange: Exchanges.GetValueOrDefault(fields[exchange], fields[exchange]),
-                IsEtf: fields[etf] == "Y", IsTestIssue: fields[test] == "Y",
+                IsEtf: fields[etf] == "Y", IsTest: fields[test] == "Y",
                 FinancialStatus: fields[status]));
         }
         return rows;

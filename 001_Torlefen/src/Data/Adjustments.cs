@@ -110,7 +110,7 @@ public static class Adjustments
     }
 
     /// <summary>A stored price level on the live-calendar scale, restated across a corporate action.</summary>
-    public static decimal ConvertLevel(decimal level, CorporateAction action, decimal? closeBeforeEx)
+    public static decimal ConvertLevel(decimal level, CorporateAction action, decimal? closeBeforeEx = null)
     {
         ArgumentNullException.ThrowIfNull(action);
 

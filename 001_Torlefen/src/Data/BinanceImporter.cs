@@ -1,3 +1,4 @@
+using System.Globalization;
 using Torlefen.Brokers;
 using Torlefen.Core;
 
@@ -27,6 +28,12 @@ public sealed class BinanceImporter
     private readonly ResearchStore _store;
     private readonly IClock _clock;
     private readonly RateLimiter _limiter;
+
+    /// <summary>An importer into the research store at <paramref name="researchDir"/>, on the system clock.</summary>
+    public BinanceImporter(string researchDir, ApiHttp http)
+        : this(http, new ResearchStore(researchDir), new SystemClock())
+    {
+    }
 
     public BinanceImporter(ApiHttp http, ResearchStore store, IClock clock)
     {
@@ -71,11 +78,9 @@ public sealed class BinanceImporter
             if (have.Contains(month.Year) && have.Contains(month.Year + 1))
                 continue;   // Years are complete years only: never "covered" from the outside in.
 
-            var url = BinanceArchive.Monthly(symbol, interval, month.Year, month.Month);
-
-            var zip = await _http.GetBytesAsync(url, _limiter, cancellationToken: cancellationToken).ConfigureAwait(false);
+            var bars = await MonthAsync(symbol, interval, month, cancellationToken).ConfigureAwait(false);
             // A null download is treated as an archive that is not there.
-            if (zip is null)
+            if (bars is null)
             {
                 // Before any month has landed, an older missing month predates the symbol's
                 // listing and is skipped. Otherwise it is a month not yet published, and the
@@ -86,16 +91,6 @@ public sealed class BinanceImporter
                 break;
             }
 
-            var expected = await _http.GetStringAsync(BinanceArchive.ChecksumOf(url), _limiter,
-                cancellationToken: cancellationToken).ConfigureAwait(false);
-            // The archive is checked before anything from it is parsed or stored. A mismatch
-            // throws, and months already written stay in the store.
-            if (!BinanceArchive.Verify(zip, expected))
-                throw new MarketDataException(
-                    $"Binance: l'archivio {month:yyyy-MM} di {symbol} non corrisponde alla sua impronta SHA-256.",
-                    isDataFault: true);
-
-            var bars = BinanceArchive.ReadZip(zip);
             // An empty archive leaves total at zero, so the listing-gap rule still applies to the
             // months after it.
             if (bars.Count == 0)
@@ -110,5 +105,44 @@ public sealed class BinanceImporter
         }
 
         return new ImportResult("binance", symbol, timeframe, total, first, last, notes);
+    }
+
+    /// <summary>
+    /// Imports the one month <paramref name="month"/> (<c>yyyy-MM</c>), whatever the store already
+    /// holds. An archive that is not there is an error here, since that month was asked for.
+    /// </summary>
+    public async Task<ImportResult> ImportMonthAsync(string symbol, string interval, string month,
+        CancellationToken cancellationToken = default)
+    {
+        if (!DateOnly.TryParseExact(month, "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.None, out var first))
+            throw new MarketDataException($"Binance: «{month}» non è un mese nella forma AAAA-MM.", retryable: false);
+        var bars = await MonthAsync(symbol, interval, first, cancellationToken).ConfigureAwait(false)
+            ?? throw new MarketDataException($"Binance: l'archivio {month} di {symbol} {interval} non c'è.", retryable: false);
+        if (bars.Count > 0)
+            await _store.WriteAsync("binance", symbol, interval, bars, cancellationToken).ConfigureAwait(false);
+        return new ImportResult("binance", symbol, interval, bars.Count, bars.FirstOrDefault()?.OpensAt,
+            bars.LastOrDefault()?.OpensAt, []);
+    }
+
+    /// <summary>The month's bars, checked against the archive's SHA-256; null when the archive is not there.</summary>
+    private async Task<IReadOnlyList<ResearchBar>?> MonthAsync(string symbol, string interval, DateOnly month,
+        CancellationToken cancellationToken)
+    {
+        var url = BinanceArchive.Monthly(symbol, interval, month.Year, month.Month);
+
+        var zip = await _http.GetBytesAsync(url, _limiter, cancellationToken: cancellationToken).ConfigureAwait(false);
+        if (zip is null)
+            return null;
+
+        var expected = await _http.GetStringAsync(BinanceArchive.ChecksumOf(url), _limiter,
+            cancellationToken: cancellationToken).ConfigureAwait(false);
+        // The archive is checked before anything from it is parsed or stored. A mismatch
+        // throws, and months already written stay in the store.
+        if (!BinanceArchive.Verify(zip, expected))
+            throw new MarketDataException(
+                $"Binance: l'archivio {month:yyyy-MM} di {symbol} non corrisponde alla sua impronta SHA-256.",
+                retryable: false);
+
+        return BinanceArchive.ReadZip(zip);
     }
 }

@@ -80,10 +80,10 @@ public static class CentralBanks
             events.Add(new CalendarEvent(
                 Kind: "central_bank",
                 Title: title,
-                When: when,
-                Exact: true,
+                OccursAt: when,
+                TimeKnown: true,
                 Source: Source,
-                Key: $"cb:{currency}:{date:yyyy-MM-dd}")
+                SourceKey: $"cb:{currency}:{date:yyyy-MM-dd}")
             {
                 Currency = currency,
                 Impact = "High",

@@ -50,10 +50,10 @@ public static class Finnhub
             events.Add(new CalendarEvent(
                 Kind: "earnings",
                 Title: $"Trimestrale {symbol}",
-                When: Zones.At(date, at ?? TimeOnly.MinValue, Zones.NewYork),
-                Exact: at is not null,
+                OccursAt: Zones.At(date, at ?? TimeOnly.MinValue, Zones.NewYork),
+                TimeKnown: at is not null,
                 Source: Source,
-                Key: $"finnhub:{symbol}:{date:yyyy-MM-dd}")
+                SourceKey: $"finnhub:{symbol}:{date:yyyy-MM-dd}")
             {
                 Symbol = symbol,
                 Currency = "USD",

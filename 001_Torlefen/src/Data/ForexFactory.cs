@@ -36,10 +36,10 @@ public static class ForexFactory
             events.Add(new CalendarEvent(
                 Kind: holiday ? "holiday" : "economic",
                 Title: title,
-                When: when,
-                Exact: !holiday,
+                OccursAt: when,
+                TimeKnown: !holiday,
                 Source: Source,
-                Key: $"ff:{code}:{when:yyyy-MM-ddTHH:mm}:{title}")
+                SourceKey: $"ff:{code}:{when:yyyy-MM-ddTHH:mm}:{title}")
             {
                 Currency = code == "All" ? null : code,
                 Impact = holiday ? null : impact,

@@ -56,10 +56,10 @@ public static class Fred
             events.Add(new CalendarEvent(
                 Kind: "economic",
                 Title: title,
-                When: Zones.At(date, new TimeOnly(8, 30), Zones.NewYork),
-                Exact: true,
+                OccursAt: Zones.At(date, new TimeOnly(8, 30), Zones.NewYork),
+                TimeKnown: true,
                 Source: Source,
-                Key: $"fred:{release}:{date:yyyy-MM-dd}")
+                SourceKey: $"fred:{release}:{date:yyyy-MM-dd}")
             {
                 // All four releases are US data, so currency and impact are fixed rather than read
                 // from the reply.

@@ -27,4 +27,4 @@ public sealed record QuoteEvent(Quote Quote) : MarketEvent(Quote.Symbol, Quote.A
 /// <summary>
 /// Rolled OHLC slice for downstream analysis.
 /// </summary>
-public sealed record BarEvent(string Symbol, Bar Bar, bool Closed) : MarketEvent(Symbol, Bar.At);
+public sealed record BarEvent(string Symbol, Bar Bar, bool Closed) : MarketEvent(Symbol, Bar.OpensAt);

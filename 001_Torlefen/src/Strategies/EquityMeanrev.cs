@@ -198,8 +198,8 @@ public sealed class EquityMeanrevFamily : IStrategyFamily
 
     public IReadOnlyList<ParameterSpec> Parameters =>
     [
-        new("entry_rsi", "RSI a 2 giorni per entrare (sotto)", 10m, [5m, 10m, 15m], 1m, 50m, Tunable: true),
-        new("max_sessions", "Sedute al massimo in portafoglio", 5m, [3m, 5m, 7m], 1m, 20m, Tunable: true)
+        new("entry_rsi", "RSI a 2 giorni per entrare (sotto)", 10m, [5m, 10m, 15m], 1m, 50m, Whole: true),
+        new("max_sessions", "Sedute al massimo in portafoglio", 5m, [3m, 5m, 7m], 1m, 20m, Whole: true)
     ];
 
     public static EquityMeanrevFamily Instance { get; } = new();

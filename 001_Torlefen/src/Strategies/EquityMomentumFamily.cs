@@ -19,8 +19,8 @@ public sealed class EquityMomentumFamily : IStrategyFamily
         "loro media; ognuna ha uno stop che sale con il prezzo.";
     public IReadOnlyList<ParameterSpec> Parameters =>
     [
-        new("positions", "Numero massimo di titoli", 12m, [8m, 12m, 16m], 3m, 30m, Tunable: true),
-        new("stop_atr", "Stop in ATR sotto il massimo", 3m, [2m, 3m, 4m], 1m, 10m, Tunable: true)
+        new("positions", "Numero massimo di titoli", 12m, [8m, 12m, 16m], 3m, 30m, Whole: true),
+        new("stop_atr", "Stop in ATR sotto il massimo", 3m, [2m, 3m, 4m], 1m, 10m, Whole: true)
     ];
 
     /// <summary>

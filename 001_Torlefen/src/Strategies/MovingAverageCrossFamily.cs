@@ -22,8 +22,8 @@ public sealed class MovingAverageCrossFamily : IStrategyFamily
     /// </summary>
     public IReadOnlyList<ParameterSpec> Parameters =>
     [
-        new("fast", "Giorni della media breve", 20m, [10m, 20m, 30m], Minimum: 2, Maximum: 200, Whole: true),
-        new("slow", "Giorni della media lunga", 100m, [50m, 100m, 150m], Minimum: 5, Maximum: 400, Whole: true)
+        new("fast", "Giorni della media breve", 20m, [10m, 20m, 30m], Min: 2, Max: 200, Whole: true),
+        new("slow", "Giorni della media lunga", 100m, [50m, 100m, 150m], Min: 5, Max: 400, Whole: true)
     ];
 
     /// <summary>

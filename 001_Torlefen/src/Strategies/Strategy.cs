@@ -36,4 +36,7 @@ public enum IntentAction
 
     /// <summary>Explicitly leave the symbol as it is.</summary>
     Keep,
+
+    /// <summary>Stay out of a symbol that is not held.</summary>
+    Skip,
 }

@@ -1,5 +1,4 @@
 using Torlefen.Data;
-using Torlefen.Portfolio;
 
 namespace Torlefen.Strategies;
 
