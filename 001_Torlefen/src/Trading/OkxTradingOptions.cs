@@ -11,11 +11,16 @@ public sealed record OkxTradingOptions
     /// <summary>Host for EEA/EU accounts: the bare host; endpoints carry the full path.</summary>
     public Uri RestUrl { get; init; } = new("https://eea.okx.com");
 
-    /// <summary>Private streaming endpoint for the environment.</summary>
-    public Uri PrivateStreamUrl =>
-        Environment == "live"
+    private readonly Uri? _privateStreamUrl;
+
+    /// <summary>Private streaming endpoint for the environment, unless one is given.</summary>
+    public Uri PrivateStreamUrl
+    {
+        get => _privateStreamUrl ?? (Environment == "live"
             ? new Uri("wss://wseea.okx.com/ws/v5/private")
-            : new Uri("wss://wseeapap.okx.com/ws/v5/private");
+            : new Uri("wss://wseeapap.okx.com/ws/v5/private"));
+        init => _privateStreamUrl = value;
+    }
 
     /// <summary>The currency prices are quoted in.</summary>
     public string QuoteCurrency { get; init; } = "EUR";
