@@ -7,9 +7,10 @@ namespace Torlefen.Notifications;
 /// <summary>
 /// The owner's notices: queued in the <c>notifications</c> table inside the caller's own
 /// transaction (a notice exists only if the fact it tells of was written), then sent to the
-/// configured Telegram chat by the dispatcher. A transient failure is tried again later, after
-/// Telegram's own <c>retry_after</c> when it gives one; a permanent one, or the last allowed try,
-/// ends the row as failed ("non partiti") with its error kept.
+/// configured Telegram chat by the dispatcher. A transient failure is tried again later, each wait
+/// twice the one before, counted from the row's last try; Telegram's own <c>retry_after</c> holds
+/// every send until it has passed. A permanent failure, or the last allowed try, ends the row as
+/// failed ("non partiti") with its error kept.
 /// </summary>
 public sealed partial class NotificationSender
 {
@@ -25,6 +26,8 @@ public sealed partial class NotificationSender
     readonly HttpClient _http;
     readonly Func<CancellationToken, Task<(string Token, string ChatId)?>> _telegram;
     readonly ILogger _logger;
+    /// <summary>No send before this moment: Telegram asked to wait (<c>retry_after</c>).</summary>
+    DateTimeOffset _pausedUntil;
 
     /// <param name="telegram">The bot token and chat, read again at every pass; null while Telegram
     /// is not configured, and the notices then wait in the queue.</param>
@@ -82,17 +85,15 @@ public sealed partial class NotificationSender
     /// </summary>
     public async Task<int> DispatchAsync(CancellationToken cancellationToken)
     {
-        if (await _telegram(cancellationToken).ConfigureAwait(false) is not { } target)
-            return 0;
         var now = _clock.UtcNow;
-        var due = await _db.ReadAsync(s => s.QueryAsync(
-            """
-            SELECT id, message, attempts FROM notifications
-            WHERE status = @p AND (next_attempt_at IS NULL OR next_attempt_at <= @now)
-            ORDER BY created_at
-            """,
-            r => (Id: r.Id("id"), Message: r.Text("message"), Attempts: (int)r.Number("attempts")),
-            ("p", NotificationStates.Pending), ("now", now)), cancellationToken).ConfigureAwait(false);
+        if (now < _pausedUntil || await _telegram(cancellationToken).ConfigureAwait(false) is not { } target)
+            return 0;
+        var pending = await _db.ReadAsync(s => s.QueryAsync(
+            "SELECT id, message, attempts, updated_at FROM notifications WHERE status = @p ORDER BY created_at",
+            r => (Id: r.Id("id"), Message: r.Text("message"), Attempts: (int)r.Number("attempts"), TriedAt: r.Moment("updated_at")),
+            ("p", NotificationStates.Pending)), cancellationToken).ConfigureAwait(false);
+        // A row tried n times waits FirstRetry × 2^(n-1) from its last try.
+        var due = pending.Where(r => r.Attempts == 0 || r.TriedAt + FirstRetry * Math.Pow(2, r.Attempts - 1) <= now);
 
         var client = new TelegramClient(_http, target.Token);
         var sent = 0;
@@ -107,15 +108,12 @@ public sealed partial class NotificationSender
                 var attempts = row.Attempts + 1;
                 var giveUp = !exception.Transient || attempts >= MaxAttempts;
                 var at = _clock.UtcNow;
+                if (exception.RetryAfter is { } wait) _pausedUntil = at + wait;
                 await _db.WriteAsync(s => s.ExecuteAsync(
-                    """
-                    UPDATE notifications SET status = @st, attempts = @n, next_attempt_at = @next,
-                        last_error = @e, updated_at = @at WHERE id = @id
-                    """,
+                    "UPDATE notifications SET status = @st, attempts = @n, last_error = @e, updated_at = @at WHERE id = @id",
                     cancellationToken,
                     ("st", giveUp ? NotificationStates.Failed : NotificationStates.Pending),
                     ("n", attempts),
-                    ("next", giveUp ? (DateTimeOffset?)null : at + (exception.RetryAfter ?? FirstRetry * Math.Pow(2, attempts - 1))),
                     ("e", exception.Message),
                     ("at", at),
                     ("id", row.Id)), cancellationToken).ConfigureAwait(false);

@@ -11,9 +11,7 @@ public sealed record OkxTradingOptions
     /// <summary>Host for EEA/EU accounts: the bare host; endpoints carry the full path.</summary>
     public Uri RestUrl { get; init; } = new("https://eea.okx.com");
 
-    private readonly Uri? _privateStreamUrl;
-
-    /// <summary>Private streaming endpoint for the environment, unless one is given.</summary>
+    /// <summary>Private streaming endpoint for the environment.</summary>
     public Uri PrivateStreamUrl
     {
         get => _privateStreamUrl ?? (Environment == "live"
@@ -21,6 +19,8 @@ public sealed record OkxTradingOptions
             : new Uri("wss://wseeapap.okx.com/ws/v5/private"));
         init => _privateStreamUrl = value;
     }
+
+    private readonly Uri? _privateStreamUrl;
 
     /// <summary>The currency prices are quoted in.</summary>
     public string QuoteCurrency { get; init; } = "EUR";
