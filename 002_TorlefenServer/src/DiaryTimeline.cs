@@ -1,9 +1,5 @@
-using Torlefen.CreditProviders;
 using Torlefen.Db;
-using Torlefen.Db.Records;
 using Torlefen.Diagnostics;
-using Torlefen.Email;
-using Torlefen.Portfolio;
 
 namespace Torlefen.Server;
 

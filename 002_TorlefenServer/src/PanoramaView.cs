@@ -46,7 +46,7 @@ internal sealed record PanoramaView(
         // its threshold and how much of it is used.
         RiskView risk = await RiskView.LoadAsync(services, clock, shell.Zone, cancellationToken).ConfigureAwait(false);
         AccountsView accounts = await AccountsView.LoadAsync(services, clock, shell.Zone, cancellationToken).ConfigureAwait(false);
-        StrategiesView strategies = await StrategiesView.LoadAsync(services, clock, simulated: false, cancellationToken).ConfigureAwait(false);
+        StrategiesView strategies = await StrategiesView.LoadAsync(services, clock, liveAllowed: false, cancellationToken).ConfigureAwait(false);
         SystemView system = await SystemView.LoadAsync(host, shell, cancellationToken).ConfigureAwait(false);
 
         // Each account's month result and equity curve, read from its stored marks.

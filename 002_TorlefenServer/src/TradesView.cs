@@ -26,7 +26,7 @@ internal sealed record TradesView(IReadOnlyList<TradeRow> Rows, int Matching, in
 	private sealed record Closed(Guid Id, Guid Account, Guid Instrument, string Strategy, DateTimeOffset OpenedAt, DateTimeOffset ClosedAt, decimal BoughtQuantity, decimal BoughtValue, decimal SoldQuantity, decimal SoldValue, decimal Fees, decimal Realized, string? ExitReason, string Symbol, string Name);
 
 	/// <summary>Carica la pagina, <b>filtrata</b>, con le sue sintesi.</summary>
-	public static async Task<TradesView> LoadAsync(AppServices services, IClock clock, TradeFilter filter, int? limit, CancellationToken cancellationToken)
+	public static async Task<TradesView> LoadAsync(AppServices services, IClock clock, TradeFilter filter, int? limit = null, CancellationToken cancellationToken = default)
 	{
 		ArgumentNullException.ThrowIfNull(services);
 		ArgumentNullException.ThrowIfNull(filter);

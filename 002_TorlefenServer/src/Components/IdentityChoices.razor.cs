@@ -7,8 +7,8 @@ using Microsoft.AspNetCore.Components.Rendering;
 namespace Torlefen.Server.Components;
 
 /// <summary>
-/// The choices offered when the database's installation identity is <see cref="IdentityVerdict.FreshDatabase"/>,
-/// <see cref="IdentityVerdict.ForeignInstallation"/> or <see cref="IdentityVerdict.DatabaseTooNew"/>.
+/// The choices offered when the database's installation identity is <see cref="IdentityVerdict.EmptyDatabase"/>,
+/// <see cref="IdentityVerdict.DifferentInstallation"/> or <see cref="IdentityVerdict.StaleDatabase"/>.
 /// They are offered only under Docker or from the computer the host runs on; elsewhere the page
 /// says so in one place.
 /// </summary>
@@ -47,13 +47,13 @@ public class IdentityChoices : ComponentBase
         // down, the adopt form.
         switch (verdict)
         {
-            case IdentityVerdict.FreshDatabase:
+            case IdentityVerdict.EmptyDatabase:
                 builder.AddMarkupContent(0, "<p>Il database è vuoto, ma la cartella dei dati appartiene a un'installazione che esiste già. Il motore resta spento: se partisse, comincerebbe da zero e i conti risulterebbero diversi dal registro.</p>");
                 break;
-            case IdentityVerdict.ForeignInstallation:
+            case IdentityVerdict.DifferentInstallation:
                 builder.AddMarkupContent(1, "<p>Il database appartiene a un'altra installazione di Torlefen. Il motore resta spento: due registri sugli stessi conti produrrebbero ordini doppi.</p>");
                 break;
-            case IdentityVerdict.DatabaseTooNew:
+            case IdentityVerdict.StaleDatabase:
                 builder.AddMarkupContent(2, "<p>È il database di questa installazione, ma una copia più vecchia: dopo l'ultimo ripristino o spostamento ne è nata una più recente. Il motore resta spento per non lavorare su dati superati.</p>");
                 break;
         }
@@ -118,7 +118,7 @@ public class IdentityChoices : ComponentBase
 
         // Restore, import and start over are offered only for an empty database. Every other
         // verdict falls through to adopting.
-        if (verdict == IdentityVerdict.FreshDatabase)
+        if (verdict == IdentityVerdict.EmptyDatabase)
         {
             // Both lists are read from disk on each render, so a new backup or archive appears
             // after a reload.

@@ -16,7 +16,7 @@ public class Routes : ComponentBase
         // supplied here.
         builder.OpenComponent<Router>(0);
         builder.AddComponentParameter(1, "AppAssembly", typeof(App).Assembly);
-        builder.AddAttribute(2, "Found", (RenderFragment<RouteData>)(routeData => (builder2) =>
+        builder.AddAttribute(2, "Found", (RenderFragment<Microsoft.AspNetCore.Components.RouteData>)(routeData => (builder2) =>
         {
             builder2.OpenComponent<RouteView>(3);
             builder2.AddComponentParameter(4, "RouteData", routeData);

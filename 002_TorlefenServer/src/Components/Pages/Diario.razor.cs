@@ -1,5 +1,4 @@
 using System.Globalization;
-using Torlefen.Persistence;
 using Microsoft.AspNetCore.Components;
 
 namespace Torlefen.Server.Components.Pages;

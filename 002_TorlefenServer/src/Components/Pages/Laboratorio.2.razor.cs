@@ -1,5 +1,4 @@
 using System.Globalization;
-using Torlefen.Auth;
 using Torlefen.Backtest;
 using Torlefen.Core;
 using Torlefen.Data;

@@ -44,7 +44,7 @@ public class Operazioni : LoadedComponent
         // The filter is parsed again on every load so that a changed query string takes effect.
         // The view is then loaded with that filter.
         _filter = TradeFilter.Parse(Cerca, Conto, Strategia, Esito, Periodo, Pagina);
-        _view = await TradesView.LoadAsync(services, Clock, _filter, ct: ct);
+        _view = await TradesView.LoadAsync(services, Clock, _filter, cancellationToken: ct);
     }
 
     /// <summary>

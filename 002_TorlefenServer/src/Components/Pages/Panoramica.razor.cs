@@ -420,7 +420,7 @@ public class Panoramica : LoadedComponent
         builder.AddMarkupContent(98, "\r\n            ");
         builder.OpenComponent<EquityChart>(99);
         builder.AddComponentParameter(100, "Points", overview.Series);
-        builder.AddComponentParameter(101, "Currency", "c");
+        builder.AddComponentParameter(101, "Currency", currency);
         builder.CloseComponent();
     }
 
