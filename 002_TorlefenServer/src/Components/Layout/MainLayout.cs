@@ -56,14 +56,14 @@ public class MainLayout : LoadedLayout
             Command(builder, 13, "/azioni/bot/pausa", "pause", "Metti in pausa", _path);
         else if (_shell.Bot == "paused")
             Command(builder, 14, "/azioni/bot/riprendi", "play", "Riprendi", _path);
-        if (!_shell.Demo)
+        if (!Shell.IsDemo)
             Command(builder, 15, "/azioni/esci", "logout", "Esci", null);
         builder.CloseElement();
         builder.CloseElement();
 
         builder.OpenElement(16, "div");
         builder.AddAttribute(17, "class", "main");
-        if (_shell.Demo)
+        if (Shell.IsDemo)
             builder.AddMarkupContent(18, "<p class=\"demo-banner\" role=\"note\">Dimostrazione: dati di esempio, nessun ordine parte davvero.</p>");
 
         builder.OpenElement(19, "header");
@@ -82,7 +82,7 @@ public class MainLayout : LoadedLayout
 
         builder.OpenElement(28, "footer");
         builder.AddAttribute(29, "class", "footer");
-        builder.AddContent(30, "Torlefen " + _shell.Version);
+        builder.AddContent(30, "Torlefen " + TorlefenInfo.Version);
         builder.CloseElement();
         builder.CloseElement();
 
