@@ -8,7 +8,7 @@ namespace Torlefen.Server;
 /// </summary>
 internal sealed record HealthResponse(
     string Status,
-    string Name,
+    string App,
     string Version,
     string? Mode = null,
     IReadOnlyDictionary<string, string>? Checks = null);

@@ -468,6 +468,49 @@ internal static partial class Endpoints
         host.Services!.Db.WriteAsync(session => Diary.NotifyAsync(session, host.Clock, code, message, ct), ct);
 
     /// <summary>
+    /// The live status at <c>/ws</c>: the shell's snapshot at once, then again after each change of
+    /// a setting or of the host's mode, until the page closes the socket.
+    /// </summary>
+    private static async Task StatusSocketAsync(HttpContext context, EventBus bus, ShellData shell)
+    {
+        if (!context.WebSockets.IsWebSocketRequest)
+        {
+            context.Response.StatusCode = StatusCodes.Status400BadRequest;
+            return;
+        }
+        // Subscribed before the first snapshot, so a change made meanwhile still sends another.
+        using var settings = bus.Subscribe<SettingChanged>();
+        using var modes = bus.Subscribe<HostChanged>();
+        using var socket = await context.WebSockets.AcceptWebSocketAsync().ConfigureAwait(false);
+        using var closing = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted);
+        var drain = DrainAsync(socket, closing.Token);
+        var setting = Next(settings, closing.Token);
+        var mode = Next(modes, closing.Token);
+        try
+        {
+            while (socket.State == WebSocketState.Open)
+            {
+                var snapshot = await shell.SnapshotAsync(closing.Token).ConfigureAwait(false);
+                await socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(snapshot, _json),
+                    WebSocketMessageType.Text, true, closing.Token).ConfigureAwait(false);
+                if (await Task.WhenAny(setting, mode, drain).ConfigureAwait(false) == drain) break;
+                // Only the finished wait is renewed, so each subscription keeps a single reader.
+                if (setting.IsCompleted) setting = Next(settings, closing.Token);
+                if (mode.IsCompleted) mode = Next(modes, closing.Token);
+            }
+            if (socket.State is WebSocketState.Open or WebSocketState.CloseReceived)
+                await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, closing.Token).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is OperationCanceledException or WebSocketException)
+        {
+        }
+        finally
+        {
+            await closing.CancelAsync().ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
     /// Completes after the first change arrives, or when the subscription ends or is cancelled,
     /// whichever comes first.
     /// </summary>

@@ -139,20 +139,20 @@ internal static partial class Forms
             .ConfigureAwait(false);
         switch (result)
         {
-            case LoginResult.Accepted:
+            case LoginResult.Ok:
                 // The peer's count is cleared only once the sign-in is complete. A wrong code
                 // (SecondFactorInvalid) is neither forgiven nor cleared.
                 limiter.Succeeded(address);
                 SessionAuthentication.WriteCookie(context, token);
                 // Back where the sign-in was asked from.
                 return TypedResults.Redirect(back);
-            case LoginResult.FactorRequired:
+            case LoginResult.SecondFactorNeeded:
                 // Right password: asking for the code is not counted against the peer.
                 limiter.Forgive(address);
                 // The place to return to rides along in "ritorno", so the code form can still send
                 // the browser back there. Back checks it again on the next post.
                 return TypedResults.Redirect(With(With("/accesso", "fattore", "1"), "ritorno", back));
-            case LoginResult.SecondFactorInvalid:
+            case LoginResult.WrongSecondFactor:
                 return TypedResults.Redirect(With(With(With("/accesso", "fattore", "1"),
                     "errore", "codice"), "ritorno", back));
             default:
@@ -284,7 +284,7 @@ internal static partial class Forms
         if (!account.WaitsForUser(clock.UtcNow, trading.Reconciler.Grace))
             return TypedResults.Redirect("/conti?errore=presto");
         await trading.Reconciler.ResolveAsync(manager,
-            choice == "allinea" ? ReconcileChoice.RealignTracking : ReconcileChoice.ExcludeHoldings,
+            choice == "allinea" ? Torlefen.Trading.ReconcileChoice.Align : Torlefen.Trading.ReconcileChoice.Exclude,
             context.User.Identity?.Name ?? "utente", ct).ConfigureAwait(false);
         return TypedResults.Redirect("/conti?ok=" + choice);
     }
@@ -934,7 +934,7 @@ internal static partial class Forms
             context.Request.Headers.UserAgent.ToString(),
             context.Connection.RemoteIpAddress?.ToString(), ct).ConfigureAwait(false);
         // Any other result leaves no cookie.
-        if (result == LoginResult.Accepted) SessionAuthentication.WriteCookie(context, token);
+        if (result == LoginResult.Ok) SessionAuthentication.WriteCookie(context, token);
         return TypedResults.Redirect("/");
     }
 
@@ -949,7 +949,7 @@ internal static partial class Forms
         var config = host.Config;
         // On a generic host the startup password is asked, behind the same limiter as sign-in. On
         // the desktop only a request from the local computer passes, and no password is asked.
-        if (config.Platform == PlatformKind.Generic)
+        if (config.Platform == PlatformKind.Docker)
         {
             var address = context.Connection.RemoteIpAddress?.ToString() ?? "sconosciuto";
             if (limiter.Begin(address) > TimeSpan.Zero)
@@ -981,7 +981,7 @@ internal static partial class Forms
             {
                 // Each choice is tied to one verdict by its guard. A choice posted under another
                 // verdict falls to default and is refused.
-                case "ripristina" when verdict == IdentityVerdict.MissingMetadata:
+                case "ripristina" when verdict == IdentityVerdict.EmptyDatabase:
                     // The backup is taken only from Backups.List, matched by exact name, so no
                     // folder path is built from the form.
                     if (new Torlefen.Db.Backups(config.Data, clock).List()
@@ -998,7 +998,7 @@ internal static partial class Forms
 
                 // Only a copy found in one of the places ImportFolders searches, chosen
                 // by name: no path is typed.
-                case "importa" when verdict == IdentityVerdict.MissingMetadata:
+                case "importa" when verdict == IdentityVerdict.EmptyDatabase:
                     if (ServiceChoices.ImportFolders(config.Data)
                         .FirstOrDefault(f => Path.GetFileName(f) == form["archivio"].ToString()) is not { } import)
                         return TypedResults.Redirect("/?errore=scelta");
@@ -1007,11 +1007,11 @@ internal static partial class Forms
                         .ConfigureAwait(false);
                     break;
 
-                case "da-capo" when verdict == IdentityVerdict.MissingMetadata:
+                case "da-capo" when verdict == IdentityVerdict.EmptyDatabase:
                     Installation.StartOver(config.Data, clock);
                     break;
 
-                case "usa-questo" when verdict is IdentityVerdict.Conflict or IdentityVerdict.OriginMismatch:
+                case "usa-questo" when verdict is IdentityVerdict.DifferentInstallation or IdentityVerdict.StaleDatabase:
                     await Installation.RenewAsync(database, config.Data, clock, true, ct).ConfigureAwait(false);
                     break;
 

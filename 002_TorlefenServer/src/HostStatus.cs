@@ -2,8 +2,20 @@ using Torlefen.Platform;
 
 namespace Torlefen.Server;
 
+/// <summary>Where the start sequence stands; every mode but Ready keeps the engine off.</summary>
+public enum HostMode
+{
+    Starting,
+    ConfigProblem,
+    FirstRun,
+    DatabaseUnavailable,
+    SchemaProblem,
+    IdentityProblem,
+    Ready,
+}
+
 /// <summary>Immutable snapshot of host state.</summary>
-public sealed record HostStatus(HostMode Mode, string Detail, IdentityCheck Identity, DateTimeOffset Since, int Attempts);
+public sealed record HostStatus(HostMode Mode, string? Detail, IdentityCheck? Identity, DateTimeOffset Since, int Attempts);
 
 /// <summary>Carries the host mode after a transition.</summary>
 internal sealed record HostChanged(HostMode Mode);

@@ -57,7 +57,7 @@ internal sealed class ShellData
     public TimeZoneInfo Zone => _host.Config.TimeZone;
     public DateTimeOffset Now => _clock.UtcNow;
 
-    public async Task<ShellSnapshot> SnapshotAsync(CancellationToken cancellationToken)
+    public async Task<ShellSnapshot> SnapshotAsync(CancellationToken cancellationToken = default)
     {
         var services = _host.Services;
         var bot = "active";

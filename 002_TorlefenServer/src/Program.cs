@@ -3,6 +3,23 @@ using System.Collections.Generic;
 namespace Torlefen.Server;
 
 /// <summary>
+/// The entry point: a command by its first word, handed the whole command line, exits with its
+/// code; anything else starts the server.
+/// </summary>
+internal static class Program
+{
+    public static async Task<int> Main(string[] args)
+    {
+        switch (args.FirstOrDefault())
+        {
+            default:
+                await ServerApp.Build(args).RunAsync().ConfigureAwait(false);
+                return 0;
+        }
+    }
+}
+
+/// <summary>
 /// Record equality compares the Points list by reference, not by its contents.
 /// </summary>
 sealed record AccountTrend(decimal Month, IReadOnlyList<decimal> Points);

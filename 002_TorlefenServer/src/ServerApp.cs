@@ -9,6 +9,8 @@ using Microsoft.AspNetCore.Authentication;
 using System.Globalization;
 using System.Text.Encodings.Web;
 using System.Text.Unicode;
+using Microsoft.AspNetCore.DataProtection;
+using SystemClock = Torlefen.Core.SystemClock;
 
 namespace Torlefen.Server;
 

@@ -66,7 +66,7 @@ public class PrimoAvvio : ComponentBase
         }
 
         builder.AddMarkupContent(5, "<p>Due passi: dove tenere i dati e la password per entrare. Conti, capitale, Telegram e segnale di vita si aggiungono dopo, dalle Impostazioni: Telegram ha un pulsante che manda un messaggio di prova.</p>");
-        if (Host.Config.Platform == PlatformKind.Windows)
+        if (Host.Config.Platform == PlatformKind.Desktop)
         {
             builder.AddMarkupContent(6, "<p class=\"hint\">Su un computer di casa ti consiglio il segnale di vita (Impostazioni, sezione Telegram): un servizio esterno che ti avvisa quando il bot smette di chiamarlo. È l'unico modo per sapere che il bot è spento quando il computer è spento.</p>");
         }
