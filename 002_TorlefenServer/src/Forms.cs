@@ -284,7 +284,7 @@ internal static partial class Forms
         if (!account.WaitsForUser(clock.UtcNow, trading.Reconciler.Grace))
             return TypedResults.Redirect("/conti?errore=presto");
         await trading.Reconciler.ResolveAsync(manager,
-            choice == "allinea" ? Torlefen.Trading.ReconcileChoice.Align : Torlefen.Trading.ReconcileChoice.Exclude,
+            choice == "allinea" ? Torlefen.Trading.ReconcileChoice.RealignTracking : Torlefen.Trading.ReconcileChoice.ExcludeHoldings,
             context.User.Identity?.Name ?? "utente", ct).ConfigureAwait(false);
         return TypedResults.Redirect("/conti?ok=" + choice);
     }

@@ -96,13 +96,13 @@ internal sealed class ShellData
             Mode: _host.Status.Mode.ToString(),
             Bot: bot,
             BotLabel: label,
-            BotDetail: detail,
-            ConfigError: false,
+            BotShort: detail,
+            RealMoney: false,
             Currency: currency,
             Theme: theme,
-            LastSync: Format.LongDateTime(_clock.UtcNow, Zone),
-            LastCheckAgeSeconds: lastCheckAge,
-            IsDemo: _host.IsDemo,
+            Now: Format.LongDateTime(_clock.UtcNow, Zone),
+            AgeSeconds: lastCheckAge,
+            Demo: _host.IsDemo,
             Version: TorlefenInfo.Version);
     }
 

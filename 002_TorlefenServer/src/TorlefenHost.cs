@@ -1,10 +1,12 @@
 using Torlefen.Access;
+using Torlefen.Backtest;
 using Torlefen.Core;
 using Torlefen.Db;
 using Torlefen.Demo;
 using Torlefen.Diagnostics;
 using Torlefen.Platform;
 using Torlefen.Supervision;
+using Torlefen.Trading;
 
 namespace Torlefen.Server;
 
@@ -30,6 +32,7 @@ internal sealed partial class TorlefenHost : BackgroundService
     private Task _scheduling = Task.CompletedTask;
     private Task _journaling = Task.CompletedTask;
     private Task _sending = Task.CompletedTask;
+    private Task _researching = Task.CompletedTask;
 
     public TorlefenHost(ServerOptions options, StartupConfig config, IReadOnlyDictionary<string, string?> environment,
         IClock clock, EventBus bus, ILogger<TorlefenHost> logger, ServerOverrides? overrides)
@@ -278,6 +281,16 @@ internal sealed partial class TorlefenHost : BackgroundService
         _journaling = journal.Start(engine.Token);
 
         var sampler = new DiagnosticSampler(db, Clock, HttpCallMeter.Shared);
+        if (!IsDemo)
+        {
+            // The last sample before this start is the last sign of life: a long silence since
+            // then is an absence, told once.
+            var lastSeen = await db.ReadAsync(s => s.FirstOrDefaultAsync(
+                "SELECT MAX(taken_at) AS last FROM diagnostic_samples",
+                r => r.MomentOrNull("last")), cancellationToken).ConfigureAwait(false);
+            if (lastSeen is { } last)
+                await new AbsenceBook(db, Clock).RecordAsync(last, cancellationToken).ConfigureAwait(false);
+        }
         await sampler.TakeAsync(SampleKinds.Start, cancellationToken).ConfigureAwait(false);
         await journal.AddAsync(scheduler, sampler.Job(), cancellationToken).ConfigureAwait(false);
         if (telegram is not null)
@@ -286,9 +299,12 @@ internal sealed partial class TorlefenHost : BackgroundService
             _sending = Task.Run(() => telegram.Sender.RunAsync(engine.Token), CancellationToken.None);
         }
 
+        var lab = IsDemo ? null : new Laboratory(db, Clock, Config.Data.Research, _logger);
+        if (lab is not null) _researching = Task.Run(() => lab.RunAsync(engine.Token), CancellationToken.None);
+
         _engine = engine;
         _scheduling = Task.Run(() => scheduler.RunAsync(engine.Token), CancellationToken.None);
-        Services = new AppServices(db, settings, secrets, access, backups, scheduler, Telegram: telegram);
+        Services = new AppServices(db, settings, secrets, access, backups, scheduler, Lab: lab, Telegram: telegram);
     }
 
     /// <summary>Stops the scheduler and the loops, and lets the services go; the database stays.</summary>
@@ -297,7 +313,7 @@ internal sealed partial class TorlefenHost : BackgroundService
         Services = null;
         if (Interlocked.Exchange(ref _engine, null) is not { } engine) return;
         await engine.CancelAsync().ConfigureAwait(false);
-        foreach (var task in new[] { _scheduling, _journaling, _sending })
+        foreach (var task in new[] { _scheduling, _journaling, _sending, _researching })
         {
             try { await task.ConfigureAwait(false); }
             catch (OperationCanceledException) { }

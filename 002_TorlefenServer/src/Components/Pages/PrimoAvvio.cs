@@ -1,7 +1,4 @@
-using Torlefen.Config;
-using Torlefen.Persistence;
 using Torlefen.Platform;
-using Torlefen.Server.Api;
 using Torlefen.Server.Components.Layout;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
