@@ -25,10 +25,11 @@ public sealed class Ledger
     private readonly Database db;
     private readonly IClock clock;
 
-    public Ledger(Database db, IClock clock)
+    /// <summary>Without a clock, the ledger stamps its rows with real time.</summary>
+    public Ledger(Database db, IClock? clock = null)
     {
         this.db = db;
-        this.clock = clock;
+        this.clock = clock ?? SystemClock.Instance;
     }
 
     /// <summary>
@@ -517,7 +518,7 @@ public sealed class Ledger
     /// <summary>
     /// The open positions of an account, or of every account when <paramref name="accountId"/> is null.
     /// </summary>
-    public Task<IReadOnlyList<LedgerPosition>> PositionsAsync(Guid? accountId, CancellationToken cancellationToken)
+    public Task<IReadOnlyList<LedgerPosition>> PositionsAsync(Guid? accountId = null, CancellationToken cancellationToken = default)
     {
         return db.ReadAsync<IReadOnlyList<LedgerPosition>>(async s =>
         {
