@@ -18,7 +18,7 @@ public sealed class LaboratoryTests : IDisposable
     }
 
     [Fact]
-    public async Task Una_prova_pianificata_arriva_a_fine_con_relazione_e_verdetto()
+    public async Task Le_prove_in_coda_arrivano_a_fine_una_alla_volta()
     {
         var clock = new SystemClock();
         await using var db = Database.Open(new DbSettings { Engine = DbEngine.Sqlite, SqlitePath = Path.Combine(_dir, "torlefen.db") });
@@ -26,34 +26,42 @@ public sealed class LaboratoryTests : IDisposable
         var research = Path.Combine(_dir, "ricerca");
         var first = new DateOnly(2023, 1, 1);
         // A rising path with a wave on it, so the two averages cross now and then.
-        var bars = Enumerable.Range(0, 400).Select(i =>
-        {
-            var price = 100m + i * 0.2m + 8m * (decimal)Math.Sin(i / 15.0);
-            return new ResearchBar(new DateTimeOffset(first.AddDays(i).ToDateTime(TimeOnly.MinValue), TimeSpan.Zero),
-                price, price * 1.01m, price * 0.99m, price, 1000m);
-        });
-        await new ResearchStore(research).WriteAsync("binance", "BTCUSDT", "1d", bars, CancellationToken.None);
+        var prices = Enumerable.Range(0, 400).Select(i => (Day: first.AddDays(i), Price: 100m + i * 0.2m + 8m * (decimal)Math.Sin(i / 15.0))).ToList();
+        await new ResearchStore(research).WriteAsync("binance", "BTCUSDT", "1d", prices.Select(p =>
+            new ResearchBar(new DateTimeOffset(p.Day.ToDateTime(TimeOnly.MinValue), TimeSpan.Zero), p.Price, p.Price * 1.01m, p.Price * 0.99m, p.Price, 1000m)),
+            CancellationToken.None);
+        var btc = await new InstrumentCatalog(db, clock).EnsureAsync(new InstrumentSpec("okx", "BTC-EUR", "Bitcoin", "crypto", "EUR"), CancellationToken.None);
+        await new BarStore(db, clock).UpsertDailyAsync(btc.Id, prices.Select(p =>
+            new DailyBar(p.Day, (double)p.Price, (double)p.Price * 1.01, (double)p.Price * 0.99, (double)p.Price, 1000)), "okx", CancellationToken.None);
 
         var lab = new Laboratory(db, clock, research);
         var grid = new Dictionary<string, IReadOnlyList<decimal>> { ["fast"] = [5m, 10m], ["slow"] = [30m] };
-        var trial = await lab.PlanAsync(new TrialRequest("sma_cross", TrialSources.Research, "binance", ["BTCUSDT"],
-            first.AddDays(100), first.AddDays(399), 10_000m, grid), CancellationToken.None);
-        Assert.Equal(TrialStatuses.Planned, trial.Status);
+        var request = new TrialRequest("sma_cross", TrialSources.Research, "binance", ["BTCUSDT"], first.AddDays(100), first.AddDays(399), 10_000m, grid);
+        // The first has no history at all: it fails, and the queue goes on.
+        var trials = new List<Trial>();
+        foreach (var r in new[] { request with { Symbols = ["ETHUSDT"] }, request, request with { Source = TrialSources.Database, Venue = "okx", Symbols = ["BTC-EUR"] } })
+            trials.Add(await lab.PlanAsync(r, CancellationToken.None));
 
         using var stop = new CancellationTokenSource(TimeSpan.FromMinutes(2));
         var worker = lab.RunAsync(stop.Token);
         var store = new TrialStore(db, clock);
-        while (!worker.IsCompleted && !(await store.GetAsync(trial.Id, CancellationToken.None))!.IsFinished)
+        while (!worker.IsCompleted && !(await store.GetAsync(trials[^1].Id, CancellationToken.None))!.IsFinished)
             await Task.Delay(100, stop.Token);
         await stop.CancelAsync();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => worker);
 
-        var done = (await store.GetAsync(trial.Id, CancellationToken.None))!;
-        Assert.True(done.Status == TrialStatuses.Done, done.Error);
-        var report = BacktestReport.FromJson((await store.ReportJsonAsync(trial.Id, CancellationToken.None))!);
-        Assert.Equal(report.Passed ? TrialVerdicts.Passed : TrialVerdicts.Rejected, done.Verdict);
-        Assert.Equal(2, report.Variants.Count);
-        Assert.Null(lab.Progress(trial.Id));
+        var failed = (await store.GetAsync(trials[0].Id, CancellationToken.None))!;
+        Assert.Equal((TrialStatuses.Failed, null), (failed.Status, failed.Verdict));
+        Assert.Contains("storico di ricerca", failed.Error);
+        foreach (var trial in trials.Skip(1))
+        {
+            var done = (await store.GetAsync(trial.Id, CancellationToken.None))!;
+            Assert.True(done.Status == TrialStatuses.Done, done.Error);
+            var report = BacktestReport.FromJson((await store.ReportJsonAsync(trial.Id, CancellationToken.None))!);
+            Assert.Equal(report.Passed ? TrialVerdicts.Passed : TrialVerdicts.Rejected, done.Verdict);
+            Assert.Equal(2, report.Variants.Count);
+            Assert.Null(lab.Progress(trial.Id));
+        }
     }
 
     [Fact]
