@@ -732,7 +732,7 @@ public sealed class RiskEngine
     private async Task<HashSet<(Guid Account, string Strategy)>> TwinsAsync(CancellationToken cancellationToken)
     {
         var twins = new HashSet<(Guid Account, string Strategy)>();
-        foreach (var stage in (await _stages.AllAsync(cancellationToken).ConfigureAwait(false)).Where(s => s.AccountId is not null))
+        foreach (var stage in (await _stages.AllAsync(cancellationToken).ConfigureAwait(false)).Where(s => s.HasTwin && s.AccountId is not null))
         {
             twins.Add((stage.AccountId!.Value, stage.Strategy));
         }
