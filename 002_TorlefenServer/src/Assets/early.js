@@ -3,7 +3,6 @@
 // the wrong colours and the stylesheet needs one rule per theme.
 (function () {
   var root = document.documentElement;
-  root.classList.add("js");
   if (root.hasAttribute("data-theme")) return;
   var dark = window.matchMedia && window.matchMedia("(prefers-color-scheme: dark)");
   var apply = function () { root.setAttribute("data-theme", dark && dark.matches ? "dark" : "light"); };
