@@ -45,6 +45,7 @@ public sealed partial class LiveEngine : IDisposable
     private readonly BarStore _bars;
     private readonly UniverseStore _universes;
     private readonly CorporateActionStore _actions;
+    private readonly StoredHistory _history;
     private readonly Func<Guid, OrderManager?> _managers;
     private readonly Func<string, CancellationToken, Task<Quote>> _quotes;
     private readonly IMarketCalendar? _calendar;
@@ -89,6 +90,7 @@ public sealed partial class LiveEngine : IDisposable
         _bars = new BarStore(db, clock);
         _universes = new UniverseStore(db, clock);
         _actions = new CorporateActionStore(db, clock);
+        _history = new StoredHistory(db, clock);
     }
 
     /// <summary>
@@ -1285,9 +1287,8 @@ public sealed partial class LiveEngine : IDisposable
 
         foreach (var symbol in symbols)
         {
-            var instrument = await _catalog.FindAsync(venue, symbol, cancellationToken).ConfigureAwait(false);
             // A symbol in another currency is treated as missing, even when it is held.
-            if (instrument is null || (instrument.Spec.QuoteCurrency != currency && !dataOnly.Contains(symbol)))
+            if (await _history.LoadAsync(venue, symbol, dataOnly.Contains(symbol) ? null : currency, from, day, cancellationToken).ConfigureAwait(false) is not var (instrument, bars, actions))
             {
                 missing.Add(symbol);
                 continue;
@@ -1295,8 +1296,6 @@ public sealed partial class LiveEngine : IDisposable
             // Symbols are cached here for InstrumentIdOf, and later loads for other strategies
             // write into the same cache.
             _instrumentIds[symbol] = instrument.Id;
-
-            var bars = (await _bars.DailyAsync(instrument.Id, from, day, cancellationToken).ConfigureAwait(false)).ToList();
 
             // A quote is asked for only when no bar for the day exists yet. A bar already written
             // for the day always wins.
@@ -1323,12 +1322,7 @@ public sealed partial class LiveEngine : IDisposable
 
             if (bars.Count > 0)
             {
-                var actions = instrument.IsCrypto
-                    ? new List<CorporateAction>()
-                    : (await _actions.ForSymbolAsync(symbol, cancellationToken).ConfigureAwait(false))
-                        .Where(a => a.ExDate > from && a.ExDate <= day)
-                        .ToList();
-                instruments.Add(new(instrument.Spec, bars, actions, "barre raccolte"));
+                instruments.Add(new(instrument.Spec, bars, actions, StoredHistory.Source));
             }
         }
 
