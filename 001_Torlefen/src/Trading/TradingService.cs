@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Runtime.ExceptionServices;
 using Microsoft.Extensions.Logging;
 using Torlefen.Backtest;
@@ -34,7 +35,9 @@ public sealed partial class TradingService : IDisposable
     /// <summary>The accounts caught up and resumed since the start; the others wait for the next reconciliation.</summary>
     private readonly HashSet<Guid> _ready = [];
     /// <summary>The instruments of each venue by symbol, for the simulators, read again every few minutes.</summary>
-    private readonly Dictionary<string, IReadOnlyDictionary<string, InstrumentSpec>> _specs = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, IReadOnlyDictionary<string, InstrumentSpec>> _specs = new(StringComparer.Ordinal);
+    /// <summary>How far each broker's clock is from ours, as last measured at a reconciliation.</summary>
+    private readonly ConcurrentDictionary<string, TimeSpan> _skew = new(StringComparer.Ordinal);
     private DateTimeOffset _specsAt = DateTimeOffset.MinValue;
 
     /// <param name="quotes">The quotes of the market data, shared with the collection.</param>
@@ -64,7 +67,11 @@ public sealed partial class TradingService : IDisposable
         var fx = new FxStore(db, clock);
         Ledger = new Ledger(db, clock);
         Stages = new StageBook(db, clock, consent, reauthenticate);
-        Risk = new RiskEngine(db, clock, Ledger, Stages, settings, fx, _catalog.GetAsync, quotes.GetAsync) { StopFile = stopFile };
+        Risk = new RiskEngine(db, clock, Ledger, Stages, settings, fx, _catalog.GetAsync, quotes.GetAsync)
+        {
+            StopFile = stopFile,
+            ClockSkew = broker => _skew.TryGetValue(broker, out var skew) ? skew : null,
+        };
         Reconciler = new Reconciler(db, clock, Ledger);
         Capital = new Capital(db, clock, Ledger, fx);
         _equity = new EquityBook(db, clock, Ledger, fx);
@@ -178,6 +185,7 @@ public sealed partial class TradingService : IDisposable
                 await Stages.ApplyQualificationAsync(strategy, qualification, cancellationToken).ConfigureAwait(false);
 
         // An account that cannot be resumed now is tried again at the next reconciliation.
+        // EachAsync has already logged the failure.
         try { await EachAsync(m => PrepareAsync(m, cancellationToken)).ConfigureAwait(false); }
         catch (Exception exception) when (exception is not OperationCanceledException) { }
         IsStarted = true;
@@ -237,6 +245,8 @@ public sealed partial class TradingService : IDisposable
     {
         if (!_ready.Contains(m.Account.AccountId))
             await PrepareAsync(m, cancellationToken).ConfigureAwait(false);
+        if (m.Broker is not PaperBroker)
+            _skew[m.Account.Broker] = await m.Broker.ServerTimeAsync(cancellationToken).ConfigureAwait(false) - _clock.UtcNow;
         await Reconciler.CheckKeyAsync(m, cancellationToken).ConfigureAwait(false);
         await Reconciler.ReconcileAsync(m, cancellationToken).ConfigureAwait(false);
     });
