@@ -232,6 +232,10 @@ public sealed class OkxTrading : IBrokerAccount
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {
         var socket = _sockets();
+        // Receives wait on their own token, so a consumer that stops early ends the one still
+        // waiting before the socket closes.
+        using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        Task<string?>? receive = null;
         try
         {
             await socket.ConnectAsync(_options.PrivateStreamUrl, null!, cancellationToken).ConfigureAwait(false);
@@ -249,7 +253,7 @@ public sealed class OkxTrading : IBrokerAccount
                     },
                 },
             }), cancellationToken).ConfigureAwait(false);
-            var receive = socket.ReceiveAsync(cancellationToken);
+            receive = socket.ReceiveAsync(stop.Token);
             while (true)
             {
                 // A fresh linked source on each pass lets a received message cancel that pass's timer.
@@ -266,7 +270,7 @@ public sealed class OkxTrading : IBrokerAccount
                 var text = await receive.ConfigureAwait(false);
                 // A null from ReceiveAsync ends the enumeration normally.
                 if (text is null) break;
-                receive = socket.ReceiveAsync(cancellationToken);
+                receive = socket.ReceiveAsync(stop.Token);
                 if (text == "pong") continue;
                 var updates = new List<OrderUpdate>();
                 using (var document = JsonDocument.Parse(text))
@@ -292,7 +296,16 @@ public sealed class OkxTrading : IBrokerAccount
                 foreach (var update in updates) yield return update;
             }
         }
-        finally { await socket.DisposeAsync(); }
+        finally
+        {
+            await stop.CancelAsync().ConfigureAwait(false);
+            if (receive is not null)
+            {
+                try { await receive.ConfigureAwait(false); }
+                catch (Exception exception) when (exception is OperationCanceledException or System.Net.WebSockets.WebSocketException) { }
+            }
+            await socket.DisposeAsync().ConfigureAwait(false);
+        }
     }
 
     /// <summary>One element of the orders channel: the order, and the fill it reports if any.</summary>
