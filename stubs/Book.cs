@@ -27,6 +27,8 @@ public sealed class StandInOrder
     public bool Seen { get; set; }
     /// <summary>For an algo order, the order it placed when it triggered.</summary>
     public StandInOrder? Child { get; set; }
+    /// <summary>For an order an algo order placed, that algo order.</summary>
+    public StandInOrder? Parent { get; init; }
     public bool IsOpen => State == "live";
     public decimal? AveragePrice => Filled > 0 ? Math.Round(Value / Filled, 8) : null;
 }
@@ -166,7 +168,7 @@ public sealed class Book
                         {
                             Id = NextId(), ClientId = "", Symbol = order.Symbol, Side = order.Side,
                             Type = order.Limit is null ? "market" : "limit", Quantity = order.Quantity,
-                            Limit = order.Limit, Created = now, Updated = now,
+                            Limit = order.Limit, Created = now, Updated = now, Parent = order,
                         };
                         Orders.Add(order.Child);
                         changes.Add((order, null));

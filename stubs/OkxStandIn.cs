@@ -254,6 +254,7 @@ public static class OkxStandIn
             ["fillTime"] = fill is null ? "" : Json.Ms(fill.At), ["fillFee"] = fill is null ? "" : T(-fill.Fee),
             ["fillFeeCcy"] = fill?.FeeCurrency ?? "", ["execType"] = fill is null ? "" : fill.Maker ? "M" : "T",
             ["fee"] = T(-o.Fee), ["feeCcy"] = o.FeeCurrency.Length > 0 ? o.FeeCurrency : o.Side == "buy" ? Pair(o.Symbol).Base : Pair(o.Symbol).Quote,
+            ["algoId"] = o.Parent?.Id ?? "", ["algoClOrdId"] = o.Parent?.ClientId ?? "",
             ["cancelSource"] = "", ["cTime"] = Json.Ms(o.Created), ["uTime"] = Json.Ms(o.Updated),
         };
     }
