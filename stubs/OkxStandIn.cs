@@ -206,7 +206,7 @@ public static class OkxStandIn
 
     private static Book Account(StandInState state, bool demo) => state.Book(demo ? "okx-demo" : "okx-live", () => new Book(
         state.Now, (symbol, at) => Prices.Quote(Pair(symbol).Base, Pair(symbol).Quote, at) is var q ? (q.Bid, q.Ask, true) : default,
-        Pair, new Dictionary<string, decimal> { ["EUR"] = 10_000m, ["USDT"] = 10_000m }, MakerFee, TakerFee, feeInKind: true));
+        Pair, new Dictionary<string, decimal> { ["EUR"] = 10_000m }, MakerFee, TakerFee, feeInKind: true));
 
     private static string Sign(string text)
         => Convert.ToBase64String(HMACSHA256.HashData(Encoding.UTF8.GetBytes(Secret), Encoding.UTF8.GetBytes(text)));

@@ -96,7 +96,8 @@ internal sealed class TestSocketTransport(WebSocketClient client) : IWebSocketTr
         {
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
             try { await _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", timeout.Token).ConfigureAwait(false); }
-            catch (Exception e) when (e is WebSocketException or OperationCanceledException or IOException) { }
+            // The test server's socket is already gone once a cancelled receive has aborted it.
+            catch (Exception e) when (e is WebSocketException or OperationCanceledException or IOException or ObjectDisposedException) { }
         }
         _socket?.Dispose();
     }
