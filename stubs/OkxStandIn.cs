@@ -29,11 +29,12 @@ public static class OkxStandIn
     private static DateTimeOffset Listed(string instId)
         => new DateTimeOffset(2018, 1, 1, 0, 0, 0, TimeSpan.Zero).AddDays(Math.Floor(1800 * Prices.Unit(instId, 9, 0))).AddHours(8);
 
-    private static (decimal Lot, decimal Min) Sizes(string instId, DateTimeOffset now)
+    /// <summary>Tick, lot and minimum size, fixed as a venue keeps them: from the price at one fixed instant.</summary>
+    private static (decimal Tick, decimal Lot, decimal Min) Sizes(string instId)
     {
-        var price = Prices.Of(Pair(instId).Base, Pair(instId).Quote, now);
+        var price = Prices.Of(Pair(instId).Base, Pair(instId).Quote, new DateTimeOffset(2025, 1, 1, 0, 0, 0, TimeSpan.Zero));
         var lot = (decimal)Math.Pow(10, -Math.Clamp((int)Math.Round(Math.Log10(price)) + 3, 0, 8));
-        return (lot, Math.Max(lot, (decimal)Math.Pow(10, Math.Ceiling(Math.Log10(1 / price)))));
+        return (Prices.Tick(price), lot, Math.Max(lot, (decimal)Math.Pow(10, Math.Ceiling(Math.Log10(1 / price)))));
     }
 
     private static IResult Ok(object data) => Json.Reply(new { code = "0", msg = "", data });
@@ -46,7 +47,7 @@ public static class OkxStandIn
     {
         var okx = app.MapGroup("").RequireHost(Hosts);
         okx.MapGet("/api/v5/public/time", () => Ok(new[] { new { ts = Json.Ms(state.Now()) } }));
-        okx.MapGet("/api/v5/public/instruments", (HttpRequest r) => Instruments(r, state.Now()));
+        okx.MapGet("/api/v5/public/instruments", (HttpRequest r) => Instruments(r));
         okx.MapGet("/api/v5/market/ticker", (HttpRequest r) =>
             IsSpot(r.Query("instId")) || Swaps.Contains(r.Query("instId"))
                 ? Ok(new[] { Ticker(r.Query("instId"), state.Now()) })
@@ -91,7 +92,7 @@ public static class OkxStandIn
 
     // ----- public -------------------------------------------------------------------------------
 
-    private static IResult Instruments(HttpRequest r, DateTimeOffset now)
+    private static IResult Instruments(HttpRequest r)
     {
         var type = r.Query("instType");
         if (type is not ("SPOT" or "SWAP")) return Error("51000", "Parameter instType error");
@@ -99,12 +100,13 @@ public static class OkxStandIn
         return Ok(ids.Select(id =>
         {
             var (b, q) = Pair(id);
-            var (lot, min) = type == "SPOT" ? Sizes(id, now) : (1m, 1m);
+            var (tick, lot, min) = Sizes(id);
+            if (type == "SWAP") (lot, min) = (1m, 1m);   // whole contracts
             return new Dictionary<string, string>
             {
                 ["instType"] = type, ["instId"] = id, ["uly"] = type == "SWAP" ? b + "-" + q : "",
                 ["baseCcy"] = type == "SPOT" ? b : "", ["quoteCcy"] = type == "SPOT" ? q : "", ["settleCcy"] = type == "SWAP" ? q : "",
-                ["ctVal"] = type == "SWAP" ? "0.01" : "", ["tickSz"] = T(Prices.Tick(Prices.Of(b, q, now))),
+                ["ctVal"] = type == "SWAP" ? "0.01" : "", ["tickSz"] = T(tick),
                 ["lotSz"] = T(lot), ["minSz"] = T(min), ["state"] = "live", ["listTime"] = Json.Ms(Listed(id)),
             };
         }).ToList());
@@ -311,7 +313,7 @@ public static class OkxStandIn
             if (clientId.Length > 0 && book.Orders.Any(x => x.IsOpen && x.ClientId == clientId))
                 return Refused(clientId, "51016", "Duplicated clOrdId");
         var (b, q) = Pair(instId);
-        var (lot, min) = Sizes(instId, now);
+        var (_, lot, min) = Sizes(instId);
         // A spot market buy is sized in the quote currency unless the order says otherwise.
         var quantity = type == "market" && side == "buy" && o.Str("tgtCcy") != "base_ccy"
             ? Math.Floor(size / Prices.Quote(b, q, now).Ask / lot) * lot : size;
