@@ -1,5 +1,6 @@
 // Stand-in for the Telegram Bot API (getMe, sendMessage, getUpdates) and for a heartbeat service,
 // answering the calls Torlefen makes. It is neither: messages stay in this process.
+using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -12,17 +13,14 @@ public sealed class TelegramChat
     private readonly object _gate = new();
     private readonly List<(long UpdateId, string ChatId, string Text, DateTimeOffset At)> _incoming = [];
     private TaskCompletionSource _arrived = new(TaskCreationOptions.RunContinuationsAsynchronously);
-    private long _nextUpdate = 1, _nextMessage = 1;
+    private long _nextUpdate = 1, _nextMessage;
 
-    public List<(string ChatId, string Text, DateTimeOffset At)> Sent { get; } = [];
+    public ConcurrentQueue<(string ChatId, string Text, DateTimeOffset At)> Sent { get; } = new();
 
     public long Send(string chatId, string text, DateTimeOffset at)
     {
-        lock (_gate)
-        {
-            Sent.Add((chatId, text, at));
-            return _nextMessage++;
-        }
+        Sent.Enqueue((chatId, text, at));
+        return Interlocked.Increment(ref _nextMessage);
     }
 
     /// <summary>A message someone writes to the bot, delivered by the next getUpdates.</summary>
@@ -33,7 +31,7 @@ public sealed class TelegramChat
             _incoming.Add((_nextUpdate, chatId, text, at));
             _arrived.TrySetResult();
             _arrived = new(TaskCreationOptions.RunContinuationsAsynchronously);
-            _nextMessage++;
+            Interlocked.Increment(ref _nextMessage);
             return _nextUpdate++;
         }
     }
