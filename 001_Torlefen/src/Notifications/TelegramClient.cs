@@ -134,7 +134,7 @@ public sealed class TelegramClient
         {
             // A base URL must end in '/', or its last path segment is replaced by the relative
             // part. The token is in this path, which is why failure messages are redacted.
-            response = await _http.PostAsJsonAsync(new Uri(_base, "bot" + _token + "/" + method), body, cancellationToken).ConfigureAwait(false);
+            response = await _http.PostAsJsonAsync(new Uri(_base, "./bot" + _token + "/" + method), body, cancellationToken).ConfigureAwait(false);
         }
         catch (HttpRequestException exception)
         {
