@@ -31,15 +31,10 @@ public sealed class NotificationTests : IAsyncLifetime
         Directory.Delete(_folder, recursive: true);
     }
 
-    // Telegram's path is bot<token>/<method>, and a token "123:abc" makes "bot123:abc/..." an
-    // absolute address of scheme "bot123" in TelegramClient.CallAsync: these two wait until it
-    // joins the path as "./bot" + token.
-    private const string WaitsForTelegramPath = "TelegramClient.CallAsync reads bot<token> as a scheme";
-
     private NotificationSender Sender(HttpClient http, string token = Token) =>
         new(_db, _clock, http, _ => Task.FromResult<(string, string)?>((token, "4242")), NullLogger.Instance);
 
-    [Fact(Skip = WaitsForTelegramPath)]
+    [Fact]
     public async Task A_notice_from_the_diary_reaches_the_chat_once_and_is_marked_sent()
     {
         await _db.WriteAsync(s => Diary.NotifyAsync(s, _clock, "riavvio", "Il bot è ripartito."));
@@ -53,7 +48,7 @@ public sealed class NotificationTests : IAsyncLifetime
         Assert.Equal(new NotificationSummary(0, 0, 0, _clock.UtcNow, null), await sender.SummaryAsync(CancellationToken.None));
     }
 
-    [Fact(Skip = WaitsForTelegramPath)]
+    [Fact]
     public async Task A_transient_failure_is_tried_again_later_and_a_permanent_one_is_given_up()
     {
         await _db.WriteAsync(s => NotificationSender.EnqueueAsync(s, _clock, "a", "primo"));
