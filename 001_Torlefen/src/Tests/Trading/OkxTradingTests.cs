@@ -59,7 +59,7 @@ public sealed class OkxTradingTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_demo_buy_fills_and_its_fill_arrives_on_the_stream()
+    public async Task A_demo_buy_fills_its_fill_arrives_on_the_stream_and_its_stop_rests_as_a_trigger_order()
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         await using var stream = _broker.StreamOrderUpdatesAsync(timeout.Token).GetAsyncEnumerator(timeout.Token);
@@ -68,7 +68,7 @@ public sealed class OkxTradingTests : IAsyncLifetime
         await Task.Delay(TimeSpan.FromMilliseconds(500));
 
         var (execution, refusal) = await _manager.SubmitAsync(new TradeIntent(_btc.Id, "crypto_trend", OrderSide.Buy, 0.001m,
-            OrderPurpose.Entry, Guid.NewGuid()), _ct);
+            OrderPurpose.Entry, Guid.NewGuid()) { StopLevel = 20000m }, _ct);
         Assert.Null(refusal);
         await _manager.TickAsync(_ct);
 
@@ -85,6 +85,11 @@ public sealed class OkxTradingTests : IAsyncLifetime
         await _manager.HandleUpdateAsync(update, _ct);
         var position = Assert.Single(await _ledger.PositionsAsync(cancellationToken: _ct));
         Assert.Equal(0.001m - update.Fill.Fee, position.Quantity);
+
+        // The stop that guards the position rests at OKX as a trigger order.
+        await _manager.TickAsync(_ct);
+        var stop = Assert.Single(await _broker.GetOpenOrdersAsync(_ct));
+        Assert.Equal((OrderKind.Stop, OrderSide.Sell, position.Quantity, 20000m), (stop.Kind, stop.Side, stop.Quantity, stop.StopPrice));
     }
 
     [Fact]
