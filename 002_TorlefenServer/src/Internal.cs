@@ -14,6 +14,57 @@ internal static class SoakCommand
         "Uso: torlefen soak [--from AAAA-MM-GGTHH:MMZ] [--to AAAA-MM-GGTHH:MMZ] [--hours 48] [--out file.md]\n" +
         "     senza --from la prova è delle ultime --hours ore fino a --to (o adesso).\n" +
         "Opzioni comuni: [--platform docker|desktop] [--data-dir <cartella>]";
+
+    /// <summary>Prints the report in Markdown (or writes it to --out): 0 when every check passed, 1 when not or
+    /// when the configuration is incomplete, 2 on a bad command line.</summary>
+    public static async Task<int> RunAsync(string[] args, TextWriter? output = null,
+        IReadOnlyDictionary<string, string?>? environment = null)
+    {
+        var writer = output ?? Console.Out;
+        DateTimeOffset? from = null, to = null;
+        var hours = 48;
+        string? file = null;
+        for (var i = 1; i < args.Length; i++)
+        {
+            var value = i + 1 < args.Length ? args[i + 1] : null;
+            var known = args[i] switch
+            {
+                "--from" => DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var f) && (from = f) is not null,
+                "--to" => DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var t) && (to = t) is not null,
+                "--hours" => int.TryParse(value, CultureInfo.InvariantCulture, out hours) && hours > 0,
+                "--out" => (file = value) is not null,
+                // The common options are read by ServerOptions below.
+                "--platform" or "--data-dir" => value is not null,
+                _ => false,
+            };
+            if (!known)
+            {
+                await writer.WriteLineAsync(Usage).ConfigureAwait(false);
+                return 2;
+            }
+            i++;
+        }
+
+        environment ??= ServerOptions.ProcessEnvironment();
+        var config = ServerOptions.Parse(args, environment).LoadConfig(environment);
+        if (!config.IsComplete)
+        {
+            await writer.WriteLineAsync("La configurazione d'avvio non è completa: avvia prima il server una volta.").ConfigureAwait(false);
+            return 1;
+        }
+        var end = to ?? DateTimeOffset.UtcNow;
+        var minimum = TimeSpan.FromHours(hours);
+        var database = Torlefen.Db.Database.Open(config.Db!, false);
+        await using (database.ConfigureAwait(false))
+        {
+            var report = await Torlefen.Supervision.SoakReporter.BuildAsync(database, from ?? end - minimum, end,
+                minimum, config.TimeZone).ConfigureAwait(false);
+            var markdown = report.Markdown(config.TimeZone);
+            if (file is null) await writer.WriteLineAsync(markdown).ConfigureAwait(false);
+            else await File.WriteAllTextAsync(file, markdown).ConfigureAwait(false);
+            return report.Passed ? 0 : 1;
+        }
+    }
 }
 
 /// <summary>
