@@ -265,6 +265,10 @@ internal sealed partial class TorlefenHost : BackgroundService
 
         await Beat("servizi").ConfigureAwait(false);
         await StartEngineAsync(db, secrets, access, backups, cancellationToken).ConfigureAwait(false);
+        // The guard alerts through the owner's Telegram while the engine is down.
+        if (Guard is not null && Services?.Telegram is { } telegram
+            && await telegram.ReadAsync(cancellationToken).ConfigureAwait(false) is { } chat)
+            await Guard.KeysAsync([new GuardKeys("telegram", null, [chat.Token, chat.ChatId])]).ConfigureAwait(false);
         SetStatus(HostMode.Ready, null);
         LogReady(_logger, Config.Db?.Describe() ?? "-");
     }
