@@ -12,6 +12,8 @@ internal static class Program
     {
         switch (args.FirstOrDefault())
         {
+            case "soak":
+                return await SoakCommand.RunAsync(args).ConfigureAwait(false);
             default:
                 await ServerApp.Build(args).RunAsync().ConfigureAwait(false);
                 return 0;
