@@ -73,7 +73,7 @@ public static class GuardDrill
             (account, keys) => null,
             (text, keys, cancel) => { Say("Avviso della guardia: " + text.ReplaceLineEndings(" ")); return Task.CompletedTask; },
             new LineLogger(Say));
-        guardian.Start(force: true);
+        guardian.Start(fault: true);
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         Task<int> guarding = guardian.RunAsync(stop.Token);
 
@@ -232,7 +232,7 @@ public static class GuardDrill
         var clock = SystemClock.Instance;
         var settings = new DbSettings { Engine = DbEngine.Sqlite, SqlitePath = data.SqliteFile };
         decimal held;
-        await using (Database database = Database.Open(settings, createIfMissing: true))
+        await using (Database database = Database.Open(settings, true))
         {
             await Migrations.MigrateAsync(database, clock, cancellationToken: cancellationToken).ConfigureAwait(false);
             IdentityCheck identity = await Installation.CheckAsync(database, data, clock, cancellationToken).ConfigureAwait(false);
