@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 namespace Torlefen.Supervision;
 
 /// <summary>
-/// A logger that hands each entry, as one line, to the given writer.
+/// A logger that hands each entry, redacted, as one line to the given writer.
 /// </summary>
 public sealed class LineLogger(Action<string> write) : ILogger
 {
@@ -19,6 +19,6 @@ public sealed class LineLogger(Action<string> write) : ILogger
         if (!IsEnabled(logLevel))
             return;
         var text = formatter(state, exception);
-        write(exception is null ? text : text + " (" + Redactor.Redact(exception.Message) + ")");
+        write(Redactor.Redact(exception is null ? text : text + " (" + exception.Message + ")"));
     }
 }
