@@ -12,7 +12,7 @@ public sealed record GuardOptions
     public TimeSpan ClockJump { get; init; } = TimeSpan.FromMinutes(1);
 
     /// <summary>How long a running engine may go without a beat.</summary>
-    public TimeSpan Silence { get; init; } = TimeSpan.FromMinutes(2);
+    public TimeSpan Silence { get; init; } = TimeSpan.FromMinutes(5);
 
     /// <summary>How long a start may stay on one step.</summary>
     public TimeSpan StalledStart { get; init; } = TimeSpan.FromMinutes(10);
