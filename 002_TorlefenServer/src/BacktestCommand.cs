@@ -62,11 +62,12 @@ internal static class BacktestCommand
         // connection exists.
         var rates = await RatesAsync(http, researchRoot, offline, writer).ConfigureAwait(false);
         // The finally block disposes the database on success and on exceptions alike.
-        Database database = Database.Open(config.Db, admin: false);
+        Database database = Database.Open(config.Db, false);
         try
         {
+            var clock = new SystemClock();
             var qualification = await new QualificationService(
-                    database, new Ledger(database), new SystemClock(), Telemetry.Off())
+                    database, new Ledger(database, clock), clock, Telemetry.Off())
                 .LoadAsync().ConfigureAwait(false);
             var outcome = await new ProtocolBacktester(researchRoot)
                 .RunAsync(lastDay, rates, offline, qualification).ConfigureAwait(false);

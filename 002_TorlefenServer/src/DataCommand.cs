@@ -2,6 +2,7 @@ using System.Globalization;
 using Torlefen.Brokers;
 using Torlefen.Core;
 using Torlefen.Data;
+using Torlefen.Db;
 using Torlefen.Platform;
 
 namespace Torlefen.Server;
@@ -41,7 +42,12 @@ internal static class DataCommand
         environment ??= ServerOptions.ProcessEnvironment();
         var config = ServerOptions.Parse([.. options], environment).LoadConfig(environment);
         var clock = new SystemClock();
-        if (kind == "report") return await ReportAsync(config, clock, rest, output ?? Console.Out).ConfigureAwait(false);
+        if (kind == "report") return await ReportAsync(config, clock, options, output ?? Console.Out).ConfigureAwait(false);
+        if (rest.Count < (kind == "binance" ? 3 : 1))
+        {
+            await (output ?? Console.Out).WriteLineAsync(Usage).ConfigureAwait(false);
+            return 2;
+        }
 
         await (output ?? Console.Out).WriteLineAsync("Importo: riscrivo lo stesso simbolo, timeframe e mese già acquisiti, con un pezzo alla volta, così la memoria resta quella che serve per un solo pezzo.").ConfigureAwait(false);
         using var http = new ApiHttp(handler);
@@ -52,7 +58,7 @@ internal static class DataCommand
             ImportResult result = kind == "binance"
                 ? await new BinanceImporter(config.ResearchDir ?? throw new InvalidOperationException("Cartella di ricerca non configurata."), http)
                     .ImportMonthAsync(rest[0], rest[1], rest[2]).ConfigureAwait(false)
-                : await new CampioneImporter(config.ResearchDir!, http, clock).ImportAsync(rest[0]).ConfigureAwait(false);
+                : await new CsvImporter(new ResearchStore(config.ResearchDir!)).ImportAsync(rest[0], CsvImporter.MappingFor(rest[0]), CancellationToken.None).ConfigureAwait(false);
             await WriteAsync(output ?? Console.Out, result).ConfigureAwait(false);
             return 0;
         }
@@ -69,7 +75,7 @@ internal static class DataCommand
         }
     }
 
-    private static async Task<int> ReportAsync(StartupConfig config, IClock clock, IReadOnlyList<string> rest, TextWriter output)
+    private static async Task<int> ReportAsync(StartupConfig config, IClock clock, IReadOnlyList<string> options, TextWriter output)
     {
         if (!config.IsComplete)
         {
@@ -78,15 +84,15 @@ internal static class DataCommand
         }
         Redactor.Register(config.Db.Password);
         // The window defaults to 7 days. int.Parse throws FormatException on a non-numeric value.
-        int days = Option(rest, "--days") is { } d ? int.Parse(d, CultureInfo.InvariantCulture) : 7;
-        Database database = Database.Open(config.Db, admin: false);
+        int days = Option(options, "--days") is { } d ? int.Parse(d, CultureInfo.InvariantCulture) : 7;
+        Database database = Database.Open(config.Db, false);
         try
         {
-            var report = await QualityReport.BuildAsync(database, clock, TimeSpan.FromDays(days)).ConfigureAwait(false);
+            var report = await QualityReport.BuildAsync(database, clock, TimeSpan.FromDays(days), CancellationToken.None).ConfigureAwait(false);
             string text = report.ToMarkdown();
             // With --out the file is overwritten and only its full path is printed; without it,
             // the markdown goes to the output.
-            if (Option(rest, "--out") is { } path)
+            if (Option(options, "--out") is { } path)
             {
                 await File.WriteAllTextAsync(path, text).ConfigureAwait(false);
                 await output.WriteLineAsync("Rapporto scritto in " + Path.GetFullPath(path)).ConfigureAwait(false);
