@@ -76,7 +76,7 @@ internal static class DiagnosticsCommand
             else
             {
                 await File.WriteAllTextAsync(file, markdown).ConfigureAwait(false);
-                await writer.WriteLineAsync("Report scritto in " + Path.GetFullPath(file)).ConfigureAwait(false);
+                await writer.WriteLineAsync("Rapporto scritto in " + Path.GetFullPath(file)).ConfigureAwait(false);
             }
             return 0;
         }
