@@ -175,6 +175,7 @@ public sealed partial class MarketDataService
                 // Yesterday is the last day whose candle has closed.
                 var last = today.AddDays(-1);
                 var stored = 0;
+                var spreads = new Dictionary<Guid, double?>();
                 var instruments = (await _catalog.ListAsync(Venues.Okx, cancellationToken).ConfigureAwait(false))
                     .Where(i => i.IsCrypto && i.Spec.QuoteCurrency == "EUR" && !CryptoUniverse.Excluded(i.Spec.BaseCurrency ?? ""));
                 foreach (var instrument in instruments)
@@ -188,11 +189,11 @@ public sealed partial class MarketDataService
                             QualityChecks.EveryDay(from.AddDays(-CheckedDays), last), cancellationToken).ConfigureAwait(false);
                     }
                     // One spread sample a day, stamped at midnight, for the universe's spread measure.
-                    if ((await _okx.FetchQuoteAsync(instrument.Symbol, cancellationToken).ConfigureAwait(false)).SpreadBp is { } bp)
+                    spreads[instrument.Id] = (await _okx.FetchQuoteAsync(instrument.Symbol, cancellationToken).ConfigureAwait(false)).SpreadBp;
+                    if (spreads[instrument.Id] is { } bp)
                         await _universes.AddSpreadAsync(instrument.Id, QualityChecks.Midnight(today), bp, cancellationToken).ConfigureAwait(false);
                 }
-                var members = await _builder.CryptoAsync(today,
-                    async i => (await _okx.FetchQuoteAsync(i.Symbol, cancellationToken).ConfigureAwait(false)).SpreadBp,
+                var members = await _builder.CryptoAsync(today, i => Task.FromResult(spreads.GetValueOrDefault(i.Id)),
                     cancellationToken).ConfigureAwait(false);
                 return $"{stored} barre, universo di {members.Count}";
             }, cancellationToken).ConfigureAwait(false);

@@ -49,6 +49,7 @@ public sealed class MarketDataServiceTests : IAsyncLifetime
         Assert.True(market.UsCalendar.Covers(Today));
         Assert.NotNull(market.LastHistoryRun);
         Assert.NotEmpty(await new UniverseStore(_db, clock).AsOfAsync(Universes.Crypto, Today, default));
+        Assert.NotEmpty(await new UniverseStore(_db, clock).AsOfAsync(Universes.Equity, Today, default));
         Assert.NotNull(await new FxStore(_db, clock).LatestAsync("EUR", "USD", default));
         foreach (var table in new[] { "calendar_events", "market_mood", "universe_members", "spread_samples" })
             Assert.True(await _db.ReadAsync(s => s.CountAsync($"SELECT COUNT(*) FROM {table}")) > 0, table);
