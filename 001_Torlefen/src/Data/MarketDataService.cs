@@ -50,10 +50,12 @@ public sealed partial class MarketDataService
     private volatile bool _live;
 
     public MarketDataService(Database db, IClock clock, EventBus bus, SettingsStore settings, SecretStore secrets,
-        HttpClient http, OkxOptions? okx, AlpacaOptions? alpaca, string researchRoot, ILogger logger,
+        HttpMessageHandler? handler, OkxOptions? okx, AlpacaOptions? alpaca, string researchRoot, ILogger logger,
         Func<IWebSocketTransport>? sockets = null)
     {
         ArgumentNullException.ThrowIfNull(secrets);
+        // A handler given stays its owner's; the calls travel on it as they would on the network.
+        var http = handler is null ? new HttpClient() : new HttpClient(handler, disposeHandler: false);
         _db = db;
         _clock = clock;
         _bus = bus;

@@ -114,7 +114,7 @@ public sealed class MarketDataServiceTests : IAsyncLifetime
             await secrets.SetAsync("FINNHUB_API_KEY", new string('b', 20), "test");
         }
         return new MarketDataService(_db, clock, bus, new SettingsStore(_db, clock, bus), secrets,
-            new HttpClient(standIn.Handler), null, null, Path.Combine(_dir, "ricerca"), NullLogger.Instance, standIn.Sockets);
+            standIn.Handler, null, null, Path.Combine(_dir, "ricerca"), NullLogger.Instance, standIn.Sockets);
     }
 
     private static async Task RunAsync(MarketDataService market, params string[] names)
