@@ -121,8 +121,8 @@ public sealed partial class MarketDataService
     }
 
     /// <summary>
-    /// The live streams, reconnected until cancelled. A first start with an empty catalog
-    /// collects the instruments and the history alongside.
+    /// The live streams, reconnected until cancelled. Alongside them the history is brought up to
+    /// date at the start, after the instruments when the catalog is still empty.
     /// </summary>
     public async Task RunAsync(CancellationToken cancellationToken)
     {
@@ -131,8 +131,7 @@ public sealed partial class MarketDataService
         {
             if ((await _catalog.ListAsync(Venues.Okx, cancellationToken).ConfigureAwait(false)).Count == 0)
                 await InstrumentsAsync(cancellationToken).ConfigureAwait(false);
-            if (LastHistoryRun is null)
-                await CollectNowAsync(cancellationToken).ConfigureAwait(false);
+            await CollectNowAsync(cancellationToken).ConfigureAwait(false);
         }, cancellationToken);
         await Task.WhenAll(first,
             StreamAsync(Venues.Okx, CryptoSymbolsAsync, cancellationToken),
