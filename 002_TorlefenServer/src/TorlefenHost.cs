@@ -1,6 +1,7 @@
 using Torlefen.Access;
 using Torlefen.Backtest;
 using Torlefen.Core;
+using Torlefen.Data;
 using Torlefen.Db;
 using Torlefen.Demo;
 using Torlefen.Diagnostics;
@@ -33,6 +34,7 @@ internal sealed partial class TorlefenHost : BackgroundService
     private Task _journaling = Task.CompletedTask;
     private Task _sending = Task.CompletedTask;
     private Task _researching = Task.CompletedTask;
+    private Task _collecting = Task.CompletedTask;
 
     public TorlefenHost(ServerOptions options, StartupConfig config, IReadOnlyDictionary<string, string?> environment,
         IClock clock, EventBus bus, ILogger<TorlefenHost> logger, ServerOverrides? overrides)
@@ -306,9 +308,20 @@ internal sealed partial class TorlefenHost : BackgroundService
         var lab = IsDemo ? null : new Laboratory(db, Clock, Config.Data.Research, _logger);
         if (lab is not null) _researching = Task.Run(() => lab.RunAsync(engine.Token), CancellationToken.None);
 
+        // The demo shows its seeded data and collects nothing.
+        var market = IsDemo || _overrides?.MarketData == false ? null
+            : new MarketDataService(db, Clock, _bus, settings, secrets, _overrides?.MarketHttp, null, null,
+                Config.Data.Research, _logger, _overrides?.MarketSockets);
+        if (market is not null)
+        {
+            foreach (var job in market.Jobs())
+                await journal.AddAsync(scheduler, job, cancellationToken).ConfigureAwait(false);
+            _collecting = Task.Run(() => market.RunAsync(engine.Token), CancellationToken.None);
+        }
+
         _engine = engine;
         _scheduling = Task.Run(() => scheduler.RunAsync(engine.Token), CancellationToken.None);
-        Services = new AppServices(db, settings, secrets, access, backups, scheduler, Lab: lab, Telegram: telegram);
+        Services = new AppServices(db, settings, secrets, access, backups, scheduler, market, Lab: lab, Telegram: telegram);
     }
 
     /// <summary>Stops the scheduler and the loops, and lets the services go; the database stays.</summary>
@@ -317,7 +330,7 @@ internal sealed partial class TorlefenHost : BackgroundService
         Services = null;
         if (Interlocked.Exchange(ref _engine, null) is not { } engine) return;
         await engine.CancelAsync().ConfigureAwait(false);
-        foreach (var task in new[] { _scheduling, _journaling, _sending, _researching })
+        foreach (var task in new[] { _scheduling, _journaling, _sending, _researching, _collecting })
         {
             try { await task.ConfigureAwait(false); }
             catch (OperationCanceledException) { }

@@ -131,6 +131,8 @@ public sealed partial class ServerStartTests : IDisposable
                     Environment = environment,
                     PasswordIterations = 1000,
                     DatabaseCheckInterval = TimeSpan.FromMilliseconds(200),
+                    // The start is what is tested here, not the collection of market data.
+                    MarketData = false,
                 });
             await app.StartAsync();
             var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = true })
