@@ -50,10 +50,12 @@ public sealed partial class MarketDataService
     private volatile bool _live;
 
     public MarketDataService(Database db, IClock clock, EventBus bus, SettingsStore settings, SecretStore secrets,
-        HttpClient http, OkxOptions? okx, AlpacaOptions? alpaca, string researchRoot, ILogger logger,
+        HttpMessageHandler? handler, OkxOptions? okx, AlpacaOptions? alpaca, string researchRoot, ILogger logger,
         Func<IWebSocketTransport>? sockets = null)
     {
         ArgumentNullException.ThrowIfNull(secrets);
+        // A handler given stays its owner's; the calls travel on it as they would on the network.
+        var http = handler is null ? new HttpClient() : new HttpClient(handler, disposeHandler: false);
         _db = db;
         _clock = clock;
         _bus = bus;
@@ -119,8 +121,8 @@ public sealed partial class MarketDataService
     }
 
     /// <summary>
-    /// The live streams, reconnected until cancelled. A first start with an empty catalog
-    /// collects the instruments and the history alongside.
+    /// The live streams, reconnected until cancelled. Alongside them the history is brought up to
+    /// date at the start, after the instruments when the catalog is still empty.
     /// </summary>
     public async Task RunAsync(CancellationToken cancellationToken)
     {
@@ -129,8 +131,7 @@ public sealed partial class MarketDataService
         {
             if ((await _catalog.ListAsync(Venues.Okx, cancellationToken).ConfigureAwait(false)).Count == 0)
                 await InstrumentsAsync(cancellationToken).ConfigureAwait(false);
-            if (LastHistoryRun is null)
-                await CollectNowAsync(cancellationToken).ConfigureAwait(false);
+            await CollectNowAsync(cancellationToken).ConfigureAwait(false);
         }, cancellationToken);
         await Task.WhenAll(first,
             StreamAsync(Venues.Okx, CryptoSymbolsAsync, cancellationToken),
@@ -175,6 +176,7 @@ public sealed partial class MarketDataService
                 // Yesterday is the last day whose candle has closed.
                 var last = today.AddDays(-1);
                 var stored = 0;
+                var spreads = new Dictionary<Guid, double?>();
                 var instruments = (await _catalog.ListAsync(Venues.Okx, cancellationToken).ConfigureAwait(false))
                     .Where(i => i.IsCrypto && i.Spec.QuoteCurrency == "EUR" && !CryptoUniverse.Excluded(i.Spec.BaseCurrency ?? ""));
                 foreach (var instrument in instruments)
@@ -188,11 +190,11 @@ public sealed partial class MarketDataService
                             QualityChecks.EveryDay(from.AddDays(-CheckedDays), last), cancellationToken).ConfigureAwait(false);
                     }
                     // One spread sample a day, stamped at midnight, for the universe's spread measure.
-                    if ((await _okx.FetchQuoteAsync(instrument.Symbol, cancellationToken).ConfigureAwait(false)).SpreadBp is { } bp)
+                    spreads[instrument.Id] = (await _okx.FetchQuoteAsync(instrument.Symbol, cancellationToken).ConfigureAwait(false)).SpreadBp;
+                    if (spreads[instrument.Id] is { } bp)
                         await _universes.AddSpreadAsync(instrument.Id, QualityChecks.Midnight(today), bp, cancellationToken).ConfigureAwait(false);
                 }
-                var members = await _builder.CryptoAsync(today,
-                    async i => (await _okx.FetchQuoteAsync(i.Symbol, cancellationToken).ConfigureAwait(false)).SpreadBp,
+                var members = await _builder.CryptoAsync(today, i => Task.FromResult(spreads.GetValueOrDefault(i.Id)),
                     cancellationToken).ConfigureAwait(false);
                 return $"{stored} barre, universo di {members.Count}";
             }, cancellationToken).ConfigureAwait(false);
