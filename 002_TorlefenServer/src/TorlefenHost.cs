@@ -35,6 +35,8 @@ internal sealed partial class TorlefenHost : BackgroundService
     private Task _sending = Task.CompletedTask;
     private Task _researching = Task.CompletedTask;
     private Task _collecting = Task.CompletedTask;
+    private Task _streaming = Task.CompletedTask;
+    private TradingService? _trading;
 
     public TorlefenHost(ServerOptions options, StartupConfig config, IReadOnlyDictionary<string, string?> environment,
         IClock clock, EventBus bus, ILogger<TorlefenHost> logger, ServerOverrides? overrides)
@@ -266,7 +268,7 @@ internal sealed partial class TorlefenHost : BackgroundService
         }
 
         await Beat("servizi").ConfigureAwait(false);
-        await StartEngineAsync(db, secrets, access, backups, cancellationToken).ConfigureAwait(false);
+        await StartEngineAsync(db, secrets, access, backups, identity, cancellationToken).ConfigureAwait(false);
         // The guard alerts through the owner's Telegram while the engine is down.
         if (Guard is not null && Services?.Telegram is { } telegram
             && await telegram.ReadAsync(cancellationToken).ConfigureAwait(false) is { } chat)
@@ -277,7 +279,7 @@ internal sealed partial class TorlefenHost : BackgroundService
 
     /// <summary>Builds the services, registers their jobs and starts the scheduler.</summary>
     private async Task StartEngineAsync(Database db, SecretStore secrets, AccessStore access, Backups backups,
-        CancellationToken cancellationToken)
+        IdentityCheck identity, CancellationToken cancellationToken)
     {
         var settings = new SettingsStore(db, Clock, _bus);
         var scheduler = new Scheduler(Clock, _bus);
@@ -319,9 +321,25 @@ internal sealed partial class TorlefenHost : BackgroundService
             _collecting = Task.Run(() => market.RunAsync(engine.Token), CancellationToken.None);
         }
 
+        // Trading prices its orders with the market data's quotes, so it runs only beside them.
+        var trading = market is null || _overrides?.Trading == false ? null
+            : new TradingService(db, Clock, settings, secrets, market.Quotes, market.UsCalendar, market.CollectNowAsync,
+                TradingConsent.From(Config),
+                _overrides?.MarketHttp is { } handler ? new HttpClient(handler, disposeHandler: false) : new HttpClient(),
+                ClientOrderIds.InstallationCode(identity.File.InstallationId), new GuardPaths(Config.Data.Root).StopFile,
+                (password, code, ct) => access.ReauthenticateAsync(password, code, ct), _logger, _overrides?.MarketSockets);
+        if (trading is not null)
+        {
+            _trading = trading;
+            await trading.StartAsync(cancellationToken).ConfigureAwait(false);
+            foreach (var job in trading.Jobs())
+                await journal.AddAsync(scheduler, job, cancellationToken).ConfigureAwait(false);
+            _streaming = Task.Run(() => trading.RunAsync(engine.Token), CancellationToken.None);
+        }
+
         _engine = engine;
         _scheduling = Task.Run(() => scheduler.RunAsync(engine.Token), CancellationToken.None);
-        Services = new AppServices(db, settings, secrets, access, backups, scheduler, market, Lab: lab, Telegram: telegram);
+        Services = new AppServices(db, settings, secrets, access, backups, scheduler, market, trading, lab, telegram);
     }
 
     /// <summary>Stops the scheduler and the loops, and lets the services go; the database stays.</summary>
@@ -330,12 +348,13 @@ internal sealed partial class TorlefenHost : BackgroundService
         Services = null;
         if (Interlocked.Exchange(ref _engine, null) is not { } engine) return;
         await engine.CancelAsync().ConfigureAwait(false);
-        foreach (var task in new[] { _scheduling, _journaling, _sending, _researching, _collecting })
+        foreach (var task in new[] { _scheduling, _journaling, _sending, _researching, _collecting, _streaming })
         {
             try { await task.ConfigureAwait(false); }
             catch (OperationCanceledException) { }
             catch (Exception ex) { LogStopFailed(_logger, ex); }
         }
+        Interlocked.Exchange(ref _trading, null)?.Dispose();
         engine.Dispose();
     }
 
