@@ -148,7 +148,9 @@ internal sealed class ShellData
             Bot: bot,
             BotLabel: label,
             BotShort: detail,
-            RealMoney: false,
+            // Real money is at work while any strategy trades live.
+            RealMoney: services?.Trading is { } trading
+                && await trading.Stages.AnyLiveAsync(cancellationToken: cancellationToken).ConfigureAwait(false),
             Currency: currency,
             Theme: theme,
             Now: Format.LongDateTime(_clock.UtcNow, Zone),
