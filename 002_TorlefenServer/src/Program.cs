@@ -12,6 +12,14 @@ internal static class Program
     {
         switch (args.FirstOrDefault())
         {
+            case "backtest":
+                return await BacktestCommand.RunAsync(args).ConfigureAwait(false);
+            case "data":
+                return await DataCommand.RunAsync(args).ConfigureAwait(false);
+            case "database":
+                return await DatabaseCommand.RunAsync(args).ConfigureAwait(false);
+            case "diagnostics":
+                return await DiagnosticsCommand.RunAsync(args).ConfigureAwait(false);
             case "soak":
                 return await SoakCommand.RunAsync(args).ConfigureAwait(false);
             default:
