@@ -20,6 +20,8 @@ internal static class Program
                 return await DatabaseCommand.RunAsync(args).ConfigureAwait(false);
             case "diagnostics":
                 return await DiagnosticsCommand.RunAsync(args).ConfigureAwait(false);
+            case "guard":
+                return await GuardCommand.RunAsync(args).ConfigureAwait(false);
             case "soak":
                 return await SoakCommand.RunAsync(args).ConfigureAwait(false);
             default:
