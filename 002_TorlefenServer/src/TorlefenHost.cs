@@ -36,6 +36,7 @@ internal sealed partial class TorlefenHost : BackgroundService
     private Task _researching = Task.CompletedTask;
     private Task _collecting = Task.CompletedTask;
     private Task _streaming = Task.CompletedTask;
+    private Task _chatting = Task.CompletedTask;
     private TradingService? _trading;
 
     public TorlefenHost(ServerOptions options, StartupConfig config, IReadOnlyDictionary<string, string?> environment,
@@ -305,6 +306,10 @@ internal sealed partial class TorlefenHost : BackgroundService
         {
             await journal.AddAsync(scheduler, telegram.HeartbeatJob(), cancellationToken).ConfigureAwait(false);
             _sending = Task.Run(() => telegram.Sender.RunAsync(engine.Token), CancellationToken.None);
+            // The chat answers through the desk; the periodic status follows its setting.
+            var stage = new BotStage(telegram, new TelegramDesk(this), db, settings, Clock, _bus, Config.TimeZone, _logger);
+            _chatting = Task.WhenAll(Task.Run(() => stage.RunAsync(engine.Token), CancellationToken.None),
+                stage.FollowStatusAsync((job, ct) => journal.AddAsync(scheduler, job, ct), engine.Token));
         }
 
         var lab = IsDemo ? null : new Laboratory(db, Clock, Config.Data.Research, _logger);
@@ -348,7 +353,7 @@ internal sealed partial class TorlefenHost : BackgroundService
         Services = null;
         if (Interlocked.Exchange(ref _engine, null) is not { } engine) return;
         await engine.CancelAsync().ConfigureAwait(false);
-        foreach (var task in new[] { _scheduling, _journaling, _sending, _researching, _collecting, _streaming })
+        foreach (var task in new[] { _scheduling, _journaling, _sending, _researching, _collecting, _streaming, _chatting })
         {
             try { await task.ConfigureAwait(false); }
             catch (OperationCanceledException) { }
