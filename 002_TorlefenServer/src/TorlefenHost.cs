@@ -31,6 +31,7 @@ internal sealed partial class TorlefenHost : BackgroundService
     private TaskCompletionSource _wake = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private CancellationTokenSource? _engine;
     private Task _scheduling = Task.CompletedTask;
+    private DateTimeOffset? _beaten;
     private Task _journaling = Task.CompletedTask;
     private Task _sending = Task.CompletedTask;
     private Task _researching = Task.CompletedTask;
@@ -270,10 +271,15 @@ internal sealed partial class TorlefenHost : BackgroundService
 
         await Beat("servizi").ConfigureAwait(false);
         await StartEngineAsync(db, secrets, access, backups, identity, cancellationToken).ConfigureAwait(false);
-        // The guard alerts through the owner's Telegram while the engine is down.
-        if (Guard is not null && Services?.Telegram is { } telegram
-            && await telegram.ReadAsync(cancellationToken).ConfigureAwait(false) is { } chat)
-            await Guard.KeysAsync([new GuardKeys("telegram", null, [chat.Token, chat.ChatId])]).ConfigureAwait(false);
+        // While the engine is down the guard repairs the demo accounts on their keys and alerts
+        // through the owner's Telegram: one message, since each replaces the keys the guard holds.
+        if (Guard is not null)
+        {
+            List<GuardKeys> keys = [.. Services?.Trading?.Keys ?? []];
+            if (Services?.Telegram is { } telegram && await telegram.ReadAsync(cancellationToken).ConfigureAwait(false) is { } chat)
+                keys.Add(new GuardKeys("telegram", null, [chat.Token, chat.ChatId]));
+            await Guard.KeysAsync(keys).ConfigureAwait(false);
+        }
         SetStatus(HostMode.Ready, null);
         LogReady(_logger, Config.Db?.Describe() ?? "-");
     }
@@ -317,7 +323,7 @@ internal sealed partial class TorlefenHost : BackgroundService
 
         // The demo shows its seeded data and collects nothing.
         var market = IsDemo || _overrides?.MarketData == false ? null
-            : new MarketDataService(db, Clock, _bus, settings, secrets, _overrides?.MarketHttp, null, null,
+            : new MarketDataService(db, Clock, _bus, settings, secrets, _overrides?.MarketHttp, GuardDrill.DrillOkx(_environment), null,
                 Config.Data.Research, _logger, _overrides?.MarketSockets);
         if (market is not null)
         {
@@ -332,7 +338,11 @@ internal sealed partial class TorlefenHost : BackgroundService
                 TradingConsent.From(Config),
                 _overrides?.MarketHttp is { } handler ? new HttpClient(handler, disposeHandler: false) : new HttpClient(),
                 ClientOrderIds.InstallationCode(identity.File.InstallationId), new GuardPaths(Config.Data.Root).StopFile,
-                (password, code, ct) => access.ReauthenticateAsync(password, code, ct), _logger, _overrides?.MarketSockets);
+                (password, code, ct) => access.ReauthenticateAsync(password, code, ct), _logger, _overrides?.MarketSockets)
+            {
+                Guard = new GuardPaths(Config.Data.Root),
+                Fault = this.Guard is null ? null : _environment.GetValueOrDefault("TORLEFEN_FAULT"),
+            };
         if (trading is not null)
         {
             _trading = trading;
@@ -407,6 +417,12 @@ internal sealed partial class TorlefenHost : BackgroundService
     private Task Beat(string? step = null)
     {
         if (Guard is not { } guard) return Task.CompletedTask;
+        // While ready the beat is the scheduler's: a job that hangs stops it, and the guard hears the silence.
+        if (Status.Mode == HostMode.Ready)
+        {
+            if (Services?.Scheduler.LastBeatUtc is not { } scan || scan == _beaten) return Task.CompletedTask;
+            _beaten = scan;
+        }
         var stage = Status.Mode switch
         {
             HostMode.Ready => GuardStages.Running,

@@ -6,6 +6,7 @@ using Torlefen.Brokers;
 using Torlefen.Core;
 using Torlefen.Data;
 using Torlefen.Db;
+using Torlefen.Supervision;
 
 namespace Torlefen.Trading;
 
@@ -99,6 +100,15 @@ public sealed partial class TradingService : IDisposable
     /// <summary>True once <see cref="StartAsync"/> has built the accounts.</summary>
     public bool IsStarted { get; private set; }
 
+    /// <summary>The guard's files: the state it repairs from, written each round, and its notes, read at the start.</summary>
+    public GuardPaths? Guard { get; init; }
+
+    /// <summary>The drill's fault (<c>TORLEFEN_FAULT</c>): <c>hang-mid-sale</c> hangs once a step of an exit sale is sent.</summary>
+    public string? Fault { get; init; }
+
+    /// <summary>The demo keys the brokers were built on, for the guard.</summary>
+    public IReadOnlyList<GuardKeys> Keys { get; private set; } = [];
+
     public OrderManager? ManagerOf(Guid accountId) => _managers.GetValueOrDefault(accountId);
 
     /// <summary>The keys of a broker's demo account: secret name and label, in the order the broker takes them.</summary>
@@ -149,6 +159,7 @@ public sealed partial class TradingService : IDisposable
                 keys[broker] = values;
         }
 
+        Keys = [.. keys.Select(k => new GuardKeys(k.Key, TradingEnvironments.Demo, k.Value))];
         var accounts = await AccountSetup.EnsureAsync(_db, _clock, keys.ContainsKey("alpaca"), keys.ContainsKey("okx"), cancellationToken)
             .ConfigureAwait(false);
         await RefreshSpecsAsync(cancellationToken).ConfigureAwait(false);
@@ -175,6 +186,7 @@ public sealed partial class TradingService : IDisposable
                 ConfirmPrice = _quotes.ConfirmAsync,
                 MarketOpen = (instrument, _) => Task.FromResult(instrument.IsCrypto || SessionNow() is not null),
                 PendingSplit = PendingSplitAsync,
+                AfterSale = Fault == "hang-mid-sale" ? ct => Task.Delay(Timeout.Infinite, ct) : null,
             };
         }
 
@@ -183,6 +195,18 @@ public sealed partial class TradingService : IDisposable
             if ((await Stages.GetAsync(strategy, cancellationToken).ConfigureAwait(false))?.Qualification is null
                 && BacktestOutcomes.Find(strategy) is { } qualification)
                 await Stages.ApplyQualificationAsync(strategy, qualification, cancellationToken).ConfigureAwait(false);
+
+        // What the guard did while the engine was down goes into the diary, and its stops into the books.
+        if (Guard is not null)
+            foreach (var (path, note) in GuardFiles.ReadNotes(Guard))
+            {
+                foreach (var placed in note.Placed)
+                    if (ManagerOf(placed.AccountId) is { } manager)
+                        await manager.AdoptStopAsync(placed, cancellationToken).ConfigureAwait(false);
+                await _db.WriteAsync(s => Diary.WriteAsync(s, _clock, DiaryKinds.System, "guard_intervention",
+                    string.Join(" ", note.Lines), new { note.At, note.Reason }, cancellationToken), cancellationToken).ConfigureAwait(false);
+                File.Delete(path);
+            }
 
         // An account that cannot be resumed now is tried again at the next reconciliation.
         // EachAsync has already logged the failure.
@@ -233,12 +257,27 @@ public sealed partial class TradingService : IDisposable
     {
         if (_clock.UtcNow - _specsAt > TimeSpan.FromMinutes(5))
             await RefreshSpecsAsync(cancellationToken).ConfigureAwait(false);
-        await EachAsync(async m =>
+        try
         {
-            if (m.Broker is PaperBroker paper)
-                await paper.PumpAsync(cancellationToken).ConfigureAwait(false);
-            await m.TickAsync(cancellationToken).ConfigureAwait(false);
-        }).ConfigureAwait(false);
+            await EachAsync(async m =>
+            {
+                if (m.Broker is PaperBroker paper)
+                    await paper.PumpAsync(cancellationToken).ConfigureAwait(false);
+                await m.TickAsync(cancellationToken).ConfigureAwait(false);
+            }).ConfigureAwait(false);
+        }
+        finally
+        {
+            // What the guard repairs from while the engine is down.
+            if (Guard is not null)
+            {
+                var at = _clock.UtcNow;
+                var accounts = new List<GuardAccount>();
+                foreach (var manager in Managers)
+                    accounts.Add(await manager.GuardAccountAsync(cancellationToken).ConfigureAwait(false));
+                GuardFiles.WriteState(Guard, new GuardState(at, _installation, accounts));
+            }
+        }
     }
 
     private Task ReconcileAsync(CancellationToken cancellationToken) => EachAsync(async m =>
