@@ -93,13 +93,17 @@ public sealed class MarketDataServiceTests : IAsyncLifetime
         using var stop = new CancellationTokenSource(TimeSpan.FromMinutes(1));
         var running = market.RunAsync(stop.Token);
         await UntilAsync(() => Task.FromResult(market.Freshness.IsFresh(btc.Id) && market.LiveConnected), stop.Token);
-        // The next minute closes the bar that was forming.
-        clock.Advance(TimeSpan.FromMinutes(1));
-        await UntilAsync(async () => (await new BarStore(_db, clock).LastMinuteAsync(btc.Id, default)) == Start, stop.Token);
+        // The next minute closes the bar that was forming, once the candle socket has seen it form.
+        await UntilAsync(async () =>
+        {
+            clock.Advance(TimeSpan.FromMinutes(1));
+            await Task.Delay(1500, stop.Token);
+            return await new BarStore(_db, clock).LastMinuteAsync(btc.Id, default) is { } last && last >= Start;
+        }, stop.Token);
         Assert.True((await market.Quotes.GetAsync("BTC-EUR", default))!.Bid > 0);
 
         await stop.CancelAsync();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running.WaitAsync(TimeSpan.FromSeconds(30)));
     }
 
     private async Task<MarketDataService> ServiceAsync(IClock clock, InProcessStandIn standIn, bool keys)
