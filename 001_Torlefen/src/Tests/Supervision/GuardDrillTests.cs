@@ -2,6 +2,9 @@ using Torlefen.Supervision;
 
 namespace Torlefen.Tests.Supervision;
 
+/// <summary>The drill times the engine's silence: it runs alone, after the other tests, so their load does not stretch it.</summary>
+[CollectionDefinition(nameof(GuardDrillTests), DisableParallelization = true)]
+[Collection(nameof(GuardDrillTests))]
 public sealed class GuardDrillTests
 {
     /// <summary>
