@@ -321,8 +321,8 @@ internal sealed partial class TorlefenHost : BackgroundService
         var lab = IsDemo ? null : new Laboratory(db, Clock, Config.Data.Research, _logger);
         if (lab is not null) _researching = Task.Run(() => lab.RunAsync(engine.Token), CancellationToken.None);
 
-        // The demo shows its seeded data and collects nothing.
-        var market = IsDemo || _overrides?.MarketData == false ? null
+        // The demo shows its seeded data and collects nothing; TORLEFEN_MARKET_DATA=0 switches collection off.
+        var market = IsDemo || _overrides?.MarketData == false || _environment.GetValueOrDefault("TORLEFEN_MARKET_DATA") == "0" ? null
             : new MarketDataService(db, Clock, _bus, settings, secrets, _overrides?.MarketHttp, GuardDrill.DrillOkx(_environment), null,
                 Config.Data.Research, _logger, _overrides?.MarketSockets);
         if (market is not null)
