@@ -253,6 +253,11 @@ public sealed partial class Scheduler
             missed = [.. _missed];
             _missed.Clear();
 
+            // A schedule that had no slot when it was added (a market calendar still empty on a
+            // first start) is asked again on each pass, so it starts once the calendar is filled.
+            foreach (var (name, entry) in _jobs.Where(j => j.Value.Next is null).ToList())
+                _jobs[name] = (entry.Job, entry.Job.Schedule.NextAfter(now));
+
             due = _jobs.Values
                 .Where(j => j.Next is not null && j.Next <= now)
                 .Select(j => (j.Job, Due: j.Next!.Value))
