@@ -17,23 +17,24 @@ public sealed class OverviewPagesTests(SignedInServer server) : IClassFixture<Si
         var trading = services.Trading!;
         var okx = trading.Managers.Single(m => m.Account.Broker == "okx").Account.AccountId;
         var clock = server.Host.Clock;
-        var btc = await new InstrumentCatalog(services.Db, clock).EnsureAsync(
-            new InstrumentSpec("okx", "BTC-EUR", "Bitcoin", "crypto", "EUR"), _ct);
+        // A coin no market quotes, so that no mark of the engine moves the price written here.
+        var coin = await new InstrumentCatalog(services.Db, clock).EnsureAsync(
+            new InstrumentSpec("okx", "TLF-EUR", "Prova", "crypto", "EUR"), _ct);
         await trading.Ledger.RecordCapitalAsync(okx, "crypto_trend", 10_000m, "EUR", null, _ct);
         // One round trip closed at a gain, then a position still open.
         var now = clock.UtcNow;
         foreach (var (id, side, quantity, price) in new[] { ("e1", OrderSide.Buy, 0.1m, 50_000m), ("e2", OrderSide.Sell, 0.1m, 51_000m), ("e3", OrderSide.Buy, 0.05m, 51_000m) })
-            await trading.Ledger.RecordFillAsync(new LedgerFill(okx, btc.Id, "crypto_trend", id, side, quantity, price, 0m, "EUR", now), _ct);
-        await trading.Ledger.MarkAsync(btc.Id, 52_000m, _ct);
+            await trading.Ledger.RecordFillAsync(new LedgerFill(okx, coin.Id, "crypto_trend", id, side, quantity, price, 0m, "EUR", now), _ct);
+        await trading.Ledger.MarkAsync(coin.Id, 52_000m, _ct);
         await new EquityBook(services.Db, clock, trading.Ledger, new FxStore(services.Db, clock)).TakeAsync(_ct);
 
         var overview = await server.PageAsync("/");
         Assert.Contains("10.150,00", overview);
         Assert.Contains("Prossime mosse", overview);
         Assert.Contains("Chiusura giornaliera crypto", overview);
-        Assert.Contains("BTC-EUR;BTC/EUR;okx;crypto_trend;0,05;51000;52000;EUR;2600;50;",
+        Assert.Contains("TLF-EUR;Prova;okx;crypto_trend;0,05;51000;52000;EUR;2600;50;",
             await server.PageAsync("/api/conti/posizioni.csv"));
-        Assert.Contains(";BTC-EUR;BTC/EUR;crypto_trend;OKX simulatore;0,1;50000;51000;EUR;100;100;0;",
+        Assert.Contains(";TLF-EUR;Prova;crypto_trend;OKX simulatore;0,1;50000;51000;EUR;100;100;0;",
             await server.PageAsync("/api/operazioni.csv"));
     }
 

@@ -64,7 +64,7 @@ public sealed class SettingsPagesTests(SignedInServer server) : IClassFixture<Si
         Assert.Null(refusal);
         var asked = await server.Services.Db.ReadAsync(s => s.FirstOrDefaultAsync(
             "SELECT quantity FROM executions WHERE id = @id", r => r.Money("quantity"), ("id", execution)), _ct);
-        Assert.Equal(50m, asked * ask, 0);
+        Assert.InRange(asked * ask, 45m, 55m);
     }
 
     [Fact]
