@@ -428,6 +428,9 @@ public class Impostazioni : LoadedComponent
                 builder.AddAttribute(143, "value", setup.Entrusted is { } current ? Format.Quantity(current.AmountEur) : "");
                 builder.AddAttribute(144, "required");
                 builder.CloseElement();
+                // With real money in play a raise is confirmed as for the limits (Forms.RaiseRefusalAsync).
+                if (_anyLive)
+                    builder.AddMarkupContent(145, "<label>Per alzarlo scrivi: <code>confermo più rischio con soldi veri</code><input name=\"frase\" autocomplete=\"off\"></label><label>Password<input name=\"password\" type=\"password\" autocomplete=\"current-password\"></label><label>Codice a sei cifre (se attivo)<input name=\"codice\" inputmode=\"numeric\" autocomplete=\"one-time-code\"></label>");
                 builder.AddMarkupContent(145, "\r\n                ");
                 builder.AddMarkupContent(146, "<button class=\"btn btn-small\" type=\"submit\">Salva</button>");
                 builder.CloseElement();
