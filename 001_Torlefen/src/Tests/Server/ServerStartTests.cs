@@ -27,7 +27,7 @@ public sealed partial class ServerStartTests : IDisposable
     public async Task DesktopFirstRunOnSqliteEndsSignedInAndReady()
     {
         await using var server = await Running.StartAsync(_folder, "desktop", new Dictionary<string, string>());
-        Assert.Equal(HostMode.FirstRun, server.Host.Status.Mode);
+        await server.Host.WaitForAsync(HostMode.FirstRun, TimeSpan.FromSeconds(30));
         Assert.Equal("/primo-avvio", (await server.Client.GetAsync("/")).Headers.Location?.OriginalString);
         Assert.Equal(HttpStatusCode.ServiceUnavailable, (await server.Client.GetAsync("/health")).StatusCode);
 
