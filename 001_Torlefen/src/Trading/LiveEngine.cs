@@ -42,9 +42,7 @@ public sealed partial class LiveEngine : IDisposable
     private readonly Ledger _ledger;
     private readonly StageBook _stages;
     private readonly InstrumentCatalog _catalog;
-    private readonly BarStore _bars;
     private readonly UniverseStore _universes;
-    private readonly CorporateActionStore _actions;
     private readonly StoredHistory _history;
     private readonly Func<Guid, OrderManager?> _managers;
     private readonly Func<string, CancellationToken, Task<Quote>> _quotes;
@@ -87,9 +85,7 @@ public sealed partial class LiveEngine : IDisposable
         Options = options ?? new LiveEngineOptions();
         _logger = logger ?? NullLogger.Instance;
         _catalog = new InstrumentCatalog(db, clock);
-        _bars = new BarStore(db, clock);
         _universes = new UniverseStore(db, clock);
-        _actions = new CorporateActionStore(db, clock);
         _history = new StoredHistory(db, clock);
     }
 
