@@ -38,7 +38,7 @@ internal static class BacktestCommand
             await writer.WriteLineAsync($"Opzioni di avvio: {problem}").ConfigureAwait(false);
             return 2;
         }
-        environment ??= ServerOptions.ProcessEnvironment();
+        environment ??= ServerApp.ReadEnvironment();
         var config = ServerOptions.Parse([.. options], environment).LoadConfig(environment);
         string? taken = Option(options, "--to");
         DateOnly lastDay;

@@ -39,7 +39,7 @@ internal static class DataCommand
             await (output ?? Console.Out).WriteLineAsync(Usage).ConfigureAwait(false);
             return 2;
         }
-        environment ??= ServerOptions.ProcessEnvironment();
+        environment ??= ServerApp.ReadEnvironment();
         var config = ServerOptions.Parse([.. options], environment).LoadConfig(environment);
         var clock = new SystemClock();
         if (kind == "report") return await ReportAsync(config, clock, options, output ?? Console.Out).ConfigureAwait(false);

@@ -21,7 +21,7 @@ internal static class DatabaseCommand
         // The loader collects its problems in config.Problems. The check path needs only the
         // database key and never tests IsComplete, while size requires a complete configuration
         // below.
-        environment ??= ServerOptions.ProcessEnvironment();
+        environment ??= ServerApp.ReadEnvironment();
         var config = ServerOptions.Parse(args, environment).LoadConfig(environment);
         var clock = new SystemClock();
 

@@ -59,7 +59,7 @@ internal static class DiagnosticsCommand
         var variables = environment is null
             ? DiagnosticsExport.ProcessEnvironment()
             : environment.Where(e => e.Value is not null).ToDictionary(e => e.Key, e => e.Value!, StringComparer.Ordinal);
-        environment ??= ServerOptions.ProcessEnvironment();
+        environment ??= ServerApp.ReadEnvironment();
         var config = ServerOptions.Parse(args, environment).LoadConfig(environment);
         if (!config.IsComplete)
         {

@@ -48,7 +48,7 @@ internal static class GuardCommand
         if (drill)
             return await GuardDrill.RunAsync(GuardLaunch.Server(), writer, shutdown.Token).ConfigureAwait(false);
 
-        environment ??= ServerOptions.ProcessEnvironment();
+        environment ??= ServerApp.ReadEnvironment();
         var config = ServerOptions.Parse(common, environment).LoadConfig(environment);
         var clock = new SystemClock();
         var logger = new LineLogger(line => writer.WriteLine(line));

@@ -45,7 +45,7 @@ internal static class SoakCommand
             i++;
         }
 
-        environment ??= ServerOptions.ProcessEnvironment();
+        environment ??= ServerApp.ReadEnvironment();
         var config = ServerOptions.Parse(args, environment).LoadConfig(environment);
         if (!config.IsComplete)
         {

@@ -116,7 +116,7 @@ internal static class ServerApp
         return app;
     }
 
-    private static Dictionary<string, string?> ReadEnvironment()
+    internal static Dictionary<string, string?> ReadEnvironment()
     {
         var map = new Dictionary<string, string?>(StringComparer.Ordinal);
         foreach (System.Collections.DictionaryEntry entry in Environment.GetEnvironmentVariables())

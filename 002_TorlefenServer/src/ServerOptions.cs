@@ -60,11 +60,6 @@ internal sealed record ServerOptions(PlatformKind Platform, string? DataDir, boo
         return null;
     }
 
-    /// <summary>The process's environment variables, for the commands run without a given environment.</summary>
-    public static IReadOnlyDictionary<string, string?> ProcessEnvironment() =>
-        Environment.GetEnvironmentVariables().Cast<System.Collections.DictionaryEntry>()
-            .ToDictionary(e => (string)e.Key, e => e.Value as string, StringComparer.Ordinal);
-
     public StartupConfig LoadConfig(IReadOnlyDictionary<string, string?> environment)
     {
         if (Platform == PlatformKind.Docker)
