@@ -109,6 +109,15 @@ internal sealed record TradesView(IReadOnlyList<TradeRow> Rows, int Matching, in
 		}, cancellationToken).ConfigureAwait(false);
 
 		var byKey = decisions.GroupBy(r => r.Group).ToDictionary(g => ClientOrderIds.Key(g.Key), g => g.ToList(), StringComparer.Ordinal);
+		// A planned order goes out under its own key: its execution finds the decision through the planned order.
+		var planned = await services.Db.ReadAsync(s => s.QueryAsync(
+			"SELECT id, decision_id FROM planned_orders WHERE account_id = @a AND instrument_id = @i AND strategy = @s AND created_at >= @f AND created_at <= @t",
+			r => (Id: r.Id("id"), Decision: r.Id("decision_id")),
+			("a", t.Account), ("i", t.Instrument), ("s", t.Strategy), ("f", t.OpenedAt.AddDays(-1)), ("t", t.ClosedAt)), cancellationToken).ConfigureAwait(false);
+		foreach (var p in planned)
+		{
+			if (byKey.TryGetValue(ClientOrderIds.Key(p.Decision), out var rows)) byKey.TryAdd(ClientOrderIds.Key(p.Id), rows);
+		}
 		// With no buy or no sell, the default tuple has a null Key and Reference, so reasons are
 		// empty and the basis-point values are null.
 		var buy = recorded.FirstOrDefault(e => e.Side == "buy");

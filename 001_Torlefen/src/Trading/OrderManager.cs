@@ -188,13 +188,14 @@ public sealed class OrderManager : IDisposable
         // The execution starts with filled 0 and sequence 0, and no order row yet. Step -1 means
         // the next step is 0, the first passive one. With StartAggressive, step is PassiveSteps -
         // 1 (2 by default), so the first order sent is step 3, the crossing limit. The order key
-        // is derived from the decision ID, so every client order ID of this execution shares it.
+        // is derived from the planned order's ID, else the decision ID, so every client order ID of
+        // this execution shares it and two orders of one decision do not.
         await _db.WriteAsync(s => s.ExecuteAsync(
             """
             INSERT INTO executions (id, account_id, instrument_id, strategy, side, purpose, quantity, filled, order_key, sequence, step, stop_level, status, started_at, created_at, updated_at) VALUES (@id, @a, @i, @s, @side, @p, @q, 0, @k, 0, @step, @stop, @st, @now, @now, @now)
             """, cancellationToken,
             ("id", id), ("a", _account.AccountId), ("i", intent.InstrumentId), ("s", intent.Strategy), ("side", Wire.Text(intent.Side)),
-            ("p", Wire.Text(intent.Purpose)), ("q", intent.Quantity), ("k", ClientOrderIds.Key(intent.DecisionId)),
+            ("p", Wire.Text(intent.Purpose)), ("q", intent.Quantity), ("k", ClientOrderIds.Key(intent.PlannedId ?? intent.DecisionId)),
             ("step", intent.StartAggressive ? PassiveSteps - 1 : -1), ("stop", intent.StopLevel), ("st", "working"), ("now", now)),
             cancellationToken).ConfigureAwait(false);
         // The execution is only recorded here. Nothing reaches the broker until a later TickAsync
@@ -231,7 +232,7 @@ public sealed class OrderManager : IDisposable
         }
 
         return await SubmitAsync(new TradeIntent(contract.Instrument.Id, contract.Strategy, contract.Side, quantity,
-            contract.Purpose, contract.DecisionId) { StopLevel = stop }, cancellationToken).ConfigureAwait(false);
+            contract.Purpose, contract.DecisionId) { StopLevel = stop, PlannedId = contract.Id }, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>Whether trading in an instrument of this account can be suspended: shares can, crypto pairs are not.</summary>

@@ -19,6 +19,8 @@ public sealed record TradeIntent(
 {
     public bool StartAggressive { get; init; }
     public decimal? StopLevel { get; init; }
+    /// <summary>The planned order this intent carries out, when there is one: its key, not the decision's, names the orders.</summary>
+    public Guid? PlannedId { get; init; }
 }
 
 public sealed record GateResult(decimal Quantity, string? Refusal, IReadOnlyList<string> Reasons)
