@@ -291,7 +291,7 @@ internal static partial class Endpoints
                 .ConfigureAwait(false);
             // The schedule shows at most the next 20 runs, next to the last recorded outcome of
             // each job.
-            return Results.Json(new { upcoming = services.Scheduler.Upcoming(20), last }, _json);
+            return Results.Json(new { upcoming = services.Upcoming(20), last }, _json);
         });
     }
 

@@ -70,7 +70,7 @@ internal sealed record Overview(
 
         // Moves are picked only from the first 200 scheduled entries, so fewer than five may
         // appear.
-        var upcoming = services.Scheduler.Upcoming(200)
+        var upcoming = services.Upcoming(200)
             .Where(u => u.IsMove).Take(5)
             .ToList();
         var next = upcoming

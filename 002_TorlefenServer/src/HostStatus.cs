@@ -31,4 +31,10 @@ internal sealed record AppServices(
     Torlefen.Data.MarketDataService? MarketData = null,
     Torlefen.Trading.TradingService? Trading = null,
     Torlefen.Backtest.Laboratory? Lab = null,
-    TelegramServices? Telegram = null);
+    TelegramServices? Telegram = null,
+    Torlefen.Core.Scheduler? MarketScheduler = null)
+{
+    /// <summary>The next runs of both schedulers, the engine's and the market data's, soonest first.</summary>
+    public IReadOnlyList<Torlefen.Core.UpcomingRun> Upcoming(int count) =>
+        [.. Scheduler.Upcoming(count).Concat(MarketScheduler?.Upcoming(count) ?? []).OrderBy(u => u.DueUtc).Take(count)];
+}

@@ -233,7 +233,7 @@ internal sealed record SystemView(
 
         // Jobs are picked from the first 200 upcoming only. When most of those are periodic, the
         // list can hold fewer than seven one-off jobs.
-        IReadOnlyList<PlannedJob> jobs = services.Scheduler.Upcoming(200).Where(u => !u.Periodic).Take(7)
+        IReadOnlyList<PlannedJob> jobs = services.Upcoming(200).Where(u => !u.Periodic).Take(7)
             .Select(u => new PlannedJob(JobTime(u.DueUtc, now, zone), u.Description))
             .ToList();
 

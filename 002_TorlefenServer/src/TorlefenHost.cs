@@ -31,6 +31,7 @@ internal sealed partial class TorlefenHost : BackgroundService
     private TaskCompletionSource _wake = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private CancellationTokenSource? _engine;
     private Task _scheduling = Task.CompletedTask;
+    private Task _marketScheduling = Task.CompletedTask;
     private DateTimeOffset? _beaten;
     private Task _journaling = Task.CompletedTask;
     private Task _sending = Task.CompletedTask;
@@ -290,6 +291,9 @@ internal sealed partial class TorlefenHost : BackgroundService
     {
         var settings = new SettingsStore(db, Clock, _bus);
         var scheduler = new Scheduler(Clock, _bus);
+        // The market data jobs run on a scheduler of their own: a long download holds up neither
+        // the orders, risk and heartbeat nor the beat the guard listens to.
+        var marketScheduler = new Scheduler(Clock, _bus);
         var telegram = IsDemo ? null : new TelegramServices(db, secrets, Clock, Config, _overrides?.TelegramHttp, _logger);
         var engine = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         var journal = new JobJournal(db, Clock, _bus, _logger);
@@ -328,7 +332,7 @@ internal sealed partial class TorlefenHost : BackgroundService
         if (market is not null)
         {
             foreach (var job in market.Jobs())
-                await journal.AddAsync(scheduler, job, cancellationToken).ConfigureAwait(false);
+                await journal.AddAsync(marketScheduler, job, cancellationToken).ConfigureAwait(false);
             _collecting = Task.Run(() => market.RunAsync(engine.Token), CancellationToken.None);
         }
 
@@ -354,7 +358,9 @@ internal sealed partial class TorlefenHost : BackgroundService
 
         _engine = engine;
         _scheduling = Task.Run(() => scheduler.RunAsync(engine.Token), CancellationToken.None);
-        Services = new AppServices(db, settings, secrets, access, backups, scheduler, market, trading, lab, telegram);
+        if (market is not null) _marketScheduling = Task.Run(() => marketScheduler.RunAsync(engine.Token), CancellationToken.None);
+        Services = new AppServices(db, settings, secrets, access, backups, scheduler, market, trading, lab, telegram,
+            market is null ? null : marketScheduler);
     }
 
     /// <summary>Stops the scheduler and the loops, and lets the services go; the database stays.</summary>
@@ -363,7 +369,7 @@ internal sealed partial class TorlefenHost : BackgroundService
         Services = null;
         if (Interlocked.Exchange(ref _engine, null) is not { } engine) return;
         await engine.CancelAsync().ConfigureAwait(false);
-        foreach (var task in new[] { _scheduling, _journaling, _sending, _researching, _collecting, _streaming, _chatting })
+        foreach (var task in new[] { _scheduling, _marketScheduling, _journaling, _sending, _researching, _collecting, _streaming, _chatting })
         {
             try { await task.ConfigureAwait(false); }
             catch (OperationCanceledException) { }

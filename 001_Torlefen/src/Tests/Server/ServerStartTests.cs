@@ -1,8 +1,11 @@
 using System.Net;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using Torlefen.Core;
 using Torlefen.Server;
+using Torlefen.Stubs;
 
 namespace Torlefen.Tests.Server;
 
@@ -108,6 +111,70 @@ public sealed partial class ServerStartTests : IDisposable
         Assert.Equal("/", chosen.Headers.Location?.OriginalString);
         Assert.Equal(HostMode.Ready, server.Host.Status.Mode);
         Assert.Single(Directory.GetFiles(_folder, "installation.json.precedente-*"));
+    }
+
+    [Fact]
+    public async Task AMarketDataDownloadHeldUpDoesNotHoldUpTheEnginesJobsNorItsBeat()
+    {
+        var clock = new ManualClock(new DateTimeOffset(2026, 12, 15, 2, 59, 0, TimeSpan.Zero));
+        await using var stand = StandIn.Start(() => clock.UtcNow);
+        var archive = new HeldArchive(stand.Handler);
+        // Trading stays off: its first decision would wait for the start's history, paced on this clock.
+        var app = ServerApp.Build(["--platform", "docker", "--data-dir", _folder, "--urls", "http://127.0.0.1:0"],
+            new ServerOverrides
+            {
+                Environment = Docker(), Clock = clock, PasswordIterations = 1000,
+                MarketHttp = archive, MarketSockets = stand.Sockets, Trading = false,
+            });
+        await app.StartAsync();
+        try
+        {
+            var host = app.Services.GetRequiredService<TorlefenHost>();
+            await host.WaitForAsync(HostMode.Ready, TimeSpan.FromSeconds(30));
+            var db = host.Services!.Db;
+
+            // At 03:00 the research archives start downloading, and the archive does not answer.
+            clock.Set(clock.UtcNow.AddMinutes(1));
+            await archive.Asked.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            for (var minute = 0; minute < 3; minute++)
+            {
+                clock.Advance(TimeSpan.FromMinutes(1));
+                var deadline = DateTime.UtcNow.AddSeconds(20);
+                while (await db.ReadAsync(s => s.CountAsync("SELECT COUNT(*) FROM job_runs WHERE job = 'segnale-di-vita' AND due_at = @d",
+                    ("d", clock.UtcNow))) == 0 || host.LastCheckUtc != clock.UtcNow)
+                {
+                    Assert.True(DateTime.UtcNow < deadline, "the engine's jobs stopped behind the download");
+                    await Task.Delay(50);
+                }
+            }
+            Assert.Contains(host.Services.Upcoming(50), u => u.Name == "dati-storico");
+            Assert.Equal(0, await db.ReadAsync(s => s.CountAsync("SELECT COUNT(*) FROM job_runs WHERE job = 'dati-ricerca'")));
+        }
+        finally
+        {
+            archive.Release.TrySetResult();
+            await app.StopAsync();
+            await app.DisposeAsync();
+            SqliteConnection.ClearAllPools();
+        }
+    }
+
+    /// <summary>The stand-in's answers, but the Binance archive holds every request until released.</summary>
+    private sealed class HeldArchive(HttpMessageHandler inner) : DelegatingHandler(inner)
+    {
+        public TaskCompletionSource Asked { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public TaskCompletionSource Release { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (request.RequestUri?.Host == "data.binance.vision")
+            {
+                Asked.TrySetResult();
+                await Release.Task.WaitAsync(cancellationToken);
+            }
+            return await base.SendAsync(request, cancellationToken);
+        }
     }
 
     public void Dispose()
