@@ -312,6 +312,11 @@ internal sealed partial class TorlefenHost : BackgroundService
         }
         await sampler.TakeAsync(SampleKinds.Start, cancellationToken).ConfigureAwait(false);
         await journal.AddAsync(scheduler, sampler.Job(), cancellationToken).ConfigureAwait(false);
+        // The nightly copy, at 03:30 of the owner's time zone as the settings page says.
+        if (!IsDemo)
+            await journal.AddAsync(scheduler, new ScheduledJob("copia-notturna", "Copia di sicurezza della notte",
+                Schedule.Daily(new TimeOnly(3, 30), Config.TimeZone), ct => backups.TakeAsync(db, "notte", ct))
+            { CatchUpWithin = TimeSpan.FromDays(1) }, cancellationToken).ConfigureAwait(false);
         if (telegram is not null)
         {
             await journal.AddAsync(scheduler, telegram.HeartbeatJob(), cancellationToken).ConfigureAwait(false);
@@ -336,8 +341,9 @@ internal sealed partial class TorlefenHost : BackgroundService
             _collecting = Task.Run(() => market.RunAsync(engine.Token), CancellationToken.None);
         }
 
-        // Trading prices its orders with the market data's quotes, so it runs only beside them.
-        var trading = market is null || _overrides?.Trading == false ? null
+        // Trading prices its orders with the market data's quotes, so it runs only beside them;
+        // TORLEFEN_TRADING=0 switches it off.
+        var trading = market is null || _overrides?.Trading == false || _environment.GetValueOrDefault("TORLEFEN_TRADING") == "0" ? null
             : new TradingService(db, Clock, settings, secrets, market.Quotes, market.UsCalendar, market.CollectNowAsync,
                 TradingConsent.From(Config),
                 _overrides?.MarketHttp is { } handler ? new HttpClient(handler, disposeHandler: false) : new HttpClient(),

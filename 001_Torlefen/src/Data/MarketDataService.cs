@@ -122,14 +122,17 @@ public sealed partial class MarketDataService
 
     /// <summary>
     /// The live streams, reconnected until cancelled. Alongside them the history is brought up to
-    /// date at the start, after the instruments when the catalog is still empty.
+    /// date at the start, after the instruments when a venue's catalog is still empty.
     /// </summary>
     public async Task RunAsync(CancellationToken cancellationToken)
     {
         await UsCalendar.LoadAsync(cancellationToken).ConfigureAwait(false);
         var first = Task.Run(async () =>
         {
-            if ((await _catalog.ListAsync(Venues.Okx, cancellationToken).ConfigureAwait(false)).Count == 0)
+            // Alpaca's catalog counts once its keys exist: saved after a first start, they restart this service.
+            if ((await _catalog.ListAsync(Venues.Okx, cancellationToken).ConfigureAwait(false)).Count == 0
+                || ((await _catalog.ListAsync(Venues.Alpaca, cancellationToken).ConfigureAwait(false)).Count == 0
+                    && await AlpacaAsync(null, cancellationToken).ConfigureAwait(false) is not null))
                 await InstrumentsAsync(cancellationToken).ConfigureAwait(false);
             await CollectNowAsync(cancellationToken).ConfigureAwait(false);
         }, cancellationToken);

@@ -106,6 +106,24 @@ public sealed class MarketDataServiceTests : IAsyncLifetime
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running.WaitAsync(TimeSpan.FromSeconds(30)));
     }
 
+    [Fact]
+    public async Task Le_chiavi_di_Alpaca_salvate_dopo_il_primo_avvio_riempiono_il_suo_elenco_al_riavvio()
+    {
+        var clock = new ManualClock(Start);
+        await using var standIn = StandIn.Start(() => clock.UtcNow);
+        await RunAsync(await ServiceAsync(clock, standIn, keys: false), "dati-strumenti");
+        var catalog = new InstrumentCatalog(_db, clock);
+        Assert.Empty(await catalog.ListAsync("alpaca", default));
+
+        var market = await ServiceAsync(clock, standIn, keys: true);
+        using var stop = new CancellationTokenSource(TimeSpan.FromMinutes(1));
+        var running = market.RunAsync(stop.Token);
+        await UntilAsync(async () => await catalog.FindAsync("alpaca", "AAPL", default) is not null, stop.Token);
+
+        await stop.CancelAsync();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running.WaitAsync(TimeSpan.FromSeconds(30)));
+    }
+
     private async Task<MarketDataService> ServiceAsync(IClock clock, InProcessStandIn standIn, bool keys)
     {
         var bus = new EventBus();

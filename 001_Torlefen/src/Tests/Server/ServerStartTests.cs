@@ -159,6 +159,37 @@ public sealed partial class ServerStartTests : IDisposable
         }
     }
 
+    [Fact]
+    public async Task TheNightlyCopyIsTakenAtHalfPastThreeLocalTime()
+    {
+        // 02:29 UTC is 03:29 in Rome in December.
+        var clock = new ManualClock(new DateTimeOffset(2026, 12, 15, 2, 29, 0, TimeSpan.Zero));
+        var app = ServerApp.Build(["--platform", "docker", "--data-dir", _folder, "--urls", "http://127.0.0.1:0"],
+            new ServerOverrides { Environment = Docker(), Clock = clock, PasswordIterations = 1000, MarketData = false });
+        await app.StartAsync();
+        try
+        {
+            var host = app.Services.GetRequiredService<TorlefenHost>();
+            await host.WaitForAsync(HostMode.Ready, TimeSpan.FromSeconds(30));
+            Assert.Empty(host.Services!.Backups.List());
+
+            clock.Advance(TimeSpan.FromMinutes(1));
+            var deadline = DateTime.UtcNow.AddSeconds(20);
+            while (host.Services.Backups.List().Count == 0)
+            {
+                Assert.True(DateTime.UtcNow < deadline, "no nightly copy");
+                await Task.Delay(50);
+            }
+            Assert.EndsWith("-notte", Assert.Single(host.Services.Backups.List()).Name);
+        }
+        finally
+        {
+            await app.StopAsync();
+            await app.DisposeAsync();
+            SqliteConnection.ClearAllPools();
+        }
+    }
+
     /// <summary>The stand-in's answers, but the Binance archive holds every request until released.</summary>
     private sealed class HeldArchive(HttpMessageHandler inner) : DelegatingHandler(inner)
     {
