@@ -90,7 +90,7 @@ internal sealed record TradesView(IReadOnlyList<TradeRow> Rows, int Matching, in
 	/// <summary>Perché un trade è stato aperto e chiuso: le decisioni registrate, lo scarto dai prezzi di riferimento e l'eventuale stop.</summary>
 	private static async Task<(List<WhyLine> Reasons, List<WhyLine> Rejections, decimal? Expected, decimal? Slippage, string? Stop)> WhyAsync(AppServices services, Closed t, CancellationToken cancellationToken)
 	{
-		var (recorded, decisions) = await services.Db.ReadAsync(async s =>
+		var (recorded, decisions, planned) = await services.Db.ReadAsync(async s =>
 		{
 			// Executions count from five minutes before opening, so an order placed just before
 			// the fill is included.
@@ -105,15 +105,16 @@ internal sealed record TradesView(IReadOnlyList<TradeRow> Rows, int Matching, in
 				"SELECT decision_id, stage, outcome, reasons, data FROM decisions WHERE strategy = @s AND symbol = @sym AND created_at >= @f AND created_at <= @t ORDER BY created_at, id",
 				r => (Group: r.Id("decision_id"), Stage: r.Text("stage"), Outcome: r.Text("outcome"), Reasons: r.Text("reasons"), Data: r.TextOrNull("data")),
 				("s", t.Strategy), ("sym", t.Symbol), ("f", t.OpenedAt.AddDays(-1)), ("t", t.ClosedAt.AddMinutes(5))).ConfigureAwait(false);
-			return (recorded, decisions);
+
+			// A planned order goes out under its own key: its execution finds the decision through the planned order.
+			var planned = await s.QueryAsync(
+				"SELECT id, decision_id FROM planned_orders WHERE account_id = @a AND instrument_id = @i AND strategy = @s AND created_at >= @f AND created_at <= @t",
+				r => (Id: r.Id("id"), Decision: r.Id("decision_id")),
+				("a", t.Account), ("i", t.Instrument), ("s", t.Strategy), ("f", t.OpenedAt.AddDays(-1)), ("t", t.ClosedAt)).ConfigureAwait(false);
+			return (recorded, decisions, planned);
 		}, cancellationToken).ConfigureAwait(false);
 
 		var byKey = decisions.GroupBy(r => r.Group).ToDictionary(g => ClientOrderIds.Key(g.Key), g => g.ToList(), StringComparer.Ordinal);
-		// A planned order goes out under its own key: its execution finds the decision through the planned order.
-		var planned = await services.Db.ReadAsync(s => s.QueryAsync(
-			"SELECT id, decision_id FROM planned_orders WHERE account_id = @a AND instrument_id = @i AND strategy = @s AND created_at >= @f AND created_at <= @t",
-			r => (Id: r.Id("id"), Decision: r.Id("decision_id")),
-			("a", t.Account), ("i", t.Instrument), ("s", t.Strategy), ("f", t.OpenedAt.AddDays(-1)), ("t", t.ClosedAt)), cancellationToken).ConfigureAwait(false);
 		foreach (var p in planned)
 		{
 			if (byKey.TryGetValue(ClientOrderIds.Key(p.Decision), out var rows)) byKey.TryAdd(ClientOrderIds.Key(p.Id), rows);
