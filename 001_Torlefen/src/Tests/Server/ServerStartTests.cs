@@ -120,18 +120,14 @@ public sealed partial class ServerStartTests : IDisposable
         await using var stand = StandIn.Start(() => clock.UtcNow);
         var archive = new HeldArchive(stand.Handler);
         // Trading stays off: its first decision would wait for the start's history, paced on this clock.
-        var app = ServerApp.Build(["--platform", "docker", "--data-dir", _folder, "--urls", "http://127.0.0.1:0"],
-            new ServerOverrides
-            {
-                Environment = Docker(), Clock = clock, PasswordIterations = 1000,
-                MarketHttp = archive, MarketSockets = stand.Sockets, Trading = false,
-            });
-        await app.StartAsync();
+        await using var server = await Running.StartAsync(_folder, "docker", Docker(), o => o with
+        {
+            Clock = clock, MarketData = true, MarketHttp = archive, MarketSockets = stand.Sockets, Trading = false,
+        });
         try
         {
-            var host = app.Services.GetRequiredService<TorlefenHost>();
-            await host.WaitForAsync(HostMode.Ready, TimeSpan.FromSeconds(30));
-            var db = host.Services!.Db;
+            await server.Host.WaitForAsync(HostMode.Ready, TimeSpan.FromSeconds(30));
+            var services = server.Host.Services!;
 
             // At 03:00 the research archives start downloading, and the archive does not answer.
             clock.Set(clock.UtcNow.AddMinutes(1));
@@ -139,23 +135,16 @@ public sealed partial class ServerStartTests : IDisposable
             for (var minute = 0; minute < 3; minute++)
             {
                 clock.Advance(TimeSpan.FromMinutes(1));
-                var deadline = DateTime.UtcNow.AddSeconds(20);
-                while (await db.ReadAsync(s => s.CountAsync("SELECT COUNT(*) FROM job_runs WHERE job = 'segnale-di-vita' AND due_at = @d",
-                    ("d", clock.UtcNow))) == 0 || host.LastCheckUtc != clock.UtcNow)
-                {
-                    Assert.True(DateTime.UtcNow < deadline, "the engine's jobs stopped behind the download");
-                    await Task.Delay(50);
-                }
+                await UntilAsync(async () => server.Host.LastCheckUtc == clock.UtcNow && await services.Db.ReadAsync(s => s.CountAsync(
+                    "SELECT COUNT(*) FROM job_runs WHERE job = 'segnale-di-vita' AND due_at = @d", ("d", clock.UtcNow))) == 1,
+                    "the engine's jobs stopped behind the download");
             }
-            Assert.Contains(host.Services.Upcoming(50), u => u.Name == "dati-storico");
-            Assert.Equal(0, await db.ReadAsync(s => s.CountAsync("SELECT COUNT(*) FROM job_runs WHERE job = 'dati-ricerca'")));
+            Assert.Contains(services.Upcoming(50), u => u.Name == "dati-storico");
+            Assert.Equal(0, await services.Db.ReadAsync(s => s.CountAsync("SELECT COUNT(*) FROM job_runs WHERE job = 'dati-ricerca'")));
         }
         finally
         {
             archive.Release.TrySetResult();
-            await app.StopAsync();
-            await app.DisposeAsync();
-            SqliteConnection.ClearAllPools();
         }
     }
 
@@ -164,29 +153,23 @@ public sealed partial class ServerStartTests : IDisposable
     {
         // 02:29 UTC is 03:29 in Rome in December.
         var clock = new ManualClock(new DateTimeOffset(2026, 12, 15, 2, 29, 0, TimeSpan.Zero));
-        var app = ServerApp.Build(["--platform", "docker", "--data-dir", _folder, "--urls", "http://127.0.0.1:0"],
-            new ServerOverrides { Environment = Docker(), Clock = clock, PasswordIterations = 1000, MarketData = false });
-        await app.StartAsync();
-        try
-        {
-            var host = app.Services.GetRequiredService<TorlefenHost>();
-            await host.WaitForAsync(HostMode.Ready, TimeSpan.FromSeconds(30));
-            Assert.Empty(host.Services!.Backups.List());
+        await using var server = await Running.StartAsync(_folder, "docker", Docker(), o => o with { Clock = clock });
+        await server.Host.WaitForAsync(HostMode.Ready, TimeSpan.FromSeconds(30));
+        var backups = server.Host.Services!.Backups;
+        Assert.Empty(backups.List());
 
-            clock.Advance(TimeSpan.FromMinutes(1));
-            var deadline = DateTime.UtcNow.AddSeconds(20);
-            while (host.Services.Backups.List().Count == 0)
-            {
-                Assert.True(DateTime.UtcNow < deadline, "no nightly copy");
-                await Task.Delay(50);
-            }
-            Assert.EndsWith("-notte", Assert.Single(host.Services.Backups.List()).Name);
-        }
-        finally
+        clock.Advance(TimeSpan.FromMinutes(1));
+        await UntilAsync(() => Task.FromResult(backups.List().Count > 0), "no nightly copy");
+        Assert.EndsWith("-notte", Assert.Single(backups.List()).Name);
+    }
+
+    private static async Task UntilAsync(Func<Task<bool>> done, string failure)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!await done())
         {
-            await app.StopAsync();
-            await app.DisposeAsync();
-            SqliteConnection.ClearAllPools();
+            Assert.True(DateTime.UtcNow < deadline, failure);
+            await Task.Delay(50);
         }
     }
 
@@ -221,17 +204,19 @@ public sealed partial class ServerStartTests : IDisposable
 
         public TorlefenHost Host => app.Services.GetRequiredService<TorlefenHost>();
 
-        public static async Task<Running> StartAsync(string folder, string platform, IReadOnlyDictionary<string, string> environment)
+        public static async Task<Running> StartAsync(string folder, string platform, IReadOnlyDictionary<string, string> environment,
+            Func<ServerOverrides, ServerOverrides>? adjust = null)
         {
+            var overrides = new ServerOverrides
+            {
+                Environment = environment,
+                PasswordIterations = 1000,
+                DatabaseCheckInterval = TimeSpan.FromMilliseconds(200),
+                // The start is what is tested here, not the collection of market data.
+                MarketData = false,
+            };
             var app = ServerApp.Build(["--platform", platform, "--data-dir", folder, "--urls", "http://127.0.0.1:0"],
-                new ServerOverrides
-                {
-                    Environment = environment,
-                    PasswordIterations = 1000,
-                    DatabaseCheckInterval = TimeSpan.FromMilliseconds(200),
-                    // The start is what is tested here, not the collection of market data.
-                    MarketData = false,
-                });
+                adjust is null ? overrides : adjust(overrides));
             await app.StartAsync();
             var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = true })
             {
@@ -255,6 +240,7 @@ public sealed partial class ServerStartTests : IDisposable
             client.Dispose();
             await app.StopAsync();
             await app.DisposeAsync();
+            SqliteConnection.ClearAllPools();
         }
 
         [GeneratedRegex("name=\"__csrf\" value=\"([^\"]+)\"")]
