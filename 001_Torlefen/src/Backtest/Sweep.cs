@@ -123,8 +123,10 @@ internal readonly record struct ReturnSums(int Count, double Sum, double Squares
             var variance = (Squares - Count * mean * mean) / (Count - 1);
 
             // Rounding can leave a tiny or even negative variance where there is no spread, so
-            // anything below a small floor counts as flat.
-            return variance > 1e-30 ? mean / Math.Sqrt(variance) : 0;
+            // anything below a small floor, or within the rounding error of the sums, counts as flat.
+            return variance > 1e-30 && variance * (Count - 1) > Count * (Math.BitIncrement(1.0) - 1.0) * Squares
+                ? mean / Math.Sqrt(variance)
+                : 0;
         }
     }
 }

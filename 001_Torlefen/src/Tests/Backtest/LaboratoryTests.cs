@@ -4,6 +4,7 @@ using Torlefen.Core;
 using Torlefen.Data;
 using Torlefen.Db;
 using Torlefen.Platform;
+using Torlefen.Strategies;
 
 namespace Torlefen.Tests.Backtest;
 
@@ -105,5 +106,14 @@ public sealed class LaboratoryTests : IDisposable
         Assert.Equal(9, variants);
         Assert.Equal([10m, 20m, 30m], plan.Grid["fast"]);
         Assert.Equal([1m, 2m, 3m], plan.CostMultipliers);
+    }
+
+    [Fact]
+    public void Una_serie_senza_dispersione_ha_Sharpe_zero()
+    {
+        // Every bar returns the same 0.07 %: what rounding leaves in the sums is no spread.
+        var flat = Validation.WalkForward([new Variant(0, new StrategyParameters([]), [])], [Enumerable.Repeat(0.0007, 100).ToArray()])!;
+        Assert.All(flat.Windows, w => Assert.Equal(0, w.TestSharpe));
+        Assert.Equal(0, flat.Sharpe);
     }
 }
