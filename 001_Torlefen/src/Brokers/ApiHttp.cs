@@ -95,8 +95,8 @@ public sealed class ApiHttp : IDisposable
                 foreach (var (name, value) in headers)
                     request.Headers.TryAddWithoutValidation(name, value);
 
-            // A connection failure on the fourth attempt is not caught below and reaches the
-            // caller as a raw HttpRequestException.
+            // A connection failure on the fourth attempt is caught below and reaches the
+            // caller as a MarketDataException.
             try
             {
                 using var response = await Client
@@ -131,12 +131,15 @@ public sealed class ApiHttp : IDisposable
                     $"Risposta: {Shorten(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false))}",
                     retryable: code >= 500);
             }
-            catch (HttpRequestException) when (attempt < Attempts)
+            catch (HttpRequestException)
             {
                 // A reset or a dropped connection — worth another go before
                 // bothering the reader with it.
                 cancellationToken.ThrowIfCancellationRequested();
-                await BackOffAsync(attempt, null, cancellationToken).ConfigureAwait(false);
+                if (attempt < Attempts)
+                    await BackOffAsync(attempt, null, cancellationToken).ConfigureAwait(false);
+                else
+                    throw new MarketDataException($"{SourceName}: connessione fallita verso {Describe(url)} dopo {Attempts} tentativi.");
             }
             catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
             {

@@ -1,5 +1,6 @@
 using Torlefen.Brokers;
 using Torlefen.Core;
+using Torlefen.Data;
 using Torlefen.Stubs;
 
 namespace Torlefen.Tests.Brokers;
@@ -40,5 +41,26 @@ public sealed class MarketDataClientsTests
         Assert.Equal([new DateOnly(2026, 2, 13), new DateOnly(2026, 2, 17), new DateOnly(2026, 2, 18), new DateOnly(2026, 2, 19), new DateOnly(2026, 2, 20)],
             bars.Select(b => b.Day));
         Assert.All(bars, b => Assert.NotNull(b.Adjusted));
+    }
+
+    [Fact]
+    public async Task Una_connessione_che_cade_a_ogni_tentativo_arriva_come_errore_dei_dati()
+    {
+        using var http = new ApiHttp(new HttpClient(new Unreachable()), _clock, "OKX");
+        var call = http.GetStringAsync(new Uri("https://www.okx.com/api/v5/public/instruments"));
+        // The back-offs between the four attempts pass on the test clock.
+        while (!call.IsCompleted)
+        {
+            _clock.Advance(TimeSpan.FromSeconds(10));
+            await Task.Delay(10);
+        }
+
+        await Assert.ThrowsAsync<MarketDataException>(() => call);
+    }
+
+    private sealed class Unreachable : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            => throw new HttpRequestException("Connection reset by peer");
     }
 }
