@@ -40,8 +40,8 @@ public sealed record InstrumentSpec( // maps to public.instrument
   public decimal? MinNotional { get; init; }
 
   /// <summary>
-  /// Read by Instrument.IsLive, which compares case-sensitively: only null, "live" or "active"
-  /// count as tradeable, and any other value or spelling counts as not live.
+  /// Read by Instrument.IsLive, which compares case-sensitively: only null, "live", "LIVE" or
+  /// "active" count as tradeable, and any other value or spelling counts as not live.
   /// </summary>
   [JsonPropertyName("status")]
   public string? Status { get; init; }
@@ -90,5 +90,5 @@ public sealed record Instrument( // maps to public.instrument
   // census) are synonyms for the same venue-reported tradeable state; ingest
   // filters `universe->>'status'` to one of exactly these two.
   [JsonIgnore]
-  public bool IsLive => Spec.Status is null or "live" or "active";
+  public bool IsLive => Spec.Status is null or "live" or "LIVE" or "active";
 }
