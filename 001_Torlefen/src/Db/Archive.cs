@@ -219,7 +219,14 @@ public static class Archive
     }
 
     private static async Task<bool> IsEmptyAsync(Database db, CancellationToken cancellationToken) =>
-        (await CountsAsync(db, cancellationToken).ConfigureAwait(false)).Values.All(c => c == 0);
+        await db.ReadAsync(async s =>
+        {
+            int version = await CurrentVersionAsync(s).ConfigureAwait(false);
+            foreach (var table in Schema.Parse(Migrations.All.Take(version)))
+                if (await s.CountAsync("SELECT COUNT(*) FROM " + table.Name).ConfigureAwait(false) != 0)
+                    return false;
+            return true;
+        }, cancellationToken).ConfigureAwait(false);
 
     /// <summary>
     /// Without schema_versions the version is 0. With the table present but empty, COALESCE also

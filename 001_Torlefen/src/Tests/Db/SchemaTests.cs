@@ -74,6 +74,12 @@ public sealed class SchemaTests : IAsyncLifetime
         await Archive.ExportAsync(source, folder, _clock);
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => Archive.ImportAsync(source, folder, _clock));
+
+        // An empty database made by an earlier release, at an older version of the schema, takes it.
+        await using var older = Sqlite("vecchia");
+        await Migrations.MigrateAsync(older, _clock, cancellationToken: CancellationToken.None, upTo: 1);
+        await Archive.ImportAsync(older, folder, _clock);
+        Assert.Equal(Migrations.Latest, (await Migrations.StatusAsync(older, CancellationToken.None)).Current);
     }
 
     /// <summary>A fresh database reaches the latest version, every table the schema reads out of
