@@ -82,9 +82,9 @@ public static class AccountSetup
 
             foreach ((string name, string broker, decimal share) in StrategyNames.Base)
             {
-                // Only alpaca strategies follow their demo flag. Okx strategies get the okx
-                // simulation account whatever okxDemo is.
-                string environment = broker == "alpaca" && alpacaDemo ? "demo" : "simulation";
+                // Every strategy follows the demo flag of its broker.
+                string environment = (broker == "alpaca" && alpacaDemo) || (broker == "okx" && okxDemo)
+                    ? "demo" : "simulation";
                 // This throws when no account exists for this broker and environment.
                 Guid account = accounts.First(
                     a => a.Broker == broker && a.Environment == environment).AccountId;

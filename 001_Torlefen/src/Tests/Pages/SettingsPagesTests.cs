@@ -101,5 +101,10 @@ public sealed class BrokerKeysTests(SignedInServer server) : IClassFixture<Signe
         Assert.Equal("/impostazioni?ok=chiavi#conti", saved);
         await server.Host.WaitForAsync(Torlefen.Server.HostMode.Ready, TimeSpan.FromSeconds(30));
         Assert.Contains(server.Services.Trading!.Managers, m => m.Account is { Broker: "okx", Environment: TradingEnvironments.Demo });
+        // The OKX strategies trade under it from then on.
+        var onDemo = await server.Services.Db.ReadAsync(s => s.QueryAsync(
+            "SELECT s.strategy FROM strategy_state s JOIN accounts a ON a.id = s.account_id WHERE a.broker = 'okx' AND a.environment = 'demo'",
+            r => r.Text("strategy")));
+        Assert.Equal(StrategyNames.Base.Where(b => b.Broker == "okx").Select(b => b.Strategy).Order(), onDemo.Order());
     }
 }
