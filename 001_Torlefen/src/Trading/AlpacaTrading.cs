@@ -296,7 +296,7 @@ public sealed class AlpacaTrading : IBrokerAccount
     /// </summary>
     public static BrokerFill ReadFill(JsonElement a, string clientOrderId) => new(
         Text(a, "id")!, clientOrderId, Text(a, "symbol")!,
-        Text(a, "side") == "sell" ? OrderSide.Sell : OrderSide.Buy,
+        Text(a, "side") is "sell" or "sell_short" ? OrderSide.Sell : OrderSide.Buy,
         Number(a, "qty") ?? 0, Number(a, "price") ?? 0, 0, "USD",
         DateTimeOffset.Parse(Text(a, "transaction_time")!, CultureInfo.InvariantCulture).ToUniversalTime());
 
