@@ -110,7 +110,10 @@ public sealed class EquityBook
             List<(decimal Amount, decimal Rate)> usdFlows = [];
             foreach ((Guid Account, string Strategy, string Kind, decimal Amount, string Currency, DateTimeOffset At) f
                 in flowRows.Where(f => LedgerKinds.IsFlow(f.Kind) && f.Currency == "USD"
-                    && usd.Any(u => u.AccountId == f.Account)))
+                    && usd.Any(u => u.AccountId == f.Account)
+                    && !twinSet.Contains((f.Strategy, f.Account))
+                    && shots.Any(s => s.Scope == "strategy" && s.AccountId == f.Account
+                        && s.Strategy == f.Strategy)))
             {
                 usdFlows.Add((f.Amount, (await this.UsdRateAsync(DateOnly.FromDateTime(f.At.UtcDateTime),
                     cancellationToken).ConfigureAwait(false)) ?? rate!.Value));
@@ -121,6 +124,12 @@ public sealed class EquityBook
                 .Where(s => s.Scope == "strategy" && s.World == book.Key
                     && !twinSet.Contains((s.Strategy!, s.AccountId!.Value)))
                 .Select(s => (s.AccountId!.Value, s.Strategy!)).ToHashSet();
+            // A world with USD flows but no rate is skipped as well.
+            if (rate == null && flowRows.Any(f => LedgerKinds.IsFlow(f.Kind) && f.Currency == "USD"
+                && included.Contains((f.Account, f.Strategy))))
+            {
+                continue;
+            }
             List<(DateOnly Date, decimal Value)> dated = [];
             foreach ((Guid Account, string Strategy, string Kind, decimal Amount, string Currency, DateTimeOffset At)
                 flow in flowRows.Where(f => LedgerKinds.IsFlow(f.Kind)
@@ -148,7 +157,9 @@ public sealed class EquityBook
             {
                 pricesLoaded = true;
                 prices = await NoBot.PricesAsync(this.db, this.clock,
-                    dated.Min(d => d.Date), today, cancellationToken).ConfigureAwait(false);
+                    flowRows.Where(f => LedgerKinds.IsFlow(f.Kind))
+                        .Min(f => DateOnly.FromDateTime(f.At.UtcDateTime)), today, cancellationToken)
+                    .ConfigureAwait(false);
             }
             // Worlds handled before the first world with dated flows get no benchmark.
             decimal? benchmark = prices == null ? null : NoBot.Value(dated, prices, today);
