@@ -396,9 +396,9 @@ public sealed class Ledger
                     ("a", accountId), ("i", instrumentId), ("s", position.Strategy)).ConfigureAwait(false);
 
                 var lots = await s.QueryAsync(
-                        "SELECT l.id, l.fill_id, l.quantity, l.price, l.closes_id, f.executed_at FROM lots l JOIN fills f ON f.id = l.fill_id WHERE l.account_id = @a AND l.instrument_id = @i AND l.strategy = @s",
+                        "SELECT l.id, l.fill_id, l.quantity, l.price, l.closes_id, l.created_at, f.executed_at FROM lots l JOIN fills f ON f.id = l.fill_id WHERE l.account_id = @a AND l.instrument_id = @i AND l.strategy = @s",
                         r => (id: r.Id("id"), fillId: r.Id("fill_id"), quantity: r.Money("quantity"), price: r.Money("price"),
-                            closesId: r.IdOrNull("closes_id"), executedAt: r.Moment("executed_at")),
+                            closesId: r.IdOrNull("closes_id"), createdAt: r.Moment("created_at"), executedAt: r.Moment("executed_at")),
                         ("a", accountId), ("i", instrumentId), ("s", position.Strategy)).ConfigureAwait(false);
 
                 // Only original lots bought before the effective day are re-based. Closing rows
@@ -416,8 +416,8 @@ public sealed class Ledger
 
                     // What is left is closed out and booked again as a new lot of left × ratio at
                     // price / ratio. With a ratio of 2, 6 at 100 becomes 12 at 50, so its cost
-                    // stays 600. The new lot keeps the old fill but is dated now, and
-                    // OpenLotsAsync orders lots by that date.
+                    // stays 600. The new lot keeps the old fill and the old lot's date, which
+                    // OpenLotsAsync orders lots by.
                     await s.ExecuteAsync(
                             "INSERT INTO lots (id, account_id, instrument_id, fill_id, strategy, quantity, price, created_at, closes_id) " +
                             "VALUES (@id, @a, @i, @f, @s, @q, @p, @now, @c)",
@@ -431,7 +431,7 @@ public sealed class Ledger
                             "VALUES (@id, @a, @i, @f, @s, @q, @p, @now)",
                             cancellationToken,
                             ("id", Ids.NewId(clock)), ("a", accountId), ("i", instrumentId), ("f", lot.fillId), ("s", position.Strategy),
-                            ("q", left * ratio), ("p", DbValues.Money(lot.price / ratio)), ("now", now))
+                            ("q", left * ratio), ("p", DbValues.Money(lot.price / ratio)), ("now", lot.createdAt))
                         .ConfigureAwait(false);
                 }
 

@@ -43,4 +43,23 @@ public class OrderLifeTests
         Assert.True(trade.realized > 0m);
         Assert.Equal(trade.sold - trade.bought, trade.realized, 2);
     }
+
+    [Fact]
+    public async Task A_split_leaves_the_lots_in_the_order_they_were_bought()
+    {
+        await using var world = await SimulatedAccount.StartAsync();
+        var (account, day) = (world.Account.AccountId, world.Clock.UtcNow);
+        foreach (var (price, at) in new[] { (100m, day), (300m, day.AddDays(2)) })
+        {
+            world.Clock.Set(at);
+            await world.Ledger.RecordFillAsync(new LedgerFill(account, world.Btc.Id, "crypto_trend", Guid.NewGuid().ToString(),
+                OrderSide.Buy, 1m, price, 0m, "EUR", at), CancellationToken.None);
+        }
+
+        // A split by two between the two buys: the older lot becomes 2 at 50 and keeps its place, behind the newer one.
+        world.Clock.Set(day.AddDays(3));
+        await world.Ledger.ApplySplitAsync(account, world.Btc.Id, "split", 2m, day.AddDays(1), CancellationToken.None);
+        var lots = await world.Ledger.OpenLotsAsync(account, world.Btc.Id, "crypto_trend", CancellationToken.None);
+        Assert.Equal([(1m, 300m), (2m, 50m)], lots.Select(l => (l.remaining, l.price)));
+    }
 }
