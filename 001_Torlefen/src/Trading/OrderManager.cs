@@ -1336,7 +1336,11 @@ public sealed class OrderManager : IDisposable
     /// <summary>Checks whether an instrument's bid is at or below a stop level, confirmed on a second price read.</summary>
     /// <returns>Clear when the bid is above the level; Breached when it is not and the market is open; Wait after a
     /// split was settled; Unknown without a usable price or with the market closed.</returns>
-    public async Task<StopCheck> CheckStopAsync(Instrument instrument, decimal level, CancellationToken cancellationToken)
+    public Task<StopCheck> CheckStopAsync(Instrument instrument, decimal level, CancellationToken cancellationToken)
+        => CheckStopAsync(instrument, level, false, cancellationToken);
+
+    /// <summary>The stop check; gateHeld tells whether the caller already holds the gate.</summary>
+    private async Task<StopCheck> CheckStopAsync(Instrument instrument, decimal level, bool gateHeld, CancellationToken cancellationToken)
     {
         // Returns one of four answers; only Breached leads callers to sell.
         ArgumentNullException.ThrowIfNull(instrument);
@@ -1372,7 +1376,7 @@ public sealed class OrderManager : IDisposable
         if (confirmed.Bid < level * 0.7m && PendingSplit is not null
             && await PendingSplit(instrument, cancellationToken).ConfigureAwait(false) is { } split)
         {
-            await ApplySplitCoreAsync(instrument, split, cancellationToken).ConfigureAwait(false);
+            await (gateHeld ? ApplySplitCoreAsync(instrument, split, cancellationToken) : ApplySplitAsync(instrument, split, cancellationToken)).ConfigureAwait(false);
             return StopCheck.Wait;
         }
 
@@ -1527,7 +1531,7 @@ public sealed class OrderManager : IDisposable
         }
 
         // A level the price has already passed is sold at the market instead of being placed again.
-        switch (await CheckStopAsync(instrument, position.StopPrice!.Value, cancellationToken).ConfigureAwait(false))
+        switch (await CheckStopAsync(instrument, position.StopPrice!.Value, true, cancellationToken).ConfigureAwait(false))
         {
             // The sale goes out only once the old stops are cancelled. If one is still open,
             // nothing is sold in this pass.
