@@ -466,7 +466,7 @@ public sealed class PaperBroker : IBrokerAccount, IDisposable
         if (OrderRules.RoundDown(request.Quantity, lot) != request.Quantity) return "quantity_not_on_lot";
         if (instrument.MinSize is > 0 && request.Quantity < instrument.MinSize.Value) return "below_min_size";
         var reference = request.LimitPrice ?? request.StopPrice;
-        if (request.Kind == OrderKind.Limit && reference is null) return "no_price";
+        if (request.Kind == OrderKind.Limit && request.LimitPrice is null) return "no_price";
         if (request.Kind == OrderKind.Stop && (request.StopPrice is null || request.Side != OrderSide.Sell))
             return "stop_must_be_sell";
         if (reference is { } p && OrderRules.TickOf(instrument, p) is { } tick && OrderRules.RoundDown(p, tick) != p)
