@@ -122,7 +122,7 @@ public static class OrderRules
     {
         ArgumentNullException.ThrowIfNull(spec);
         // A missing status counts as tradable.
-        if (spec.Status is not (null or "live" or "active"))
+        if (spec.Status is not (null or "live" or "LIVE" or "active"))
         {
             return new RoundedOrder(0m, null, null, "instrument_not_live");
         }
