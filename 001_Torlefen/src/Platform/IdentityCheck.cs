@@ -1,8 +1,9 @@
 namespace Torlefen.Platform;
 
-/// <summary>
-/// Same fields as InstallationRow, which alone also carries ProtectedRestart.
-/// </summary>
-public sealed record InstallationFile(Guid InstallationId, string Fingerprint, string Engine, DateTimeOffset CreatedAt, DateTimeOffset RenewedAt);
-
-public sealed record InstallationRow(Guid Id, string Fingerprint, string Engine, bool ProtectedRestart, DateTimeOffset CreatedAt, DateTimeOffset RenewedAt);
+public sealed record IdentityCheck(IdentityVerdict Verdict, InstallationFile File, InstallationRow? Row)
+{
+    /// <summary>
+    /// Only these three verdicts allow startup; any other verdict stops it.
+    /// </summary>
+    public bool CanStart => Verdict is IdentityVerdict.Match or IdentityVerdict.Created or IdentityVerdict.FileRestored;
+}
