@@ -76,11 +76,11 @@ internal sealed record AccountsView(IReadOnlyList<AccountCard> Accounts, IReadOn
             var instrument = instruments.GetValueOrDefault(p.InstrumentId);
             // Rounded to cents in the account's own currency before conversion. Item1 keeps this
             // unconverted amount for the card totals.
-            var eur = Math.Round(p.Value, 2, MidpointRounding.AwayFromZero);
-            return (eur, new PositionRow(p.AccountId,
+            var rounded = Math.Round(p.Value, 2, MidpointRounding.AwayFromZero);
+            return (rounded, new PositionRow(p.AccountId,
                 all.First(a => a.Id == p.AccountId).Broker, instrument.Symbol ?? "?", instrument.Name ?? "", p.Strategy,
                 p.Quantity, p.AveragePrice, p.LastPrice ?? p.AveragePrice, p.StopPrice, instrument.Quote ?? currencies[p.AccountId],
-                p.OpenedAt, Math.Round(Rebase(rates[p.AccountId], eur), 2, MidpointRounding.AwayFromZero),
+                p.OpenedAt, Math.Round(Rebase(rates[p.AccountId], rounded), 2, MidpointRounding.AwayFromZero),
                 Math.Round(Rebase(rates[p.AccountId], p.Unrealized), 2, MidpointRounding.AwayFromZero)));
         }).OrderByDescending(r => r.Item2.ValueEur).ToList();
 
@@ -135,8 +135,8 @@ internal sealed record AccountsView(IReadOnlyList<AccountCard> Accounts, IReadOn
     {
         var pending = new List<PendingRow>();
         var others = 0;
-        var others_ = orders.Where(o => o.Purpose != "stop").ToList();
-        foreach (var o in others_)
+        var nonStopOrders = orders.Where(o => o.Purpose != "stop").ToList();
+        foreach (var o in nonStopOrders)
         {
             others++;
             var account = accounts[o.Account];

@@ -190,14 +190,14 @@ internal sealed partial record DiaryView(
                 r => r.Text("kind")), cancellationToken).ConfigureAwait(false))
                 .Concat(_riskCodes).ToHashSet(StringComparer.Ordinal);
 
-        var day0 = LocalDay(now, zone);
+        var localToday = LocalDay(now, zone);
         // GroupBy keeps the order in which each key first appears. Because rows arrive newest
         // first, days and the entries within them stay newest first.
         var diaryDays = rows
             .GroupBy(r => LocalDay(r.At, zone))
             .Select(g => new DiaryDay(
                 g.Key,
-                Heading(g.Key, day0),
+                Heading(g.Key, localToday),
                 [.. g.Select(r => Entry(r.At, risky.Contains(r.Code) ? RiskKind : r.Kind,
                     r.Code, r.Message))]))
             .ToList();

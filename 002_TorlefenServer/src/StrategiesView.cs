@@ -135,19 +135,19 @@ internal sealed record StrategiesView(
                 var simulation = stage.Stage == "simulation";
                 // In simulation, a quarter of the assigned capital and of each position is shown,
                 // so 8,000 assigned shows as 2,000.
-                var divideBy = simulation ? 0.25m : 1m;
+                var shownShare = simulation ? 0.25m : 1m;
                 var usedCapital = equities.FirstOrDefault(e => e.AccountId == stage.AccountId && e.Strategy == stage.Strategy);
                 var simUsd = accounts.FirstOrDefault(a => a.Id == stage.AccountId).BaseCurrency == "USD";
                 decimal StageUsd(decimal amount) => !simUsd ? amount : rate > 0m ? amount / rate : 0m;
                 governor.Add(simulation
-                    ? $"Capitale usato: un quarto di quello assegnato, {Format.Money(StageUsd(usedCapital?.Flows ?? 0m) * divideBy, "EUR", false, 0)}."
+                    ? $"Capitale usato: un quarto di quello assegnato, {Format.Money(StageUsd(usedCapital?.Flows ?? 0m) * shownShare, "EUR", false, 0)}."
                     : $"Capitale usato: tutto quello assegnato, {Format.Money(StageUsd(usedCapital?.Flows ?? 0m), "EUR", false, 0)}.");
                 var firstCycle = new List<string>();
                 // Only positions with a positive quantity are listed as first-cycle purchases.
                 foreach (var position in positions.Where(p => p.AccountId == stage.AccountId && p.Strategy == stage.Strategy && p.Quantity > 0m))
                 {
                     var symbol = await SymbolAsync(position.InstrumentId).ConfigureAwait(false);
-                    firstCycle.Add($"{symbol} per circa {Format.Money(StageUsd(position.Value) * divideBy, "EUR", false, 0)}");
+                    firstCycle.Add($"{symbol} per circa {Format.Money(StageUsd(position.Value) * shownShare, "EUR", false, 0)}");
                 }
                 governor.Add(firstCycle.Count == 0
                     ? "Acquisti al primo ciclo: nessuno per ora, la simulazione non tiene posizioni."

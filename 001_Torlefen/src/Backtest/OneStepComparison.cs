@@ -55,13 +55,13 @@ public static class OneStepComparison
         foreach (var symbol in symbols)
         {
             var isHeld = held.Contains(symbol);
-            var l = byLive.GetValueOrDefault(symbol);
-            var b = byBack.GetValueOrDefault(symbol);
-            var la = ActionOf(l, isHeld);
-            var ba = ActionOf(b, isHeld);
+            var liveIntent = byLive.GetValueOrDefault(symbol);
+            var backIntent = byBack.GetValueOrDefault(symbol);
+            var liveAction = ActionOf(liveIntent, isHeld);
+            var backAction = ActionOf(backIntent, isHeld);
             // Size is judged on live's action, and only when both actions already match.
-            var differs = la != ba || SizeDiffers(l?.TargetWeight, b?.TargetWeight, la);
-            comparisons.Add(new IntentComparison(symbol, la, ba, l?.TargetWeight, b?.TargetWeight, differs));
+            var differs = liveAction != backAction || SizeDiffers(liveIntent?.TargetWeight, backIntent?.TargetWeight, liveAction);
+            comparisons.Add(new IntentComparison(symbol, liveAction, backAction, liveIntent?.TargetWeight, backIntent?.TargetWeight, differs));
         }
 
         return comparisons;

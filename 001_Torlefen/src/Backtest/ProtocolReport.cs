@@ -105,7 +105,7 @@ public static class ProtocolReport
     static void Trial(StringBuilder b, ProtocolRun run)
     {
         var report = run.Report;
-        var player = report.Metrics;
+        var metrics = report.Metrics;
         var benchmark = report.Benchmark;
         var periodsPerYear = report.PeriodsPerYear;
         // Walk-forward, combinatorial and variant Sharpe values and plateau scores are multiplied
@@ -118,21 +118,21 @@ public static class ProtocolReport
         b.AppendLine(run.Description);
         b.AppendLine();
         // Each fingerprint must be at least 12 characters long, or the range slice throws.
-        b.AppendLine(T($"Dal {player.From:dd/MM/yyyy} al {player.To:dd/MM/yyyy}, {report.Sessions} chiusure giornaliere, capitale iniziale {Money(player.InitialCapital, report.Currency)}. Variante scelta: `{report.Chosen}` (la zona della griglia dove il risultato cambia meno, non la migliore). Impronta del piano `{report.PlanHash[..12]}`, dei dati `{report.DataFingerprint[..12]}`."));
+        b.AppendLine(T($"Dal {metrics.From:dd/MM/yyyy} al {metrics.To:dd/MM/yyyy}, {report.Sessions} chiusure giornaliere, capitale iniziale {Money(metrics.InitialCapital, report.Currency)}. Variante scelta: `{report.Chosen}` (la zona della griglia dove il risultato cambia meno, non la migliore). Impronta del piano `{report.PlanHash[..12]}`, dei dati `{report.DataFingerprint[..12]}`."));
         b.AppendLine();
 
         b.AppendLine("| | Strategia | Comprare e tenere |").AppendLine("|---|---:|---:|");
-        Row(b, "Risultato netto", Money(player.NetResult, report.Currency), Money(benchmark.NetResult, report.Currency));
-        Row(b, "Rendimento totale", Pct(player.TotalReturn), Pct(benchmark.TotalReturn));
-        Row(b, "Rendimento annuo", Pct(player.AnnualReturn), Pct(benchmark.AnnualReturn));
-        Row(b, "Volatilità annua", Pct(player.Volatility), Pct(benchmark.Volatility));
-        Row(b, "Calo massimo", Pct(-player.MaxDrawdown) + T($" ({player.DrawdownPeak:MM/yyyy} → {player.DrawdownLow:MM/yyyy})"), Pct(-benchmark.MaxDrawdown));
-        Row(b, "Sharpe annuo", Num(player.Sharpe), Num(benchmark.Sharpe));
-        Row(b, "Operazioni chiuse", player.Trades.ToString(It), benchmark.Trades.ToString(It));
-        Row(b, "Operazioni in guadagno", Pct(player.WinRate), "—");
-        Row(b, "Rapporto guadagni/perdite", player.ProfitFactor is double pf ? Num(pf) : "—", "—");
-        Row(b, "Commissioni pagate", Money(player.Fees, report.Currency), Money(benchmark.Fees, report.Currency));
-        Row(b, "Tempo investito", Pct(player.Exposure), Pct(benchmark.Exposure));
+        Row(b, "Risultato netto", Money(metrics.NetResult, report.Currency), Money(benchmark.NetResult, report.Currency));
+        Row(b, "Rendimento totale", Pct(metrics.TotalReturn), Pct(benchmark.TotalReturn));
+        Row(b, "Rendimento annuo", Pct(metrics.AnnualReturn), Pct(benchmark.AnnualReturn));
+        Row(b, "Volatilità annua", Pct(metrics.Volatility), Pct(benchmark.Volatility));
+        Row(b, "Calo massimo", Pct(-metrics.MaxDrawdown) + T($" ({metrics.DrawdownPeak:MM/yyyy} → {metrics.DrawdownLow:MM/yyyy})"), Pct(-benchmark.MaxDrawdown));
+        Row(b, "Sharpe annuo", Num(metrics.Sharpe), Num(benchmark.Sharpe));
+        Row(b, "Operazioni chiuse", metrics.Trades.ToString(It), benchmark.Trades.ToString(It));
+        Row(b, "Operazioni in guadagno", Pct(metrics.WinRate), "—");
+        Row(b, "Rapporto guadagni/perdite", metrics.ProfitFactor is double pf ? Num(pf) : "—", "—");
+        Row(b, "Commissioni pagate", Money(metrics.Fees, report.Currency), Money(benchmark.Fees, report.Currency));
+        Row(b, "Tempo investito", Pct(metrics.Exposure), Pct(benchmark.Exposure));
         b.AppendLine();
 
         b.AppendLine("**Per anno**");
@@ -141,7 +141,7 @@ public static class ProtocolReport
         // A repeated benchmark year makes ToDictionary throw. Strategy years with no benchmark
         // year show a dash, and years found only in the benchmark are left out.
         var benchmarkYears = benchmark.Years.ToDictionary(y => y.Year);
-        foreach (var year in player.Years)
+        foreach (var year in metrics.Years)
             Row(b, year.Year.ToString(CultureInfo.InvariantCulture), Pct(year.Return),
                 benchmarkYears.TryGetValue(year.Year, out var other) ? Pct(other.Return) : "—");
         b.AppendLine();

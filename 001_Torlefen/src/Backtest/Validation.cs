@@ -191,7 +191,7 @@ public static class Validation
                 blocks[v, g] = ReturnSums.Of(returns[v], bounds[g].From, bounds[g].To);
 
         var logits = new List<double>();
-        var out_ = new double[returns.Count];
+        var outOfSample = new double[returns.Count];
         // Both a halving and its complement are visited. With 16 blocks that is C(16, 8) = 12870
         // halvings.
         foreach (var held in Combinations(groups, groups / 2))
@@ -204,16 +204,16 @@ public static class Validation
             var best = double.NegativeInfinity;
             for (var v = 0; v < returns.Count; v++)
             {
-                var a = default(ReturnSums);
-                var b = default(ReturnSums);
+                var inSampleSums = default(ReturnSums);
+                var outOfSampleSums = default(ReturnSums);
                 for (var g = 0; g < groups; g++)
-                    if (inSample[g]) a += blocks[v, g];
-                    else { b += blocks[v, g]; out_[v] = b.Sharpe; }
+                    if (inSample[g]) inSampleSums += blocks[v, g];
+                    else { outOfSampleSums += blocks[v, g]; outOfSample[v] = outOfSampleSums.Sharpe; }
 
                 // Strict comparison keeps the first variant on an equal in-sample Sharpe.
-                if (a.Sharpe > best)
+                if (inSampleSums.Sharpe > best)
                 {
-                    best = a.Sharpe;
+                    best = inSampleSums.Sharpe;
                     chosen = v;
                 }
             }
@@ -225,9 +225,9 @@ public static class Validation
             {
                 if (v == chosen)
                     continue;
-                if (out_[v] < out_[chosen])
+                if (outOfSample[v] < outOfSample[chosen])
                     worse++;
-                else if (out_[v] == out_[chosen])
+                else if (outOfSample[v] == outOfSample[chosen])
                     ties++;
             }
             // The rank is kept strictly inside 0 and 1, from 1/(N+1) to N/(N+1), so the logit

@@ -143,12 +143,12 @@ public sealed class OkxClient : IMarketDataSource
         var channel = Channel.CreateUnbounded<MarketEvent>(new() { SingleReader = true });
         // Linked so the finally block can stop both sockets when the consumer leaves early.
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        var public1 = RunSocketAsync(_options.PublicStreamUrl,
+        var publicStream = RunSocketAsync(_options.PublicStreamUrl,
             symbols.Select(s => ("tickers", s)), channel.Writer, stop.Token);
         var business = RunSocketAsync(_options.BusinessStreamUrl,
             symbols.Select(s => ("candle1m", s)), channel.Writer, stop.Token);
         // Il primo socket che si chiude chiude anche il canale: qui non si riconnette.
-        var first = Task.WhenAny(public1, business).ContinueWith(
+        var first = Task.WhenAny(publicStream, business).ContinueWith(
             t => channel.Writer.TryComplete(t.Result.Exception?.InnerException),
             CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
         try
@@ -163,7 +163,7 @@ public sealed class OkxClient : IMarketDataSource
             await stop.CancelAsync().ConfigureAwait(false);
             // Quietly drops the listed errors because the first one already reached the reader
             // through the channel.
-            await Task.WhenAll(Quietly(public1), Quietly(business), first).ConfigureAwait(false);
+            await Task.WhenAll(Quietly(publicStream), Quietly(business), first).ConfigureAwait(false);
         }
     }
 

@@ -342,12 +342,12 @@ public static partial class DiagnosticsReporter
                     findings.Add($"I thread crescono di {Signed(threads)} l'ora.");
             }
             var uptime = process[^1].TakenAt - process[0].ProcessStartedAt;
-            var hours1 = uptime.TotalHours;
+            var uptimeHours = uptime.TotalHours;
             // The exception count is cumulative for the process, so the rate runs over its whole
             // uptime. The one-hour minimum keeps a short-lived process from producing huge rates.
             // 5,000 exceptions after 2 hours is 2,500 per hour, which is flagged.
-            if (hours1 >= 1 && process[^1].Exceptions / hours1 > 2000)
-                findings.Add($"Molte eccezioni: {Format.Number((decimal)(process[^1].Exceptions / hours1))} l'ora nel processo avviato il {SoakReport.Moment(process[0].ProcessStartedAt, request.Zone)}.");
+            if (uptimeHours >= 1 && process[^1].Exceptions / uptimeHours > 2000)
+                findings.Add($"Molte eccezioni: {Format.Number((decimal)(process[^1].Exceptions / uptimeHours))} l'ora nel processo avviato il {SoakReport.Moment(process[0].ProcessStartedAt, request.Zone)}.");
             sb.AppendLine(line + ".");
         }
 

@@ -116,11 +116,11 @@ public sealed class Capital(Torlefen.Db.Database db, IClock clock, Ledger ledger
         amount = amountEur == 0m ? 0m : Math.Max(amount, 0m);
 
         // Il cambio effettivo fra l'importo nella valuta del conto e quello in euro.
-        var forThe = amountEur > 0m && currency != "EUR" ? Math.Round(amount / amountEur, 6) : rate;
+        var effectiveRate = amountEur > 0m && currency != "EUR" ? Math.Round(amount / amountEur, 6) : rate;
 
         // The returned record carries the blended rate, for example 1630.00 / 1500 = 1.086667. A
         // zero or euro amount keeps the market rate.
-        var entrusted = new EntrustedCapital(broker, amountEur, currency, forThe, amount, changedBy, clock.UtcNow);
+        var entrusted = new EntrustedCapital(broker, amountEur, currency, effectiveRate, amount, changedBy, clock.UtcNow);
         // The plan is built before anything is written, so a refused change leaves no
         // capital_changes row.
         var plan = await PlanAsync(broker, entrusted.Amount, shares: null, cancellationToken).ConfigureAwait(false);

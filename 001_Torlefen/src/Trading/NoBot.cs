@@ -69,10 +69,10 @@ public static class NoBot
         }
 
         // With no nonzero flows, today's price is never asked for and the result is null.
-        var today0 = seeded ? prices(today) : null;
-        if (today0 is not ({ Bitcoin: > 0m } and { Stock: > 0m }))
+        var todayPrices = seeded ? prices(today) : null;
+        if (todayPrices is not ({ Bitcoin: > 0m } and { Stock: > 0m }))
             return null;
-        return Db.DbValues.Money(bitcoin * today0.Value.Bitcoin + stock * today0.Value.Stock);
+        return Db.DbValues.Money(bitcoin * todayPrices.Value.Bitcoin + stock * todayPrices.Value.Stock);
     }
 
     /// <summary>

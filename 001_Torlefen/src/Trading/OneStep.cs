@@ -44,19 +44,19 @@ public static class OneStep
 
         // Only held symbols, plus any symbol either side would buy, are checked. A symbol that
         // neither side holds nor buys cannot be reported.
-        var held = new SortedSet<string>(state.Holdings.Keys, StringComparer.Ordinal);
-        held.UnionWith(liveByKey.Where(x => Decision(x.Key, x.Value) is "buy").Select(x => x.Key));
-        held.UnionWith(againByKey.Where(x => Decision(x.Key, x.Value) is "buy").Select(x => x.Key));
+        var checkedSymbols = new SortedSet<string>(state.Holdings.Keys, StringComparer.Ordinal);
+        checkedSymbols.UnionWith(liveByKey.Where(x => Decision(x.Key, x.Value) is "buy").Select(x => x.Key));
+        checkedSymbols.UnionWith(againByKey.Where(x => Decision(x.Key, x.Value) is "buy").Select(x => x.Key));
 
         var divergent = new List<string>();
-        foreach (var symbol in held)
+        foreach (var symbol in checkedSymbols)
         {
             // A symbol missing from one side gets a null weight, which counts as "keep".
-            liveByKey.TryGetValue(symbol, out var a);
-            againByKey.TryGetValue(symbol, out var b);
-            var action1 = Decision(symbol, a);
-            var action2 = Decision(symbol, b);
-            if (action1 != action2)
+            liveByKey.TryGetValue(symbol, out var liveWeight);
+            againByKey.TryGetValue(symbol, out var againWeight);
+            var liveAction = Decision(symbol, liveWeight);
+            var againAction = Decision(symbol, againWeight);
+            if (liveAction != againAction)
             {
                 divergent.Add(symbol);
                 continue;
@@ -64,7 +64,7 @@ public static class OneStep
             // Sizes are compared only when both sides give a weight. For example, 0.20 against
             // 0.25 differs by 0.05/0.25 = 0.20, which is over 0.10 and so divergent; 0.20 against
             // 0.21 is about 0.048 and passes.
-            if (a is { } first && b is { } second)
+            if (liveWeight is { } first && againWeight is { } second)
             {
                 // When both weights are zero, the larger is zero, and the check is skipped to
                 // avoid dividing by it.

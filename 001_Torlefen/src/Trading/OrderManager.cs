@@ -153,10 +153,10 @@ public sealed class OrderManager : IDisposable
 
         // Protective sales skip the live permit (see LiveRefusalAsync) and also the gate below, so
         // a stop breach is never blocked by a check meant for new risk.
-        var live = await LiveRefusalAsync(intent, cancellationToken).ConfigureAwait(false);
-        if (live is not null)
+        var liveRefusal = await LiveRefusalAsync(intent, cancellationToken).ConfigureAwait(false);
+        if (liveRefusal is not null)
         {
-            return (null, live);
+            return (null, liveRefusal);
         }
 
         // The gate may refuse or shrink the quantity, but a larger answer is ignored. Asking for
@@ -761,11 +761,11 @@ public sealed class OrderManager : IDisposable
         // The live permit is asked again at every step, since switches may change while an
         // execution works. The decision ID is empty because this intent is rebuilt from the
         // execution row.
-        var live = await LiveRefusalAsync(new TradeIntent(exec.InstrumentId, exec.Strategy, exec.Side, remaining, exec.Purpose, Guid.Empty), cancellationToken)
+        var liveRefusal = await LiveRefusalAsync(new TradeIntent(exec.InstrumentId, exec.Strategy, exec.Side, remaining, exec.Purpose, Guid.Empty), cancellationToken)
             .ConfigureAwait(false);
-        if (live is not null)
+        if (liveRefusal is not null)
         {
-            await FinishAsync(exec, "canceled", live, instrument, cancellationToken).ConfigureAwait(false);
+            await FinishAsync(exec, "canceled", liveRefusal, instrument, cancellationToken).ConfigureAwait(false);
             return;
         }
 
