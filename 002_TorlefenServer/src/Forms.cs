@@ -344,7 +344,7 @@ internal static partial class Forms
     private static async Task<IResult> SaveTelegramAsync(IFormCollection form, TorlefenHost host,
         HttpContext context, CancellationToken ct)
     {
-        if (host.IsDemo || host.Services is not { } services || host.Services.Telegram is not { } telegram)
+        if (host.IsDemo || host.Services is not { } services || services.Telegram is not { } telegram)
             return TypedResults.Redirect("/impostazioni?errore=motore#telegram");
 
         // Both names are checked before the form is read, as with the broker keys.
@@ -378,7 +378,7 @@ internal static partial class Forms
     {
         // A missing configuration reads as "telegram-vuoto", the same word Save uses for an empty
         // form.
-        if (host.IsDemo || host.Services is not { } services || host.Services.Telegram is not { } telegram
+        if (host.IsDemo || host.Services is not { } services || services.Telegram is not { } telegram
             || await telegram.ReadAsync(ct).ConfigureAwait(false) is not { } configured)
             return TypedResults.Redirect("/impostazioni?errore=telegram-vuoto#telegram");
         return TypedResults.Redirect(await telegram.TestAsync(configured, ct).ConfigureAwait(false) is null
@@ -406,7 +406,7 @@ internal static partial class Forms
     {
         // When the server end has chosen the heartbeat address itself, this form is refused as
         // "motore" and nothing is written.
-        if (host.IsDemo || host.Services is not { } services || host.Services.Telegram is not { } telegram
+        if (host.IsDemo || host.Services is not { } services || services.Telegram is not { } telegram
             || telegram.ConfiguredHeartbeat is not null)
             return TypedResults.Redirect("/impostazioni?errore=motore#telegram");
 
@@ -827,7 +827,7 @@ internal static partial class Forms
         // The port falls back to 5432 when it is not a number or lies outside 1 to 65535. A blank
         // name or user becomes "torlefen". The password is not trimmed, so leading and trailing
         // spaces are kept.
-        var settings = new DbSettings
+        return new DbSettings
         {
             Engine = DbEngine.Postgres,
             Host = form["host"].ToString().Trim(),
@@ -836,7 +836,6 @@ internal static partial class Forms
             User = !string.IsNullOrWhiteSpace(form["utente"]) ? form["utente"].ToString().Trim() : "torlefen",
             Password = form["dbpassword"].ToString(),
         };
-        return settings;
     }
 
     /// <summary>Tries a real connection, with a deadline of its own: the first run is

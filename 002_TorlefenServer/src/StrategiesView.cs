@@ -203,9 +203,8 @@ internal sealed record StrategiesView(
     {
         // The stage's own qualification wins; the latest backtest verdict fills in only where the
         // stage has none.
-        var report = stage.Qualification?.Report
+        return stage.Qualification?.Report
             ?? Torlefen.Backtest.BacktestOutcomes.Find(stage.Strategy)?.Report;
-        return report;
     }
 
     /// <summary>Why a strategy sits in observation, in words for the page.</summary>

@@ -186,7 +186,7 @@ internal sealed record SystemView(
         tiles.Add(alpacaTile);
 
         var fresh = market is null ? [] : market.Freshness.Snapshot()
-            .Select(s => (DateTimeOffset?)s.LastDataAt).ToList();
+            .Select(s => s.LastDataAt).ToList();
         var latest = fresh.Count == 0 ? null : fresh.Max();
         // Prices older than five minutes turn the tile into a warning.
         tiles.Add(latest is { } f

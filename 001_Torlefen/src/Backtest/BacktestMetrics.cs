@@ -86,8 +86,8 @@ public sealed record BacktestMetrics(
             ? eq.Average(p => p.Equity > 0 ? (double)(p.Invested / p.Equity) : 0) : 0;
 
         return new BacktestMetrics(
-            eq.Count > 0 ? eq[0].Day : (System.DateOnly?)null,
-            eq.Count > 0 ? eq[^1].Day : (System.DateOnly?)null,
+            eq.Count > 0 ? eq[0].Day : null,
+            eq.Count > 0 ? eq[^1].Day : null,
             run.InitialCapital, run.FinalEquity, total, annual,
             moments.StandardDeviation * sqrt, moments.Sharpe * sqrt, moments.Sharpe, dd, peak, low,
             closed.Count, winners.Count, pf,

@@ -75,7 +75,7 @@ public sealed partial class Scheduler
         // L'orario dovuto va determinato FUORI dalla finestra d'esclusione del
         // gate: il calcolo delle scadenze non tocca lo stato condiviso e non
         // deve allungarla.
-        DateTimeOffset? missed = job.CatchUpWithin is { } w && lastDue is { } last
+        DateTimeOffset? missed = job.CatchUpWithin is not null && lastDue is { } last
             ? LastMissed(job.Schedule, last, now)
             : null;
 

@@ -32,7 +32,7 @@ public sealed class DataIssueStore(Database db, IClock clock)
                     " AND timeframe = @tf AND kind = @k AND starts_at = @s AND status = @open",
                 r => (Guid?)r.Id("id"),
                 instrumentId is null ? [("tf", timeframe), ("k", finding.Kind), ("s", finding.StartsAt), ("open", "open")]
-                                     : [("tf", timeframe), ("k", finding.Kind), ("s", finding.StartsAt), ("open", "open"), ("i", (Guid?)instrumentId)])
+                                     : [("tf", timeframe), ("k", finding.Kind), ("s", finding.StartsAt), ("open", "open"), ("i", instrumentId)])
                 .ConfigureAwait(false);
             // The existing row is returned as it stands; nothing here touches its attempts or
             // detail.

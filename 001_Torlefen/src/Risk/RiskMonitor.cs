@@ -150,7 +150,7 @@ public static class RiskMonitor
         {
             Tripped = false,
             TrippedAt = null,
-            PeakFrom = state.Tripped ? (DateTimeOffset?)now : state.PeakFrom,
+            PeakFrom = state.Tripped ? now : state.PeakFrom,
             Peak = state.Tripped ? null : state.Peak,
             Warned = new List<string>(
                 state.Warned.Where(w => !w.StartsWith("drawdown", StringComparison.Ordinal))),

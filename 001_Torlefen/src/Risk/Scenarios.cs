@@ -70,7 +70,7 @@ public static class Scenarios
                 Math.Round(marketMove, 2),
                 equityEur > 0m ? marketMove / equityEur : 0m,
                 // A biglietti da 5 euro.
-                sumToOne ? null : (decimal?)(Math.Round(stopMove / 5m, MidpointRounding.AwayFromZero) * 5m),
+                sumToOne ? null : Math.Round(stopMove / 5m, MidpointRounding.AwayFromZero) * 5m,
                 sumToOne));
         }
 

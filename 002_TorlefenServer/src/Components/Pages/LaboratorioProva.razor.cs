@@ -509,7 +509,7 @@ public class LaboratorioProva : LoadedComponent
             builder.AddContent(317, LabText.Number(overfitting.Probability, 2));
             builder.CloseElement();
             builder.AddContent(318, ": in ");
-            builder.AddContent(319, Format.Number((decimal)overfitting.Combinations, 0, false));
+            builder.AddContent(319, Format.Number(overfitting.Combinations, 0, false));
             builder.AddMarkupContent(320, " divisioni del periodo in due metà, la quota di volte in cui la variante migliore in una metà è finita nella metà peggiore dell'altra. Con ");
             builder.AddContent(321, overfitting.Variants);
             builder.AddContent(322, " varianti e ");
