@@ -181,7 +181,7 @@ internal static partial class Forms
         if (next != form["conferma"].ToString())
             return TypedResults.Redirect(With(page, "errore", "diverse"));
         if (Passwords.Problem(next, initial) is not null)
-            return TypedResults.Redirect(With(page, "errore", next.Length < 10 ? "corta" : "uguale"));
+            return TypedResults.Redirect(With(page, "errore", next.Length < Passwords.MinimumLength ? "corta" : "uguale"));
         var changed = await host.Services!.Access.ChangePasswordAsync(
             CurrentUser.Id(context.User), form["attuale"].ToString(), next,
             CurrentUser.Session(context.User), ct).ConfigureAwait(false);

@@ -177,7 +177,7 @@ internal sealed record StrategiesView(
             // is known. The target is 30 days in reduced and 60 otherwise, rounded up and never
             // below 1. Twelve and a half days into a 60-day stage leaves 48.
             var remaining = nextGate is { Met: false } && stage.StageSince is { } start
-                ? (int?)Math.Max(1, (int)Math.Ceiling((stage.Stage == "reduced" ? 30 : 60) - (clock.UtcNow - start).TotalDays))
+                ? (int?)Math.Max(1, (int)Math.Ceiling((stage.Stage == "reduced" ? StageBook.ReducedDays : StageBook.SimulationDays) - (clock.UtcNow - start).TotalDays))
                 : null;
             var assigned = equity?.Flows ?? 0m;
             // Closed trades with a realized result of zero count among the non-negative ones.

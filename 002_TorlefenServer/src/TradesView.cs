@@ -62,7 +62,7 @@ internal sealed record TradesView(IReadOnlyList<TradeRow> Rows, int Matching, in
 			&& (filter.Result is null || (filter.Result == "guadagni" ? t.Realized >= 0m : t.Realized < 0m))
 			&& (filter.Search is null || t.Symbol.Contains(filter.Search, StringComparison.OrdinalIgnoreCase) || t.Name.Contains(filter.Search, StringComparison.OrdinalIgnoreCase))).ToList();
 
-		var pageLimit = limit ?? 20;
+		var pageLimit = limit ?? TradeFilter.PageSize;
 		// An explicit limit always takes the first rows and ignores Page. Otherwise pages start at
 		// 1 with 20 rows, so page 3 skips 40.
 		var page = (limit is not null) ? matching.Take(pageLimit).ToList() : matching.Skip((filter.Page - 1) * pageLimit).Take(pageLimit).ToList();

@@ -53,7 +53,7 @@ public static class DockerPlatform
                 "Imposta TORLEFEN_SECRET_KEY con almeno 32 caratteri casuali e riavvia il container. " +
                 "Conservala: se cambia, le chiavi dei conti vanno reinserite."));
         }
-        else if (secretKey.Length < 32)
+        else if (secretKey.Length < EnvironmentSecretKey.MinimumLength)
         {
             problems.Add(new ConfigProblem(
                 "TORLEFEN_SECRET_KEY",

@@ -73,7 +73,7 @@ public static class RiskMonitor
         void Watch(string key, decimal value, decimal threshold, string what)
         {
             // Example: a threshold of 0.05 warns from -0.04 downward.
-            var breached = value <= -threshold * 0.8m;          // negative values: breached ⇔ value ≤ −0.8·threshold
+            var breached = value <= -threshold * RiskLimits.WarningShare;          // negative values: breached ⇔ value ≤ −0.8·threshold
             if (breached && !warned.Contains(key))
             {
                 warned.Add(key);

@@ -333,7 +333,7 @@ public sealed class Reconciler(Database db, IClock clock, Ledger ledger)
             var fromLots = (await ledger.OpenLotsAsync(account.AccountId, instrumentId, strategy, cancellationToken).ConfigureAwait(false)).Sum(l => l.remaining);
             // Flags a position below zero by more than 1e-12, or position and open lots that
             // differ by more than 1e-9.
-            if (quantity < -0.000000000001m || Math.Abs(fromLots - quantity) > 0.000000001m)
+            if (quantity < -Ledger.Dust || Math.Abs(fromLots - quantity) > 0.000000001m)
             {
                 differences.Add(new AccountDifference(
                     "ledger", $"{strategy}:{instrumentId}", quantity, fromLots,
@@ -375,7 +375,7 @@ public sealed class Reconciler(Database db, IClock clock, Ledger ledger)
             var wanted = group.Sum(p => manager.DesiredStops(instrument, p.Quantity).Where(d => holding || d.TimeInForce != TimeInForce.Day).Sum(d => d.Quantity));
             // Cover counts only our sell stops on the same symbol, by remaining quantity.
             var covered = ours.Where(o => o.Symbol == instrument.Symbol && o.Kind == OrderKind.Stop && o.Side == OrderSide.Sell).Sum(o => o.Remaining);
-            if (covered < wanted - 0.000000000001m)
+            if (covered < wanted - Ledger.Dust)
             {
                 differences.Add(new AccountDifference(
                     "stop", instrument.Symbol, wanted, covered,

@@ -236,7 +236,7 @@ public sealed class RiskEngine
         // The quarter lot applies only to the reduced stage on a live account. It scales the
         // reference and the crypto value, not the world totals.
         var lot = state?.Stage == "reduced" && account.Environment == "live"
-            ? 0.25m : 1m;
+            ? StrategyStages.ReducedShare : 1m;
         // L'ask è il prezzo reale di ogni acquisto, col mid come fallback.
         var price = quote!.Ask > 0m ? quote.Ask : quote.Mid;
         var request = new PurchaseRequest

@@ -918,7 +918,7 @@ public class Impostazioni : LoadedComponent
             builder.AddAttribute(411, "type", "password");
             builder.AddAttribute(412, "autocomplete", "new-password");
             // The 10-character minimum is only a browser check on this form.
-            builder.AddAttribute(413, "minlength", 10);
+            builder.AddAttribute(413, "minlength", Passwords.MinimumLength);
             builder.AddAttribute(414, "required");
             builder.CloseElement();
             builder.AddMarkupContent(415, "\r\n            ");
@@ -928,7 +928,7 @@ public class Impostazioni : LoadedComponent
             builder.AddAttribute(419, "name", "conferma");
             builder.AddAttribute(420, "type", "password");
             builder.AddAttribute(421, "autocomplete", "new-password");
-            builder.AddAttribute(422, "minlength", 10);
+            builder.AddAttribute(422, "minlength", Passwords.MinimumLength);
             builder.AddAttribute(423, "required");
             builder.CloseElement();
             builder.AddMarkupContent(424, "\r\n            ");

@@ -598,7 +598,7 @@ public class Operazioni : LoadedComponent
     {
         // Ceiling division by 20 trades per page: 40 matches give 2 pages, 41 give 3. The "older"
         // link appears only while the current page is below this count.
-        var pages = (view.Matching + 20 - 1) / 20;
+        var pages = (view.Matching + TradeFilter.PageSize - 1) / TradeFilter.PageSize;
 
         builder.OpenElement(299, "div");
         builder.AddAttribute(300, "class", "pager");

@@ -620,7 +620,7 @@ public class Panoramica : LoadedComponent
             // Share is the fraction of the limit already used. At 0.8 or above the bar gets
             // "high", so 0.85 draws 85% wide and is marked high. The phone version does not add
             // this class.
-            builder.AddAttribute(271, "class", "usage " + (limit.Worst.HasValue ? "notched" : null) + " " + (limit.Share >= 0.8m ? "high" : null));
+            builder.AddAttribute(271, "class", "usage " + (limit.Worst.HasValue ? "notched" : null) + " " + (limit.Share >= RiskLimits.WarningShare ? "high" : null));
             builder.OpenElement(272, "span");
             builder.AddAttribute(273, "style", "width: " + Css(limit.Share * 100m) + "%");
             builder.CloseElement();

@@ -398,7 +398,7 @@ public class Rischio : LoadedComponent
                 // Usage is a fraction of the threshold. From 0.8, meaning 80% used, the bar gets
                 // the "high" class. A null class value leaves "usage " with a trailing space,
                 // which CSS ignores.
-                builder.AddAttribute(199, "class", "usage " + (usage >= 0.8m ? "high" : null));
+                builder.AddAttribute(199, "class", "usage " + (usage >= RiskLimits.WarningShare ? "high" : null));
                 builder.AddAttribute(200, "role", "img");
                 builder.AddAttribute(201, "aria-label", Format.Percent(usage * 100m, 0, false) + " del limite");
                 builder.OpenElement(202, "span");
