@@ -5,7 +5,7 @@ using Torlefen.Trading;
 
 namespace Torlefen.Tests.Pages;
 
-/// <summary>[13] The overview, accounts, trades and strategies on one signed-in server.</summary>
+/// <summary>The overview, accounts, trades and strategies on one signed-in server.</summary>
 public sealed class OverviewPagesTests(SignedInServer server) : IClassFixture<SignedInServer>
 {
     private readonly CancellationToken _ct = CancellationToken.None;

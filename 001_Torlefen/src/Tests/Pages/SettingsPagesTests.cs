@@ -7,7 +7,7 @@ using Torlefen.Trading;
 
 namespace Torlefen.Tests.Pages;
 
-/// <summary>[14] The laboratory, the risk limits, the backups and the bot's commands on one signed-in server.</summary>
+/// <summary>The laboratory, the risk limits, the backups and the bot's commands on one signed-in server.</summary>
 public sealed class SettingsPagesTests(SignedInServer server) : IClassFixture<SignedInServer>
 {
     private readonly CancellationToken _ct = CancellationToken.None;
@@ -90,7 +90,7 @@ public sealed class SettingsPagesTests(SignedInServer server) : IClassFixture<Si
     }
 }
 
-/// <summary>[14] Broker keys saved from the settings, on a server of their own: they restart the services.</summary>
+/// <summary>Broker keys saved from the settings, on a server of their own: they restart the services.</summary>
 public sealed class BrokerKeysTests(SignedInServer server) : IClassFixture<SignedInServer>
 {
     [Fact]
