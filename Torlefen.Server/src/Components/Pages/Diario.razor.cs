@@ -51,8 +51,8 @@ public partial class Diario : LoadedComponent
         : (state == PartState.Warn ? "alert" : "clock");
 
     /// <summary>
-    /// Invariant culture keeps a dot as the decimal separator in the CSS width; e.g. a share of
-    /// 0.12345 gives "12.345", and 0.5 gives "50".
+    /// Invariant culture keeps a dot as the decimal separator in the CSS width. The caller passes
+    /// the share already in percent: 12.3456 gives "12.346", and 50 gives "50".
     /// </summary>
     private static string Css(decimal value) => Math.Round(value, 3).ToString("0.###", CultureInfo.InvariantCulture);
 }
