@@ -222,9 +222,9 @@ public sealed class AlpacaClient : IMarketDataSource {
       await socket.SendAsync(JsonSerializer.Serialize(new { action = "subscribe", bars = symbols, quotes = symbols }), cancellationToken).ConfigureAwait(false);
       while (true) {
          string? message;
-         // Every receive failure surfaces as MarketDataException with the original as cause.
+         // Every receive failure but a stop surfaces as MarketDataException with the original as cause.
          try { message = await socket.ReceiveAsync(cancellationToken).ConfigureAwait(false); }
-         catch (Exception exception) { throw new MarketDataException("Alpaca: il flusso dal vivo è caduto.", inner: exception); }
+         catch (Exception exception) when (exception is not OperationCanceledException) { throw new MarketDataException("Alpaca: il flusso dal vivo è caduto.", inner: exception); }
          // A null message means the socket closed, and the stream ends normally.
          if (message is null) break;
          foreach (var evt in ParseStreamMessage(message)) yield return evt;

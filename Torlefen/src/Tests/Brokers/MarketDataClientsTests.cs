@@ -44,6 +44,22 @@ public sealed class MarketDataClientsTests
     }
 
     [Fact]
+    public async Task Fermare_il_flusso_di_Alpaca_non_e_un_errore_dei_dati()
+    {
+        await using var stand = StandIn.Start(() => _clock.UtcNow);
+        var alpaca = new AlpacaClient(new HttpClient(stand.Handler), _clock, new AlpacaCredentials(AlpacaStandIn.KeyId, AlpacaStandIn.Secret),
+            sockets: stand.Sockets);
+        using var stop = new CancellationTokenSource();
+
+        // The stop comes once the stream is open and delivering quotes.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(async () =>
+        {
+            await foreach (var _ in alpaca.StreamAsync(["AAPL"], stop.Token))
+                await stop.CancelAsync();
+        });
+    }
+
+    [Fact]
     public async Task Una_connessione_che_cade_a_ogni_tentativo_arriva_come_errore_dei_dati()
     {
         using var http = new ApiHttp(new HttpClient(new Unreachable()), _clock, "OKX");
